@@ -1,0 +1,19 @@
+using DataAccess.Context;
+using Newtonsoft.Json;
+
+namespace Domain
+{
+	/// <summary>A stored record: its Id and TimeStamp are given by SubmitChanges.</summary>
+	public abstract class Registro
+	{
+		public int Id { get; set; }
+
+		public byte[] TimeStamp { get; set; }
+
+		[JsonIgnore]
+		public Repositorio Repositorio { get; set; }
+
+		/// <summary>The repository the record is bound to, or one on the request's context.</summary>
+		protected Repositorio RepositorioAtual => Repositorio ?? (Repositorio = new Repositorio());
+	}
+}

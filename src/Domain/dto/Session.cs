@@ -1,0 +1,30 @@
+using DataTransfer.DTO;
+
+namespace Domain.dto
+{
+	public class Session
+	{
+		public int Id { get; set; }
+
+		public string SessionId { get; set; }
+
+		public string NomeDoBancoDeDados { get; set; }
+
+		public string NomeDoComputadorCliente { get; set; }
+
+		public UsuarioDTO Usuario { get; set; }
+	}
+
+	public class CredenciaisDeUsuario
+	{
+		public string EnderecoIpDoComputadorCliente { get; set; }
+
+		public string NomeDoBancoDeDados { get; set; }
+
+		public string NomeDoComputadorCliente { get; set; }
+
+		public string NomeDoUsuario { get; set; }
+
+		public string SenhaDoUsuario { get; set; }
+	}
+}

@@ -1,0 +1,6 @@
+namespace GRNFe.Services
+{
+	public class IcmsService
+	{
+	}
+}

@@ -1,0 +1,29 @@
+// Namespaces the services import (temporary list while the types are declared).
+namespace Constants { }
+namespace Constants.VO { }
+namespace DataAccess.Bulders { }
+namespace DataAccess.Cache { }
+namespace DataTransfer.Events { }
+namespace DataTransfer.Proxy { }
+namespace DataTransfer.Requests { }
+namespace Domain.Compras { }
+namespace Domain.ContabilidadeGerencial { }
+namespace Domain.ControleAgricola { }
+namespace Domain.Estoques { }
+namespace Domain.Evento { }
+namespace Domain.Financeiro { }
+namespace Domain.Frotas { }
+namespace Domain.IRPF { }
+namespace Domain.PlanejamentoAgricola { }
+namespace Domain.Vendas { }
+namespace Infra.CodigoDeBarras { }
+namespace Infra.ImageHelper { }
+namespace Infra.NFe { }
+namespace Infra.NFe.Conector { }
+namespace Infra.NFe.Services { }
+namespace Infra.NFe.Types.RetEnviNFe { }
+namespace RemoteMobileDataTransfer.Events { }
+namespace nfe400 { }
+namespace Infra.NFe.Conector { public class DeclaracaoDeImportacao { } }
+namespace Infra.NFe.Types.RetEnviNFe { public partial class TRetEnviNFe { } }
+namespace RemoteMobileDataTransfer.DTO { public partial class AplicacoesDeInsumosMDTO { } public partial class OrdensDeServicosMDTO { } }
