@@ -2,7 +2,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Infra
+namespace BusinessObjects.service
 {
 	public static class CryptografyProvider
 	{
