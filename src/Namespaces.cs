@@ -1,6 +1,5 @@
 // Namespaces the services import (temporary list while the types are declared).
 namespace Constants { }
-namespace Constants.VO { }
 namespace DataAccess.Bulders { }
 namespace DataAccess.Cache { }
 namespace DataTransfer.Events { }
@@ -19,11 +18,6 @@ namespace Domain.Vendas { }
 namespace Infra.CodigoDeBarras { }
 namespace Infra.ImageHelper { }
 namespace Infra.NFe { }
-namespace Infra.NFe.Conector { }
-namespace Infra.NFe.Services { }
-namespace Infra.NFe.Types.RetEnviNFe { }
 namespace RemoteMobileDataTransfer.Events { }
 namespace nfe400 { }
-namespace Infra.NFe.Conector { public class DeclaracaoDeImportacao { } }
-namespace Infra.NFe.Types.RetEnviNFe { public partial class TRetEnviNFe { } }
 namespace RemoteMobileDataTransfer.DTO { public partial class AplicacoesDeInsumosMDTO { } public partial class OrdensDeServicosMDTO { } }

@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Builds the program and its tests and runs the tests under Mono.
+#   bash tests/run.sh              all tests
+#   bash tests/run.sh ClassName    the tests of one class
+# OUT=<folder> builds into a folder of one's own (default: tests/out).
+set -uo pipefail
+cd "$(dirname "$0")/.."
+OUT=${OUT:-$PWD/tests/out}
+if ! log=$(dotnet build tests/BackEnd.Tests.csproj -nologo -p:Saida="$OUT" 2>&1); then
+	echo "$log" | grep -E "error" | sort -u
+	exit 1
+fi
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+cd "$OUT/bin"
+MONO_IOMAP=all mono "$runner" BackEnd.Tests.dll -noappdomain -parallel none ${1:+-class BackEnd.Tests.$1}
