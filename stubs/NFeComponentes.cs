@@ -1,7 +1,8 @@
 // Stand-in for the COM NFe components (NFeX.spdNFeX and NFeDataSetX.spdNFeDataSetX), which are
 // not on this machine. Only the members NFeService calls are here. spdNFeDataSetX builds the NFe
-// XML from SetCampo("nome_ID=valor") calls (one element per field, groups nested as the
-// Incluir*/Salvar* calls open and close them) and computes the access key with its check digit.
+// XML from SetCampo("nome_ID=valor") calls (one element per field, placed in the layout's group
+// its ID's letters name (B ide, C emit, E dest, W total, I prod, N imposto/ICMS ...), parts nested
+// as the Incluir*/Salvar* calls open and close them) and computes the access key with its check digit.
 // spdNFeX keeps its settings as plain properties, stands in for the tax authority when sending
 // (a retEnviNFe answer plus "<chave>-nfe.xml" in DiretorioXmlDestinatario) and writes a plain
 // one-page PDF naming the note instead of the real DANFE.
@@ -70,33 +71,36 @@ namespace NFeX
         }
 
         /// <summary>
-        /// Stands in for the tax authority: a readable note (infNFe with "NFe" + 44 digits as Id)
-        /// is authorized (104 / 100) and stored as "<chave>-nfe.xml"; anything else gets 225.
+        /// Stands in for the tax authority: the batch is processed (104) and its protNFe authorizes
+        /// a readable note (infNFe with "NFe" + 44 digits as Id and a right check digit: 100, stored
+        /// as "<chave>-nfe.xml"), or rejects it (225 unreadable, 502 wrong check digit).
         /// </summary>
         public string EnviarNFSincrono(string lote, string arquivoXml, bool compactado)
         {
             string tpAmb = ((int)Ambiente).ToString();
             string dhRecbto = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz");
             XElement nfe = LeNota(arquivoXml, out string chave);
-            if (nfe == null)
-                return Retorno(tpAmb, "225", "Rejeicao: Falha no Schema XML", null, dhRecbto).ToString(SaveOptions.DisableFormatting);
-
-            string nProt = "1" + chave.Substring(0, 2) + DateTime.Now.ToString("yy") + (DateTime.Now.Ticks % 10000000000L).ToString("D10");
+            string cStat = nfe == null ? "225" : NFeDataSetX.spdNFeDataSetX.DigitoVerificador(chave.Substring(0, 43)) != chave[43] - '0' ? "502" : "100";
+            string xMotivo = cStat == "100" ? "Autorizado o uso da NF-e" : cStat == "502" ? "Rejeicao: Erro na Chave de Acesso - Campo Id nao corresponde a concatenacao dos campos correspondentes" : "Rejeicao: Falha no Schema XML da NFe";
+            string nProt = cStat != "100" ? null : "1" + chave.Substring(0, 2) + DateTime.Now.ToString("yy") + (DateTime.Now.Ticks % 10000000000L).ToString("D10");
             XElement protNFe = new XElement(ns + "protNFe", new XAttribute("versao", "4.00"),
                 new XElement(ns + "infProt",
                     new XElement(ns + "tpAmb", tpAmb),
                     new XElement(ns + "verAplic", "SUBSTITUTO-SEFAZ"),
-                    new XElement(ns + "chNFe", chave),
+                    new XElement(ns + "chNFe", chave ?? ""),
                     new XElement(ns + "dhRecbto", dhRecbto),
-                    new XElement(ns + "nProt", nProt),
-                    new XElement(ns + "cStat", "100"),
-                    new XElement(ns + "xMotivo", "Autorizado o uso da NF-e")));
+                    nProt == null ? null : new XElement(ns + "nProt", nProt),
+                    new XElement(ns + "cStat", cStat),
+                    new XElement(ns + "xMotivo", xMotivo)));
 
-            XElement nfeProc = new XElement(ns + "nfeProc", new XAttribute("versao", "4.00"), new XElement(nfe), protNFe);
-            Directory.CreateDirectory(DiretorioXmlDestinatario);
-            new XDocument(new XDeclaration("1.0", "UTF-8", null), nfeProc).Save($@"{DiretorioXmlDestinatario}\{chave}-nfe.xml", SaveOptions.DisableFormatting);
+            if (cStat == "100")
+            {
+                XElement nfeProc = new XElement(ns + "nfeProc", new XAttribute("versao", "4.00"), new XElement(nfe), protNFe);
+                Directory.CreateDirectory(DiretorioXmlDestinatario);
+                new XDocument(new XDeclaration("1.0", "UTF-8", null), nfeProc).Save($@"{DiretorioXmlDestinatario}\{chave}-nfe.xml", SaveOptions.DisableFormatting);
+            }
 
-            XElement retorno = Retorno(tpAmb, "104", "Lote processado", chave.Substring(0, 2), dhRecbto);
+            XElement retorno = Retorno(tpAmb, "104", "Lote processado", chave?.Substring(0, 2), dhRecbto);
             retorno.Add(protNFe);
             return retorno.ToString(SaveOptions.DisableFormatting);
         }
@@ -127,7 +131,7 @@ namespace NFeX
         {
             chave = null;
             XElement raiz;
-            try { raiz = XElement.Parse(arquivoXml); }
+            try { raiz = XElement.Parse(arquivoXml ?? ""); }
             catch (Exception) { return null; }
             XElement infNFe = raiz.DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName == "infNFe");
             string id = (string)infNFe?.Attribute("Id") ?? "";
@@ -186,6 +190,13 @@ namespace NFeDataSetX
     {
         private static readonly XNamespace ns = "http://www.portalfiscal.inf.br/nfe";
 
+        /// <summary>Layout group of a field by its ID's letters, in the note and in an item.</summary>
+        private static readonly Dictionary<string, string> gruposDaNota = new Dictionary<string, string> { ["B"] = "ide", ["C"] = "emit", ["E"] = "dest", ["G"] = "entrega", ["W"] = "total", ["X"] = "transp", ["Y"] = "cobr", ["Z"] = "infAdic", ["ZA"] = "exporta", ["ZD"] = "infRespTec", ["ZF"] = "agropecuario" };
+        private static readonly Dictionary<string, string> gruposDoItem = new Dictionary<string, string> { ["I"] = "prod", ["LA"] = "prod/comb", ["M"] = "imposto", ["N"] = "imposto/ICMS", ["NA"] = "imposto/ICMSUFDest", ["O"] = "imposto/IPI", ["P"] = "imposto/II", ["Q"] = "imposto/PIS", ["R"] = "imposto/PISST", ["S"] = "imposto/COFINS", ["T"] = "imposto/COFINSST", ["UB"] = "imposto/IBSCBS" };
+        /// <summary>Group a part opened in the note or an item goes into, and the part's element name.</summary>
+        private static readonly Dictionary<string, string> paisDasPartes = new Dictionary<string, string> { ["NREF"] = "ide", ["VOL"] = "transp", ["YA"] = "pag", ["ZF"] = "agropecuario", ["dup"] = "cobr", ["DI"] = "prod", ["DetExport"] = "prod", ["LA18"] = "prod/comb" };
+        private static readonly Dictionary<string, string> nomesDasPartes = new Dictionary<string, string> { ["NREF"] = "NFref", ["VOL"] = "vol", ["YA"] = "detPag", ["ZF"] = "defensivo", ["ADI"] = "adi", ["LA18"] = "origComb" };
+
         private readonly List<string> notasSalvas = new List<string>();
         private readonly Dictionary<string, XElement> campos = new Dictionary<string, XElement>();
         private readonly Stack<XElement> grupos = new Stack<XElement>();
@@ -231,6 +242,9 @@ namespace NFeDataSetX
             else
             {
                 XElement elemento = new XElement(ns + nome, valor);
+                Dictionary<string, string> mapa = grupo == infNFe ? gruposDaNota : grupo.Name.LocalName == "det" ? gruposDoItem : null;
+                string letras = new string(chaveDoCampo.Substring(sublinhado + 1).TakeWhile(char.IsLetter).ToArray());
+                if (mapa != null && mapa.TryGetValue(letras, out string nomeDoGrupo)) grupo = Subgrupo(grupo, nomeDoGrupo);
                 grupo.Add(elemento);
                 campos[chaveDoCampo] = elemento;
             }
@@ -271,7 +285,7 @@ namespace NFeDataSetX
 
             infNFe.SetAttributeValue("Id", "NFe" + chave);
             if (campos.ContainsKey("cDV_B23")) campos["cDV_B23"].Value = chave.Substring(43);
-            else infNFe.Add(new XElement(ns + "cDV", chave.Substring(43)));
+            else Subgrupo(infNFe, "ide").Add(new XElement(ns + "cDV", chave.Substring(43)));
 
             notasSalvas.Add(nota.ToString(SaveOptions.DisableFormatting));
             nota = null;
@@ -280,7 +294,7 @@ namespace NFeDataSetX
         }
 
         /// <summary>Modulo 11, weights 2..9 from the right; remainder 0 or 1 gives 0.</summary>
-        private static int DigitoVerificador(string chave)
+        internal static int DigitoVerificador(string chave)
         {
             int soma = 0;
             for (int i = 0; i < chave.Length; i++)
@@ -299,17 +313,33 @@ namespace NFeDataSetX
             return valor.PadLeft(tamanho, '0');
         }
 
+        /// <summary>The group at the path ("imposto/ICMS") under the given one, created as needed.</summary>
+        private static XElement Subgrupo(XElement grupo, string caminho)
+        {
+            foreach (string nome in caminho.Split('/'))
+            {
+                XElement subgrupo = grupo.Element(ns + nome);
+                if (subgrupo == null) grupo.Add(subgrupo = new XElement(ns + nome));
+                grupo = subgrupo;
+            }
+            return grupo;
+        }
+
+        private static string NomeDaParte(string parte) => nomesDasPartes.TryGetValue(parte, out string nome) ? nome : parte;
+
         private void AbreGrupo(string nome)
         {
             if (nota == null) throw new InvalidOperationException("Nenhuma nota incluída no dataset!");
-            XElement grupo = new XElement(ns + nome);
-            grupos.Peek().Add(grupo);
+            XElement pai = grupos.Peek();
+            if ((pai == infNFe || pai.Name.LocalName == "det") && paisDasPartes.TryGetValue(nome, out string nomeDoPai)) pai = Subgrupo(pai, nomeDoPai);
+            XElement grupo = new XElement(ns + NomeDaParte(nome));
+            pai.Add(grupo);
             grupos.Push(grupo);
         }
 
         private void FechaGrupo(string nome)
         {
-            if (grupos.Count < 2 || grupos.Peek().Name.LocalName != nome) throw new InvalidOperationException($"Grupo {nome} não está aberto!");
+            if (grupos.Count < 2 || grupos.Peek().Name.LocalName != NomeDaParte(nome)) throw new InvalidOperationException($"Grupo {nome} não está aberto!");
             grupos.Pop();
         }
     }

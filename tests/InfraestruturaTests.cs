@@ -26,11 +26,11 @@ namespace BackEnd.Tests
 		[Fact]
 		public void LoginTerminaNaLicencaSemAbrirSessao()
 		{
-			SemeiaNaturezas();
-			JObject resposta = Servidor.Post("MobileAPIService", "Login", null, new { DatabaseName = Banco.ToLower(), DeviceName = "CELULAR", UserName = "admin", Password = "x" });
+			Servidor.Semeia("LICENCA", new Dictionary<string, object[]> { ["UsuarioBO"] = new object[] { new { Id = 7, Nome = "ADMIN", Senha = BusinessObjects.service.CryptografyProvider.asMD5("x"), Ativo = true } } });
+			JObject resposta = Servidor.Post("MobileAPIService", "Login", null, new { DatabaseName = "licenca", DeviceName = "CELULAR", UserName = "admin", Password = "x" });
 			Assert.False((bool)resposta["IsSucesso"]);
 			Assert.Contains("Licença", (string)resposta["Mensagem"]);
-			Assert.Empty(SessionController.GetMobileSessions(Banco, 1));
+			Assert.Empty(SessionController.GetMobileSessions("LICENCA", 7));
 		}
 
 		[Fact]

@@ -77,11 +77,13 @@ namespace BackEnd.Tests
 			return Responde(cliente.GetAsync(uri.ToString()).Result);
 		}
 
-		/// <summary>The answer's body; a body that is not an object comes as { "Valor": ... }; HttpStatus is always added.</summary>
+		/// <summary>The answer's body; a body that is not a JSON object comes as { "Valor": ... }; HttpStatus is always added.</summary>
 		private static JObject Responde(HttpResponseMessage resposta)
 		{
 			string corpo = resposta.Content.ReadAsStringAsync().Result;
-			JToken token = string.IsNullOrWhiteSpace(corpo) ? null : JToken.Parse(corpo);
+			JToken token;
+			try { token = string.IsNullOrWhiteSpace(corpo) ? null : JToken.Parse(corpo); }
+			catch (JsonReaderException) { token = corpo; }
 			JObject objeto = token as JObject ?? new JObject { ["Valor"] = token };
 			objeto["HttpStatus"] = (int)resposta.StatusCode;
 			return objeto;

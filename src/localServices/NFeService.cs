@@ -36,7 +36,7 @@ namespace GerenteRuralDataServices.localServices
         /// Only the whole-hour part of the standard offset is written, so an offset of -3 h becomes
         /// "-03:00". Minutes are dropped, and daylight-saving time is not applied.
         /// </summary>
-        public string UtcOffset => String.Format("{0:00}:00", TimeZoneInfo.Local.BaseUtcOffset.Hours);
+        public string UtcOffset => String.Format("{0:+00;-00}:00", TimeZoneInfo.Local.BaseUtcOffset.Hours);
 
         public string CaminhoBaseArquivosNFe
         {

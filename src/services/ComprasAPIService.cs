@@ -2445,6 +2445,8 @@ namespace GerenteRuralDataServices.services
 
                 if (medicao == null) throw new Exception("Medição não encontrada!");
 
+                string operacao = dto.Id == 0 ? "INCLUSÃO" : "ALTERAÇÃO";
+
                 medicao.Repositorio = repositorio;
 
                 medicao.Atualiza(dto);
@@ -2476,7 +2478,7 @@ namespace GerenteRuralDataServices.services
                     repositorio.SubmitChanges();                    
                 }
 
-                new TransacaoRealizadaService().Salva(sessionId, "MEDIÇÕES DE SERVIÇOS", dto.Id == 0 ? "INCLUSÃO" : "ALTERAÇÃO", medicao.Id);
+                new TransacaoRealizadaService().Salva(sessionId, "MEDIÇÕES DE SERVIÇOS", operacao, medicao.Id);
 
                 WorkingUnit.CommitTransaction();
 

@@ -335,7 +335,7 @@ namespace GerenteRuralDataServices.services
                 }
 
                 new TransacaoRealizadaService().Salva(sessionId, "FICHAS DE APLICAÇÃO DE INSUMOS", "ALTERAÇÃO", fichaOriginal.Id);
-                if (!mesmaFichaDeAplicacao) new TransacaoRealizadaService().Salva(sessionId, "FICHAS DE APLICAÇÃO DE INSUMOS", origem, fichaOriginal.Id);
+                if (!mesmaFichaDeAplicacao) new TransacaoRealizadaService().Salva(sessionId, "FICHAS DE APLICAÇÃO DE INSUMOS", origem, ficha.Id);
 
                 WorkingUnit.CommitTransaction();
                 EventosService.IncluiEventos(WorkingUnit.GetDb().Connection.Database, eventos);
@@ -583,13 +583,13 @@ namespace GerenteRuralDataServices.services
 
         public ApiResponseMDTO SalvaApontamentoDeOrdemDeServico(string sessionId, Stream inputStream)
         {
+            FichaDeEstoqueLockControl lockControl = new FichaDeEstoqueLockControl();
             try
             {
                 SessionController.ValidateSession(sessionId);
                 WorkingUnit.Init(sessionId);
                 WorkingUnit.StartTransaction();
                 Repositorio r = new Repositorio();
-                FichaDeEstoqueLockControl lockControl = new FichaDeEstoqueLockControl();
 
                 StreamReader reader = new StreamReader(inputStream);
                 String resultadoDoPost = reader.ReadToEnd();
@@ -658,6 +658,7 @@ namespace GerenteRuralDataServices.services
             }
             finally
             {
+                lockControl.DesbloqueiaFichas();
                 WorkingUnit.FinalizeWork();
             }
         }

@@ -835,6 +835,7 @@ namespace GerenteRuralDataServices.services
             try
             {
                 WorkingUnit.Init(sessionId);
+                WorkingUnit.StartTransaction();
 
                 var repositorio = new Repositorio();
 

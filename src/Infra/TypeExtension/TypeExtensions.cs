@@ -19,8 +19,9 @@ namespace Infra.TypeExtension
 
 		public static bool ToBool(this string valor) => bool.Parse(valor.Trim());
 
-		public static DateTime ToDateTime(this string valor)
+		public static DateTime? ToDateTime(this string valor)
 		{
+			if (string.IsNullOrWhiteSpace(valor) || valor.Trim() == "null") return null;
 			return DateTime.TryParse(valor, brasil, DateTimeStyles.None, out DateTime data) ? data : DateTime.Parse(valor, CultureInfo.InvariantCulture);
 		}
 

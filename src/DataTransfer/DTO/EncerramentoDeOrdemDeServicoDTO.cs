@@ -1,0 +1,7 @@
+namespace DataTransfer.DTO
+{
+	public class EncerramentoDeOrdemDeServicoDTO
+	{
+		public int IdOrdemDeServico { get; set; }
+	}
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Constants.VO;
+using DataTransfer.DTO;
+using Newtonsoft.Json;
+
+namespace Domain.Administracao
+{
+	/// <summary>A request waiting for someone's approval: the operation, the document and the request's data (JSON).</summary>
+	public partial class AprovacaoBO : Registro
+	{
+		public const string Pendente = "Pendente";
+
+		public string CodigoDaOperacao { get; set; }
+		public int IdDocumento { get; set; }
+		public int IdEmpresa { get; set; }
+		public int IdUsuarioSolicitante { get; set; }
+		public DateTime DataDaSolicitacao { get; set; }
+		public string Situacao { get; set; }
+		public string Descricao { get; set; }
+		public string Dados { get; set; }
+
+		public bool IsPendente => Situacao == Pendente;
+	}
+
+	/// <summary>Builds the pending approvals; each area adds its Gera... methods in its own partial file.</summary>
+	public partial class AprovacaoBuilder
+	{
+		public AprovacaoBO Gera(OperacaoAAprovarVO operacao, int idEmpresa, int idUsuario, int idDocumento, object dados, string descricao = null) => new AprovacaoBO
+		{
+			CodigoDaOperacao = operacao.Codigo,
+			IdDocumento = idDocumento,
+			IdEmpresa = idEmpresa,
+			IdUsuarioSolicitante = idUsuario,
+			DataDaSolicitacao = DateTime.Now,
+			Situacao = AprovacaoBO.Pendente,
+			Descricao = descricao ?? operacao.Descricao,
+			Dados = JsonConvert.SerializeObject(dados)
+		};
+
+		public AprovacaoBO GeraAlteracaoDeDuplicatasDeNFDeVenda(int idEmpresa, int idUsuario, NotaFiscalDeSaidaDTO.AlteracaoDeDuplicatasDTO alteracao)
+		{
+			if (alteracao.Duplicatas == null || !alteracao.Duplicatas.Any()) throw new Exception("Nenhuma duplicata informada para alteração de vencimento!");
+			return Gera(OperacaoAAprovarVO.AlteracaoDeDuplicatasDeNFDeVenda, idEmpresa, idUsuario, alteracao.IdNotaFiscal, alteracao, alteracao.Justificativa);
+		}
+
+		public AprovacaoBO GeraSolicitacaoDeVendaAInadimplente(int idUsuario, VendaAInadimplenteDTO dto) => Gera(OperacaoAAprovarVO.VendaAInadimplente, dto.IdEmpresa, idUsuario, dto.IdOrigem, dto, dto.Justificativa);
+	}
+}
+
+namespace Constants.VO
+{
+	/// <summary>The operations that wait for approval; each area may add its codes in a partial file.</summary>
+	public partial class OperacaoAAprovarVO
+	{
+		public string Codigo { get; }
+		public string Descricao { get; }
+
+		public OperacaoAAprovarVO(string codigo, string descricao)
+		{
+			Codigo = codigo;
+			Descricao = descricao;
+		}
+
+		public static readonly OperacaoAAprovarVO AlteracaoDeDuplicatasDeNFDeVenda = new OperacaoAAprovarVO("ALTERACAO_DUPLICATAS_NF_VENDA", "Alteração de vencimento de duplicatas de nota fiscal de venda");
+		public static readonly OperacaoAAprovarVO VendaAInadimplente = new OperacaoAAprovarVO("VENDA_A_INADIMPLENTE", "Venda a cliente inadimplente");
+	}
+}
+
+namespace DataAccess.Context
+{
+	using Domain.Administracao;
+
+	public partial class Repositorio
+	{
+		public AprovacoesRepositorio Aprovacoes => new AprovacoesRepositorio();
+	}
+
+	public partial class AprovacoesRepositorio : RepositorioDe<AprovacaoBO>
+	{
+		public List<AprovacaoBO> ListaAprovacoesPendentes(string codigoDaOperacao, int idDocumento) => Tabela.Where(a => a.CodigoDaOperacao == codigoDaOperacao && a.IdDocumento == idDocumento && a.IsPendente).ToList();
+
+		public void IncluiAprovacao(AprovacaoBO aprovacao)
+		{
+			if (aprovacao.Id != 0) throw new Exception("Aprovação já incluída!");
+			Salva(aprovacao);
+		}
+	}
+}

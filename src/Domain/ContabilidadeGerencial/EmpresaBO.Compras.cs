@@ -1,0 +1,7 @@
+namespace Domain.ContabilidadeGerencial
+{
+	public partial class EmpresaBO
+	{
+		public bool ControlarComprasPorEmpenho { get; set; }
+	}
+}

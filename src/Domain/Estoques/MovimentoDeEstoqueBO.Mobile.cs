@@ -1,0 +1,7 @@
+namespace Domain.Estoques
+{
+	public partial class MovimentoDeEstoqueBO
+	{
+		public decimal ValorMovimento => Valor;
+	}
+}
