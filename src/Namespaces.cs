@@ -7,7 +7,6 @@ namespace DataTransfer.Proxy { }
 namespace Domain.ContabilidadeGerencial { }
 namespace Domain.ControleAgricola { }
 namespace Domain.Evento { }
-namespace Domain.IRPF { }
 namespace Domain.Vendas { }
 namespace Infra.CodigoDeBarras { }
 namespace Infra.ImageHelper { }

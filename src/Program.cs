@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
@@ -37,6 +38,9 @@ namespace GerenteRuralDataServices
 
 		public static List<WebServiceHost> Inicia(string enderecoBase)
 		{
+			// The services read and write numbers in the Brazilian format (decimal comma).
+			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("pt-BR");
+
 			if (!enderecoBase.EndsWith("/"))
 			{
 				enderecoBase += "/";

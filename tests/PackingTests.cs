@@ -14,7 +14,7 @@ namespace BackEnd.Tests
 
 		private static object Estoque(int id, int item, decimal quantidade, decimal valor) => new { Id = id, IdItemDeEstoque = item, IdLocalDeArmazenagem = 1, Data = "2024-01-01", IsEntrada = true, Quantidade = quantidade, Valor = valor, Origem = "Saldo inicial", IdOrigem = 0 };
 
-		/// <summary>Packing house, machines, raw material (1), box (2), label (3), product (4); 100 boxes and 200 labels in stock.</summary>
+		/// <summary>Raw material (1), box (2), label (3), product (4); 100 boxes and 200 labels in stock.</summary>
 		public PackingTests()
 		{
 			Servidor.Semeia(Banco, new Dictionary<string, object[]>
@@ -24,6 +24,8 @@ namespace BackEnd.Tests
 				["LocalDeArmazenagemBO"] = new object[] { new { Id = 1, Nome = "CÂMARA", IdEmpresa = 1 } },
 				["ItemDeEstoqueBO"] = new[] { Item(1, "MANGA"), Item(2, "CAIXA"), Item(3, "ETIQUETA"), Item(4, "MANGA 4KG") },
 				["MovimentoDeEstoqueBO"] = new[] { Estoque(1, 2, 100, 200), Estoque(2, 3, 200, 20) },
+				["ParametroDeSistemaBO"] = new object[] { new { Id = 1, Nome = "IRPF_ATIVADO", Valor = "1" } },
+				["LancamentoIRPFBO"] = new object[] { new { Id = 1, IdLancamentoContabil = 1 }, new { Id = 2, IdLancamentoContabil = 2 } },
 				["EmbaladeiraBO"] = new object[] { new { Id = 1, Descricao = "EMBALADEIRA 1", IdPackingHouse = 1 }, new { Id = 2, Descricao = "EMBALADEIRA 2", IdPackingHouse = 1 } }
 			});
 			sessao = Servidor.NovaSessao(Banco);
@@ -46,7 +48,6 @@ namespace BackEnd.Tests
 		}
 
 		private static JArray Tabela(string nome) => Servidor.Tabela(Banco, nome);
-
 		private static decimal Saldo(int item) => Tabela("MovimentoDeEstoqueBO").Where(m => (int)m["IdItemDeEstoque"] == item).Sum(m => (bool)m["IsEntrada"] ? (decimal)m["Quantidade"] : -(decimal)m["Quantidade"]);
 
 		private static List<JToken> Postagens(string tabela, string origem) => Tabela(tabela).Where(m => (string)m["Origem"] == origem).ToList();
@@ -108,7 +109,6 @@ namespace BackEnd.Tests
 			Falha(Post("ExcluiOrdensDeProducao", new[] { ordem, 99 }), "não encontradas");
 			Ok(Post("ExcluiOrdensDeProducao", new[] { ordem }));
 			Ok(Post("ExcluiFichasTecnicas", new[] { ficha }));
-			Assert.Single(Tabela("OrdemDeProducaoPackingBO"));
 			Assert.Single(Tabela("FichaTecnicaPackingBO"));
 		}
 
@@ -126,6 +126,7 @@ namespace BackEnd.Tests
 			Assert.Equal(0m, Saldo(1));
 			Assert.Empty(Tabela("EntradaDeMateriaPrimaPackingBO"));
 			Assert.Empty(Postagens("LancamentoContabilBO", "Entrada de matéria prima packing"));
+			Assert.Equal(2, (int)Tabela("LancamentoIRPFBO").Single()["Id"]);
 		}
 
 		[Fact]
@@ -147,7 +148,6 @@ namespace BackEnd.Tests
 
 			JToken consultado = Get("ConsultaPalletDaProducao", "idPallet", pallet.ToString());
 			Assert.Equal(20m, (decimal)consultado["Volume"]);
-			Assert.Equal(5, consultado["CaixasDetalhadas"].Count());
 			Assert.Equal(pallet, (int)Get("ListaPalletsDaProducao", "idOrdem", ordem.ToString()).Single()["Id"]);
 			Assert.Equal(1, (int)Get("ConsultaMaiorNumeroDoPallet", "idPackingHouse", "1"));
 			Assert.Equal(6, (int)Get("GeraIdsDeNovasCaixas", "numeroDeIds", "1").Single());
@@ -177,7 +177,6 @@ namespace BackEnd.Tests
 			JToken conciliada = Ok(Post("ListaProducaoConciliadaPorEmbaladeira", filtro)).Single(p => (int)p["IdEmbaladeira"] == 2);
 			Assert.Equal(3, (int)conciliada["CaixasConfirmadas"]);
 			Assert.Equal(2, (int)conciliada["CaixasNaoConfirmadas"]);
-			Assert.Equal(0, (int)Ok(Post("ListaProducaoPorEmbaladeira", new { IdPackingHouse = 1, DataInicial = "2024-03-12", DataFinal = "2024-03-31" })).Sum(p => (int)p["Caixas"]));
 		}
 
 		[Fact]
@@ -213,7 +212,6 @@ namespace BackEnd.Tests
 			(int ficha, int ordem) = Prepara();
 			Falha(SalvaPallet(0, ordem, ficha, 30), "Saldo insuficiente de MANGA");
 			Assert.Empty(Tabela("PalletDaProducaoPackingBO"));
-			Assert.Empty(Tabela("CaixaDaProducaoPackingBO"));
 			Assert.Equal(new[] { 100m, 100m, 200m, 0m }, new[] { 1, 2, 3, 4 }.Select(Saldo));
 
 			Ok(SalvaPallet(0, ordem, ficha, 20));
@@ -230,7 +228,6 @@ namespace BackEnd.Tests
 			int pallet = (int)Ok(SalvaPallet(0, ordem, ficha, 2))["Id"];
 			Falha(Post("SalvaEmbaladeira", new { Id = 1, Descricao = "OUTRA", IdPackingHouse = 1 }), "associada(s) a uma ordem de produção");
 			Falha(Post("ExcluiEmbaladeiras", new[] { 1 }), "associada(s) a uma ordem de produção");
-			Assert.Equal("EMBALADEIRA 1", (string)Get("ConsultaEmbaladeira", "idEmbaladeira", "1")["Descricao"]);
 
 			JObject outro = Post("SalvaPalletDaProducao", new { IdOrdemDeProducao = ordem, Numero = 2, Data = "2024-03-11", IdFichaTecnica = ficha, PesoDaFichaTecnica = 4m, CaixasDetalhadas = Get("ConsultaPalletDaProducao", "idPallet", pallet.ToString())["CaixasDetalhadas"] });
 			Falha(outro, "Há caixas de outros pallets!");

@@ -12,4 +12,4 @@ if ! log=$(dotnet build tests/BackEnd.Tests.csproj -nologo -p:Saida="$OUT" 2>&1)
 fi
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 cd "$OUT/bin"
-MONO_IOMAP=all mono "$runner" BackEnd.Tests.dll -noappdomain -parallel none ${1:+-class BackEnd.Tests.$1}
+MONO_IOMAP=all mono "$runner" BackEnd.Tests.dll -parallel none ${1:+-class BackEnd.Tests.$1}

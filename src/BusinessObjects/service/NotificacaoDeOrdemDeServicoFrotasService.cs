@@ -26,7 +26,6 @@ namespace BusinessObjects.service
 			if (string.IsNullOrWhiteSpace(email)) throw new Exception($"Ordem de serviço {ordem.Numero}: oficina sem e-mail para notificação!");
 			return new NotificacaoDeOrdemDeServicoJMKDTO
 			{
-				IdOrdem = ordem.Id,
 				Email = email,
 				Assunto = $"Ordem de serviço {ordem.Numero} - {ordem.Placa}",
 				Corpo = $"<p>Ordem de serviço: {ordem.Numero}<br/>Data: {ordem.Data:dd/MM/yyyy}<br/>Cliente: {ordem.Cliente?.Nome}<br/>Veículo: {ordem.Placa}<br/>Serviço: {ordem.Descricao}<br/>Valor: {ordem.Valor:#,##0.00}"

@@ -4,47 +4,39 @@ using System.Linq;
 using DataAccess.Context;
 using DataTransfer.DTO;
 using Domain.Packing;
-using Newtonsoft.Json.Linq;
+using static DataAccess.Reader.ConversaoDeRegistros;
 
 namespace DataAccess.Reader
 {
-	/// <summary>What the packing readers share: the stored records of a class and their copy into a DTO of the same field names.</summary>
-	public abstract class LeitorDoPacking
+	public class PackingHouseReader
 	{
-		protected static List<T> Le<T>() => WorkingUnit.GetDb().Tabela<T>().ToList();
+		public List<PackingHouseDTO> ListaPackingHouses() => Registros<PackingHouseBO>().OrderBy(p => p.Nome).Select(r => r.ComoDTO<PackingHouseDTO>()).ToList();
 
-		protected static D Para<D>(object registro) => registro == null ? default(D) : JToken.FromObject(registro).ToObject<D>();
+		public PackingHouseDTO ConsultaPacking(int id) => Registros<PackingHouseBO>().FirstOrDefault(p => p.Id == id).ComoDTO<PackingHouseDTO>();
 	}
 
-	public class PackingHouseReader : LeitorDoPacking
+	public class EmbaladeiraReader
 	{
-		public List<PackingHouseDTO> ListaPackingHouses() => Le<PackingHouseBO>().OrderBy(p => p.Nome).Select(Para<PackingHouseDTO>).ToList();
+		public List<EmbaladeiraDTO> ListaEmbaladeiras() => Registros<EmbaladeiraBO>().OrderBy(e => e.Descricao).Select(r => r.ComoDTO<EmbaladeiraDTO>()).ToList();
 
-		public PackingHouseDTO ConsultaPacking(int id) => Para<PackingHouseDTO>(Le<PackingHouseBO>().FirstOrDefault(p => p.Id == id));
-	}
-
-	public class EmbaladeiraReader : LeitorDoPacking
-	{
-		public List<EmbaladeiraDTO> ListaEmbaladeiras() => Le<EmbaladeiraBO>().OrderBy(e => e.Descricao).Select(Para<EmbaladeiraDTO>).ToList();
-
-		public EmbaladeiraDTO ConsultaEmbaladeira(int id) => Para<EmbaladeiraDTO>(Le<EmbaladeiraBO>().FirstOrDefault(e => e.Id == id));
+		public EmbaladeiraDTO ConsultaEmbaladeira(int id) => Registros<EmbaladeiraBO>().FirstOrDefault(e => e.Id == id).ComoDTO<EmbaladeiraDTO>();
 	}
 
 	/// <summary>Boxes packed by each machine of the packing house in the period (by the box's date and time), with the weight of their sheets.</summary>
-	public class ProducaoPorEmbaladeiraReader : LeitorDoPacking
+	public class ProducaoPorEmbaladeiraReader
 	{
-		public List<ProducaoPorEmbaladeiraDTO> ListaProducao(FiltroDaProducaoPorEmbaladeiraDTO filtro) => ListaProducaoConciliada(filtro).Select(Para<ProducaoPorEmbaladeiraDTO>).ToList();
+		public List<ProducaoPorEmbaladeiraDTO> ListaProducao(FiltroDaProducaoPorEmbaladeiraDTO filtro) => ListaProducaoConciliada(filtro).Select(r => r.ComoDTO<ProducaoPorEmbaladeiraDTO>()).ToList();
 
 		/// <summary>The production set against the confirmations: boxes whose pallet has its delivery confirmed.</summary>
 		public List<ProducaoConciliadaPorEmbaladeiraDTO> ListaProducaoConciliada(FiltroDaProducaoPorEmbaladeiraDTO filtro)
 		{
-			Dictionary<int, PalletDaProducaoPackingBO> pallets = Le<PalletDaProducaoPackingBO>().ToDictionary(p => p.Id);
-			Dictionary<int, decimal> pesos = Le<FichaTecnicaPackingBO>().ToDictionary(f => f.Id, f => f.Peso);
-			ILookup<int, PalletDaProducaoPackingBO> caixas = Le<CaixaDaProducaoPackingBO>()
+			Dictionary<int, PalletDaProducaoPackingBO> pallets = Registros<PalletDaProducaoPackingBO>().ToDictionary(p => p.Id);
+			Dictionary<int, decimal> pesos = Registros<FichaTecnicaPackingBO>().ToDictionary(f => f.Id, f => f.Peso);
+			ILookup<int, PalletDaProducaoPackingBO> caixas = Registros<CaixaDaProducaoPackingBO>()
 				.Where(c => c.DataEHora >= filtro.DataInicial && c.DataEHora < filtro.DataFinal.Date.AddDays(1) && pallets.ContainsKey(c.IdPalletDaProducao))
 				.ToLookup(c => c.IdEmbaladeira, c => pallets[c.IdPalletDaProducao]);
 			decimal Peso(IEnumerable<PalletDaProducaoPackingBO> doPallet) => doPallet.Sum(p => pesos.TryGetValue(p.IdFichaTecnica, out decimal peso) ? peso : 0);
-			return Le<EmbaladeiraBO>().Where(e => filtro.IdPackingHouse == 0 || e.IdPackingHouse == filtro.IdPackingHouse).OrderBy(e => e.Descricao).Select(e =>
+			return Registros<EmbaladeiraBO>().Where(e => filtro.IdPackingHouse == 0 || e.IdPackingHouse == filtro.IdPackingHouse).OrderBy(e => e.Descricao).Select(e =>
 			{
 				List<PalletDaProducaoPackingBO> confirmadas = caixas[e.Id].Where(p => p.DataDaConfirmacao != null).ToList();
 				return new ProducaoConciliadaPorEmbaladeiraDTO { IdEmbaladeira = e.Id, Descricao = e.Descricao, Caixas = caixas[e.Id].Count(), Peso = Peso(caixas[e.Id]), CaixasConfirmadas = confirmadas.Count, PesoConfirmado = Peso(confirmadas) };
@@ -52,26 +44,26 @@ namespace DataAccess.Reader
 		}
 	}
 
-	public class OrdemDeProducaoPackingReader : LeitorDoPacking
+	public class OrdemDeProducaoPackingReader
 	{
 		/// <summary>The order with its intakes and its pallets whose delivery was confirmed (those an invoice can be linked to).</summary>
 		public OrdemDeProducaoPackingDTO ConsultaOrdem(int id)
 		{
-			OrdemDeProducaoPackingDTO ordem = Para<OrdemDeProducaoPackingDTO>(Le<OrdemDeProducaoPackingBO>().FirstOrDefault(o => o.Id == id));
+			OrdemDeProducaoPackingDTO ordem = Registros<OrdemDeProducaoPackingBO>().FirstOrDefault(o => o.Id == id).ComoDTO<OrdemDeProducaoPackingDTO>();
 			if (ordem == null) return null;
-			ordem.Entradas = Le<EntradaDeMateriaPrimaPackingBO>().Where(e => e.IdOrdemDeProducao == id).OrderBy(e => e.Data).Select(Para<EntradaDeMateriaPrimaPackingDTO>).ToList();
+			ordem.Entradas = Registros<EntradaDeMateriaPrimaPackingBO>().Where(e => e.IdOrdemDeProducao == id).OrderBy(e => e.Data).Select(r => r.ComoDTO<EntradaDeMateriaPrimaPackingDTO>()).ToList();
 			ordem.PalletsConfirmados = new PalletDaProducaoPackingReader().ListaPalletsDaProducao(id).Where(p => p.IdUltimoEvento != null).ToList();
 			return ordem;
 		}
 	}
 
-	public class OrdensDeProducaoPackingReader : LeitorDoPacking
+	public class OrdensDeProducaoPackingReader
 	{
 		/// <summary>Packing houses, then the years and months that have orders.</summary>
 		public List<ArvoreDeOrdensDeProducaoPackingDTO> ListaArvore()
 		{
-			List<OrdemDeProducaoPackingBO> ordens = Le<OrdemDeProducaoPackingBO>();
-			return Le<PackingHouseBO>().OrderBy(p => p.Nome).Select(p => new ArvoreDeOrdensDeProducaoPackingDTO
+			List<OrdemDeProducaoPackingBO> ordens = Registros<OrdemDeProducaoPackingBO>().ToList();
+			return Registros<PackingHouseBO>().OrderBy(p => p.Nome).Select(p => new ArvoreDeOrdensDeProducaoPackingDTO
 			{
 				IdPackingHouse = p.Id,
 				Nome = p.Nome,
@@ -80,14 +72,14 @@ namespace DataAccess.Reader
 			}).ToList();
 		}
 
-		public List<OrdemDeProducaoPackingDTO> ListaOrdens(int idPacking, int ano = 0, int mes = 0) => Le<OrdemDeProducaoPackingBO>()
+		public List<OrdemDeProducaoPackingDTO> ListaOrdens(int idPacking, int ano = 0, int mes = 0) => Registros<OrdemDeProducaoPackingBO>()
 			.Where(o => o.IdPackingHouse == idPacking && (ano == 0 || o.Data.Year == ano) && (mes == 0 || o.Data.Month == mes))
-			.OrderBy(o => o.Data).ThenBy(o => o.Numero).Select(Para<OrdemDeProducaoPackingDTO>).ToList();
+			.OrderBy(o => o.Data).ThenBy(o => o.Numero).Select(r => r.ComoDTO<OrdemDeProducaoPackingDTO>()).ToList();
 	}
 
-	public class FichaTecnicaPackingReader : LeitorDoPacking
+	public class FichaTecnicaPackingReader
 	{
-		private static List<FichaTecnicaPackingDTO> Lista(Func<FichaTecnicaPackingBO, bool> filtro) => Le<FichaTecnicaPackingBO>().Where(filtro).OrderBy(f => f.Descricao).Select(Para<FichaTecnicaPackingDTO>).ToList();
+		private static List<FichaTecnicaPackingDTO> Lista(Func<FichaTecnicaPackingBO, bool> filtro) => Registros<FichaTecnicaPackingBO>().Where(filtro).OrderBy(f => f.Descricao).Select(r => r.ComoDTO<FichaTecnicaPackingDTO>()).ToList();
 
 		public List<FichaTecnicaPackingDTO> ListaFichasTecnicas() => Lista(f => true);
 
@@ -95,7 +87,7 @@ namespace DataAccess.Reader
 
 		public List<FichaTecnicaPackingDTO> ListaFichasTecnicasDaOrdem(int idOrdem)
 		{
-			List<int> ids = Le<OrdemDeProducaoPackingBO>().FirstOrDefault(o => o.Id == idOrdem)?.IdsDasFichasTecnicas ?? new List<int>();
+			List<int> ids = Registros<OrdemDeProducaoPackingBO>().FirstOrDefault(o => o.Id == idOrdem)?.IdsDasFichasTecnicas ?? new List<int>();
 			return Lista(f => ids.Contains(f.Id));
 		}
 
@@ -104,56 +96,56 @@ namespace DataAccess.Reader
 		public FichaTecnicaPackingDTO ConsultaFichaTecnicaPelaDescricao(string descricao) => Lista(f => string.Equals(f.Descricao?.Trim(), descricao?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 	}
 
-	public class PalletDaProducaoPackingReader : LeitorDoPacking
+	public class PalletDaProducaoPackingReader
 	{
 		private static PalletDaProducaoPackingDTO Dto(PalletDaProducaoPackingBO pallet, Dictionary<int, decimal> pesos)
 		{
-			PalletDaProducaoPackingDTO dto = Para<PalletDaProducaoPackingDTO>(pallet);
+			PalletDaProducaoPackingDTO dto = pallet.ComoDTO<PalletDaProducaoPackingDTO>();
 			dto.PesoDaFichaTecnica = pesos.TryGetValue(pallet.IdFichaTecnica, out decimal peso) ? peso : 0;
 			dto.NotaFiscalDeRemessa = pallet.IdNotaFiscalDeRemessa == null ? null : new IdentificadorDTO { Id = pallet.IdNotaFiscalDeRemessa.Value };
 			return dto;
 		}
 
-		private static Dictionary<int, decimal> Pesos() => Le<FichaTecnicaPackingBO>().ToDictionary(f => f.Id, f => f.Peso);
+		private static Dictionary<int, decimal> Pesos() => Registros<FichaTecnicaPackingBO>().ToDictionary(f => f.Id, f => f.Peso);
 
 		public List<PalletDaProducaoPackingDTO> ListaPalletsDaProducao(int idOrdem)
 		{
 			Dictionary<int, decimal> pesos = Pesos();
-			return Le<PalletDaProducaoPackingBO>().Where(p => p.IdOrdemDeProducao == idOrdem).OrderBy(p => p.Numero).Select(p => Dto(p, pesos)).ToList();
+			return Registros<PalletDaProducaoPackingBO>().Where(p => p.IdOrdemDeProducao == idOrdem).OrderBy(p => p.Numero).Select(p => Dto(p, pesos)).ToList();
 		}
 
 		public PalletDaProducaoPackingDTO ConsultaPalletDaProducao(int id)
 		{
-			PalletDaProducaoPackingBO pallet = Le<PalletDaProducaoPackingBO>().FirstOrDefault(p => p.Id == id);
+			PalletDaProducaoPackingBO pallet = Registros<PalletDaProducaoPackingBO>().FirstOrDefault(p => p.Id == id);
 			if (pallet == null) return null;
 			PalletDaProducaoPackingDTO dto = Dto(pallet, Pesos());
-			dto.CaixasDetalhadas = Le<CaixaDaProducaoPackingBO>().Where(c => c.IdPalletDaProducao == id).OrderBy(c => c.Id).Select(Para<CaixaDaProducaoPackingDTO>).ToList();
+			dto.CaixasDetalhadas = Registros<CaixaDaProducaoPackingBO>().Where(c => c.IdPalletDaProducao == id).OrderBy(c => c.Id).Select(r => r.ComoDTO<CaixaDaProducaoPackingDTO>()).ToList();
 			return dto;
 		}
 
 		public int ConsultaMaiorNumeroDoPallet(int idPackingHouse)
 		{
-			HashSet<int> ordens = new HashSet<int>(Le<OrdemDeProducaoPackingBO>().Where(o => o.IdPackingHouse == idPackingHouse).Select(o => o.Id));
-			return Le<PalletDaProducaoPackingBO>().Where(p => ordens.Contains(p.IdOrdemDeProducao)).Select(p => p.Numero).DefaultIfEmpty(0).Max();
+			HashSet<int> ordens = new HashSet<int>(Registros<OrdemDeProducaoPackingBO>().Where(o => o.IdPackingHouse == idPackingHouse).Select(o => o.Id));
+			return Registros<PalletDaProducaoPackingBO>().Where(p => ordens.Contains(p.IdOrdemDeProducao)).Select(p => p.Numero).DefaultIfEmpty(0).Max();
 		}
 	}
 
-	public class ExpedicaoPackingReader : LeitorDoPacking
+	public class ExpedicaoPackingReader
 	{
-		public ExpedicaoPackingDTO ConsultaExpedicao(int id) => Para<ExpedicaoPackingDTO>(Le<ExpedicaoPackingBO>().FirstOrDefault(e => e.Id == id));
+		public ExpedicaoPackingDTO ConsultaExpedicao(int id) => Registros<ExpedicaoPackingBO>().FirstOrDefault(e => e.Id == id).ComoDTO<ExpedicaoPackingDTO>();
 	}
 
-	public class ConfirmacaoDeEntregaPackingReader : LeitorDoPacking
+	public class ConfirmacaoDeEntregaPackingReader
 	{
 		public List<ConfirmacaoDeEntregaPackingDTO> ListaConfirmacoesDeEntrega(int idOrdem)
 		{
-			HashSet<int> pallets = new HashSet<int>(Le<PalletDaProducaoPackingBO>().Where(p => p.IdOrdemDeProducao == idOrdem).Select(p => p.Id));
-			return Le<ConfirmacaoDeEntregaPackingBO>().Where(c => pallets.Contains(c.IdPalletDaProducao)).OrderBy(c => c.DataEHora).Select(Para<ConfirmacaoDeEntregaPackingDTO>).ToList();
+			HashSet<int> pallets = new HashSet<int>(Registros<PalletDaProducaoPackingBO>().Where(p => p.IdOrdemDeProducao == idOrdem).Select(p => p.Id));
+			return Registros<ConfirmacaoDeEntregaPackingBO>().Where(c => pallets.Contains(c.IdPalletDaProducao)).OrderBy(c => c.DataEHora).Select(r => r.ComoDTO<ConfirmacaoDeEntregaPackingDTO>()).ToList();
 		}
 	}
 
-	public class DescarteDeMateriaPrimaPackingReader : LeitorDoPacking
+	public class DescarteDeMateriaPrimaPackingReader
 	{
-		public List<DescarteDeMateriaPrimaPackingDTO> ConsultaDescarte(int idOrdem) => Le<DescarteDeMateriaPrimaPackingBO>().Where(d => d.IdOrdemDeProducao == idOrdem).OrderBy(d => d.Data).Select(Para<DescarteDeMateriaPrimaPackingDTO>).ToList();
+		public List<DescarteDeMateriaPrimaPackingDTO> ConsultaDescarte(int idOrdem) => Registros<DescarteDeMateriaPrimaPackingBO>().Where(d => d.IdOrdemDeProducao == idOrdem).OrderBy(d => d.Data).Select(r => r.ComoDTO<DescarteDeMateriaPrimaPackingDTO>()).ToList();
 	}
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataAccess.Context;
@@ -22,7 +23,7 @@ namespace DataAccess.Reader
 		public ResumoNFeDTO ConsultaResumo(int id)
 		{
 			ResumoNFeBO resumo = WorkingUnit.GetDb().Consulta<ResumoNFeBO>(id);
-			return resumo == null ? throw new System.Exception("Resumo da NFe não encontrado!") : ComoDTO(resumo);
+			return resumo == null ? throw new Exception("Resumo da NFe não encontrado!") : ComoDTO(resumo);
 		}
 	}
 
@@ -31,7 +32,7 @@ namespace DataAccess.Reader
 		/// <summary>The NSUs (15 digits) missing between the lowest and the highest received for the company's CNPJ/CPF.</summary>
 		public List<string> ListaNsusAusentes(int idEmpresa)
 		{
-			string cnpjCpf = (WorkingUnit.GetDb().Consulta<EmpresaBO>(idEmpresa) ?? throw new System.Exception("Empresa não encontrada!")).CnpjCpf.RemoveNonNumericChars();
+			string cnpjCpf = (WorkingUnit.GetDb().Consulta<EmpresaBO>(idEmpresa) ?? throw new Exception("Empresa não encontrada!")).CnpjCpf.RemoveNonNumericChars();
 			List<long> nsus = WorkingUnit.GetDb().Tabela<EventoDFeBO>().Where(e => e.CnpjCpfDestinatario.RemoveNonNumericChars() == cnpjCpf).Select(e => e.Nsu.ToLong()).Distinct().OrderBy(n => n).ToList();
 			HashSet<long> recebidos = new HashSet<long>(nsus);
 			List<string> ausentes = new List<string>();

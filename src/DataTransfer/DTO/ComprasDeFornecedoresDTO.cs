@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace DataTransfer.DTO
 {
@@ -14,7 +13,6 @@ namespace DataTransfer.DTO
 	public class OrdensDeServicosFrotasDTO
 	{
 		public List<OrdemDTO> Ordens { get; set; }
-		public decimal ValorTotal => Ordens.Sum(o => o.Valor);
 
 		public class OrdemDTO
 		{
@@ -37,7 +35,6 @@ namespace DataTransfer.DTO
 
 	public class NotificacaoDeOrdemDeServicoJMKDTO
 	{
-		public int IdOrdem { get; set; }
 		public string Email { get; set; }
 		public string Assunto { get; set; }
 		public string Corpo { get; set; }
@@ -59,7 +56,6 @@ namespace DataTransfer.DTO
 	public class NotasFiscaisDeEntradaDTO
 	{
 		public List<NotaFiscalDTO> Notas { get; set; }
-		public decimal ValorTotal => Notas.Sum(n => n.Valor);
 
 		public class NotaFiscalDTO
 		{
@@ -99,7 +95,6 @@ namespace DataTransfer.DTO
 	public class FretesDeComprasDTO
 	{
 		public List<FreteDTO> Fretes { get; set; }
-		public decimal ValorTotal => Fretes.Sum(f => f.Valor);
 
 		public class FreteDTO
 		{

@@ -13,7 +13,7 @@ namespace Domain.Compras
 {
 	public class OrdemDeCompraBO : Registro
 	{
-		public const string Origem = "Ordem de Compra";
+		public const string Origem = "Ordem de Compra", AguardandoAprovacao = "Aguardando aprovação", Aprovada = "Aprovada";
 		private List<RequisicaoDeCompraBO> requisicoes;
 
 		public Guid Uid { get; set; }
@@ -40,7 +40,7 @@ namespace Domain.Compras
 
 		public decimal ValorLiquido => Itens.Sum(i => i.Quantidade * i.ValorUnitario) - ValorDoDesconto;
 		public decimal ValorLiquidoEmMoedaCorrente => IdMoeda > 1 ? ValorLiquido * Cotacao : ValorLiquido;
-		public bool IsAprovada => Situacao == RequisicaoDeCompraBO.Aprovada;
+		public bool IsAprovada => Situacao == Aprovada;
 		public bool IsAprovacaoPorAlcada => RepositorioAtual.ParametrosDeSistema.ValorDeParametroAsBool("APROVACAO_DE_COMPRAS_POR_ALCADA");
 		public IdentificadorDTO Identificador => new IdentificadorDTO { Id = Id, Dados = Descricao };
 		private string Descricao => $"Ordem de compra {Numero} de {Data:dd/MM/yyyy}";
@@ -51,7 +51,7 @@ namespace Domain.Compras
 			string situacao = Situacao;
 			int numero = Numero;
 			Copia(dto);
-			Situacao = dto.Aprovar ? RequisicaoDeCompraBO.Aprovada : situacao ?? RequisicaoDeCompraBO.Situacoes[4];
+			Situacao = dto.Aprovar ? Aprovada : situacao ?? AguardandoAprovacao;
 			Numero = numero > 0 ? numero : RepositorioAtual.OrdensDeCompras.UltimoNumero(IdEmpresa) + 1;
 			if (IdMoeda > 1) DocumentoEmMoedaEstrangeira = new DocumentoEmMoedaEstrangeiraBO { Id = RepositorioAtual.DocumentosEmMoedaEstrangeira.ConsultaDocumento(Origem, Id)?.Id ?? 0, Origem = Origem, Data = Data, IdMoeda = IdMoeda, Cotacao = Cotacao, Valor = ValorLiquido };
 		}
@@ -59,7 +59,7 @@ namespace Domain.Compras
 		public void Aprova(UsuarioBO usuario)
 		{
 			if (IsAprovacaoPorAlcada && usuario.ValorAlcadaCompras < ValorLiquidoEmMoedaCorrente) throw new Exception("Alçada insuficiente!");
-			Situacao = RequisicaoDeCompraBO.Aprovada;
+			Situacao = Aprovada;
 			IdUsuarioAprovador = usuario.Id;
 			DataDaAprovacao = DateTime.Now;
 		}
@@ -75,12 +75,7 @@ namespace Domain.Compras
 			}
 		}
 
-		public List<ParametrosParaEMail> GeraSolicitacoesDeAprovacao(List<int> idsUsuarios)
-		{
-			string itens = string.Concat(Itens.Select(i => $"<tr><td>{i.Descricao}</td><td>{i.Quantidade:N2}</td><td>{i.ValorUnitario:N2}</td></tr>"));
-			string corpo = $"<p>Solicitamos a aprovação da {Descricao}, fornecedor {Fornecedor?.Nome}, valor líquido {ValorLiquidoEmMoedaCorrente:N2}.</p><table><tr><th>Item</th><th>Quantidade</th><th>Valor unitário</th></tr>{itens}</table><p>{Observacoes}</p>";
-			return SolicitacoesPorEMail.Gera(RepositorioAtual, idsUsuarios, $"Solicitação de aprovação da {Descricao}", corpo);
-		}
+		public List<ParametrosParaEMail> GeraSolicitacoesDeAprovacao(List<int> idsUsuarios) => SolicitacoesPorEMail.Gera(RepositorioAtual, idsUsuarios, "aprovação", Descricao, $"fornecedor {Fornecedor?.Nome}, valor líquido {ValorLiquidoEmMoedaCorrente:N2}. {Observacoes}", new[] { "Item", "Quantidade", "Valor unitário" }, Itens.Select(i => new[] { i.Descricao, $"{i.Quantidade:N2}", $"{i.ValorUnitario:N2}" }));
 
 		public class Item
 		{

@@ -63,12 +63,7 @@ namespace Domain.Compras
 
 		public List<ParametrosParaEMail> GeraSolicitacoesDeAprovacao(List<int> idsUsuarios) => GeraSolicitacoes(idsUsuarios, "aprovação");
 
-		private List<ParametrosParaEMail> GeraSolicitacoes(List<int> idsUsuarios, string etapa)
-		{
-			string itens = string.Concat(Itens.Select(i => $"<tr><td>{i.Descricao}</td><td>{i.Quantidade:N2}</td></tr>"));
-			string corpo = $"<p>Solicitamos a {etapa} da {Descricao}, solicitante {Solicitante}.</p><table><tr><th>Item</th><th>Quantidade</th></tr>{itens}</table><p>{Observacoes}</p>";
-			return SolicitacoesPorEMail.Gera(RepositorioAtual, idsUsuarios, $"Solicitação de {etapa} da {Descricao}", corpo);
-		}
+		private List<ParametrosParaEMail> GeraSolicitacoes(List<int> idsUsuarios, string etapa) => SolicitacoesPorEMail.Gera(RepositorioAtual, idsUsuarios, etapa, Descricao, $"solicitante {Solicitante}. {Observacoes}", new[] { "Item", "Quantidade" }, Itens.Select(i => new[] { i.Descricao, $"{i.Quantidade:N2}" }));
 
 		// Any situation before the new one (in the order of Situacoes) may move to it.
 		private void Muda(int nova)
@@ -94,12 +89,13 @@ namespace Domain.Compras
 		public RequisicaoDeCompraDTO Requisicao { get; set; }
 	}
 
-	/// <summary>One approval request e-mail per destination user with an e-mail address.</summary>
+	/// <summary>One request e-mail per destination user with an e-mail address, naming the document and its items.</summary>
 	public static class SolicitacoesPorEMail
 	{
-		public static List<ParametrosParaEMail> Gera(Repositorio repositorio, IEnumerable<int> idsUsuarios, string assunto, string corpo)
+		public static List<ParametrosParaEMail> Gera(Repositorio repositorio, IEnumerable<int> idsUsuarios, string etapa, string documento, string detalhes, string[] cabecalho, IEnumerable<string[]> linhas)
 		{
-			List<ParametrosParaEMail> parametros = repositorio.Usuarios.Lista(idsUsuarios).Where(u => !string.IsNullOrWhiteSpace(u.Email)).Select(u => new ParametrosParaEMail { Destinatarios = new List<string> { u.Email }, Assunto = assunto, Corpo = $"<p>Prezado(a) {u.Nome},</p>{corpo}" }).ToList();
+			string tabela = string.Concat(new[] { cabecalho }.Concat(linhas).Select(l => $"<tr>{string.Concat(l.Select(c => $"<td>{c}</td>"))}</tr>"));
+			List<ParametrosParaEMail> parametros = repositorio.Usuarios.Lista(idsUsuarios).Where(u => !string.IsNullOrWhiteSpace(u.Email)).Select(u => new ParametrosParaEMail { Destinatarios = new List<string> { u.Email }, Assunto = $"Solicitação de {etapa}: {documento}", Corpo = $"<p>Prezado(a) {u.Nome},</p><p>Solicitamos a {etapa}: {documento}, {detalhes}</p><table>{tabela}</table>" }).ToList();
 			if (!parametros.Any()) throw new Exception("Nenhum usuário de destino com e-mail cadastrado!");
 			return parametros;
 		}

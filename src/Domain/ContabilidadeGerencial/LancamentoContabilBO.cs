@@ -52,26 +52,13 @@ namespace Domain.ContabilidadeGerencial
 	}
 }
 
-namespace Domain.PlanejamentoAgricola
-{
-	public partial class AnoAgricolaBO : Registro
-	{
-		public string Descricao { get; set; }
-		public DateTime DataInicial { get; set; }
-		public DateTime DataFinal { get; set; }
-		public bool IsEncerrado { get; set; }
-	}
-}
-
 namespace DataAccess.Context
 {
 	using Domain.ContabilidadeGerencial;
-	using Domain.PlanejamentoAgricola;
 
 	public partial class Repositorio
 	{
 		public LancamentosContabeisRepositorio LancamentosContabeis => new LancamentosContabeisRepositorio();
-		public AnosAgricolasRepositorio AnosAgricolas => new AnosAgricolasRepositorio();
 	}
 
 	public partial class LancamentosContabeisRepositorio : RepositorioDe<LancamentoContabilBO>
@@ -88,10 +75,5 @@ namespace DataAccess.Context
 		{
 			foreach (LancamentoContabilBO lancamento in lancamentos) Salva(lancamento);
 		}
-	}
-
-	public partial class AnosAgricolasRepositorio : RepositorioDe<AnoAgricolaBO>
-	{
-		public AnoAgricolaBO ConsultaDaData(DateTime data) => Tabela.FirstOrDefault(a => a.DataInicial.Date <= data.Date && data.Date <= a.DataFinal.Date);
 	}
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DataAccess.Context;
 using DataTransfer.DTO;
 using Domain.ContabilidadeGerencial;
 using Domain.Financeiro;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Configuration;
 using System.Net;
+using System.Net.Configuration;
 using System.Net.Mail;
 
 namespace Infra.Email
@@ -27,7 +28,14 @@ namespace Infra.Email
 				mensagem.Subject = parametros.Assunto;
 				mensagem.Body = parametros.Corpo;
 				mensagem.IsBodyHtml = true;
-				if (cliente.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory) System.IO.Directory.CreateDirectory(cliente.PickupDirectoryLocation);
+				// Mono's SmtpClient does not read the delivery method and pickup folder of the settings.
+				SmtpSection configuracao = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+				if (configuracao.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+				{
+					cliente.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+					cliente.PickupDirectoryLocation = configuracao.SpecifiedPickupDirectory.PickupDirectoryLocation;
+					System.IO.Directory.CreateDirectory(cliente.PickupDirectoryLocation);
+				}
 				cliente.Send(mensagem);
 			}
 		}
