@@ -26,7 +26,8 @@ namespace BackEnd.Tests
 			lock (cliente)
 			{
 				if (enderecoBase != null) return;
-				Pasta = Path.Combine(Path.GetTempPath(), "backend-testes-" + Guid.NewGuid().ToString("N"));
+				Pasta = Path.Combine(Path.GetTempPath(), "backend-testes");
+				if (Directory.Exists(Pasta)) Directory.Delete(Pasta, true);
 				AppDataContext.Parameters.PastaDeDados = Path.Combine(Pasta, "dados");
 				AppDataContext.Parameters.CaminhoArquivosNFe = Path.Combine(Pasta, "nfe");
 				TcpListener ouvinte = new TcpListener(IPAddress.Loopback, 0);

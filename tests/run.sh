@@ -12,4 +12,8 @@ if ! log=$(dotnet build tests/BackEnd.Tests.csproj -nologo -p:Saida="$OUT" 2>&1)
 fi
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 cd "$OUT/bin"
-MONO_IOMAP=all mono "$runner" BackEnd.Tests.dll -parallel none ${1:+-class BackEnd.Tests.$1}
+MONO_IOMAP=all mono "$runner" BackEnd.Tests.dll -parallel none ${1:+-class BackEnd.Tests.$1} | tee "$OUT/resultado.txt"
+rc=${PIPESTATUS[0]}
+# The summary as a plain closing line: N passed, N failed.
+grep -o "Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*" "$OUT/resultado.txt" | tail -1 | awk -F'[:,] *' '{ print $2 - $4 - $6 - $8 " passed, " $4 + $6 " failed, " $8 " skipped" }'
+exit $rc
