@@ -6,6 +6,7 @@ using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BackEnd.Tests.ComprasAPI;
 
 namespace BackEnd.Tests
 {
@@ -33,16 +34,6 @@ namespace BackEnd.Tests
 				["NotaFiscalDeSaidaBO"] = new object[] { new { Id = 1, ChaveDeAcesso = Chave(90) } }
 			});
 			return Servidor.NovaSessao(Banco);
-		}
-
-		private static JObject Get(string operacao, string sessao, params string[] nomeValor) => Servidor.Get("ComprasAPIService", operacao, new[] { "sessionId", sessao }.Concat(nomeValor).ToArray());
-
-		private static JObject Post(string operacao, string sessao, object corpo) => Servidor.Post("ComprasAPIService", operacao, sessao, corpo);
-
-		private static JToken Ok(JObject resposta)
-		{
-			Assert.True((bool)resposta["IsSucesso"], (string)resposta["Mensagem"]);
-			return (string)resposta["Dados"] == null ? null : Servidor.Dados(resposta);
 		}
 
 		[Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BackEnd.Tests.ComprasAPI;
 
 namespace BackEnd.Tests
 {
@@ -38,24 +39,14 @@ namespace BackEnd.Tests
 					new { Id = 7, IdEmpresa = 1, IdFornecedor = 2, IsCupomFiscal = true, DataDeEmissao = "2024-03-20" }
 				},
 				["IntegracaoDeNotaFiscalDeFornecedorBO"] = new[] { Integracao(1, 1, "CONTA A PAGAR", 1), Integracao(2, 8, "CONTA A PAGAR", 2), Integracao(3, 11, "CONTA A PAGAR", 2), Integracao(4, 9, "CONTA A PAGAR", 3), Integracao(5, 10, "BAIXA DE ADIANTAMENTO", 1) },
-				["ContaAPagarBO"] = new[] { Conta(1), Conta(2), Conta(3, new { Id = 1, Data = "2024-04-01", Valor = 10m }) },
-				["AdiantamentoAFornecedorBO"] = new object[] { new { Id = 1, IdFornecedor = 2, Valor = 90m } },
+				["ContaAPagarBO"] = new[] { Conta(1), Conta(2), Conta(3, new { Id = 1 }) },
+				["AdiantamentoAFornecedorBO"] = new object[] { new { Id = 1 } },
 				["LancamentoContabilBO"] = new object[] { new { Id = 1, Origem = "Adiantamento", IdOrigem = 1 }, new { Id = 2, Origem = "ContaAPagar", IdOrigem = 1 } },
 				["FreteDeCompraBO"] = new object[] { new { Id = 1, Data = "2024-03-01", IdTransportadora = 1, Valor = 70m }, new { Id = 2, Data = "2024-03-02", IdTransportadora = 1, Valor = 30m, DataDeLiquidacao = "2024-03-10" } },
 				["EquivalenciaFornecedorBO"] = new object[] { new { Id = 1, IdFornecedor = 2, Classe = "ITEM", Valor = "A1", ValorEquivalente = "10" }, new { Id = 2, IdFornecedor = 2, Classe = "ITEM", Valor = "B2" }, new { Id = 3, IdFornecedor = 2, Classe = "UNIDADE", Valor = "A1" }, new { Id = 4, IdFornecedor = 1, Classe = "ITEM", Valor = "A1" } },
 				["CompraFrotasBO"] = new object[] { new { Id = 1, Data = "2024-03-05", IdFornecedor = 2, Valor = 40m }, new { Id = 2, Data = "2024-04-05", IdFornecedor = 2, Valor = 60m } }
 			});
 			return Servidor.NovaSessao(Banco);
-		}
-
-		private static JObject Get(string operacao, string sessao, params string[] nomeValor) => Servidor.Get("ComprasAPIService", operacao, new[] { "sessionId", sessao }.Concat(nomeValor).ToArray());
-
-		private static JObject Post(string operacao, string sessao, object corpo) => Servidor.Post("ComprasAPIService", operacao, sessao, corpo);
-
-		private static JToken Ok(JObject resposta)
-		{
-			Assert.True((bool)resposta["IsSucesso"], (string)resposta["Mensagem"]);
-			return (string)resposta["Dados"] == null ? null : Servidor.Dados(resposta);
 		}
 
 		private static int[] Ids(JToken lista, string campo = "Id") => lista.Select(t => (int)t[campo]).ToArray();
@@ -95,14 +86,26 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void FretesEquivalenciasEComprasFrotasSaoFiltrados()
+		public void FretesSaoFiltradosPelaLiquidacaoEPelosIds()
 		{
 			string sessao = Semeia();
 			Assert.Equal(new[] { 1 }, Ids(Ok(Get("ListaFretesDeCompras", sessao, "incluirFretesALiquidar", "true", "incluirFretesLiquidados", "false"))["Fretes"]));
 			Assert.Equal(new[] { 2 }, Ids(Ok(Get("ListaFretesDeCompras", sessao, "incluirFretesALiquidar", "false", "incluirFretesLiquidados", "true"))["Fretes"]));
 			Assert.Equal(new[] { 2 }, Ids(Ok(Post("ListaFretesDeComprasIdentificados", sessao, new[] { 2, 5 }))["Fretes"]));
+		}
+
+		[Fact]
+		public void EquivalenciasSaoDoFornecedorClasseEValores()
+		{
+			string sessao = Semeia();
 			JToken equivalencias = Ok(Post("ListaEquivalenciasDeFornecedorPorClasseEValor", sessao, new { IdFornecedor = 2, Classe = "ITEM", Valores = new[] { "A1", "C3" } }));
 			Assert.Equal("10", (string)equivalencias.Single()["ValorEquivalente"]);
+		}
+
+		[Fact]
+		public void ComprasFrotasSaoDoPeriodo()
+		{
+			string sessao = Semeia();
 			JToken compras = Ok(Get("ListaComprasFrotas", sessao, "dataInicial", "01/03/2024", "dataFinal", "31/03/2024"));
 			Assert.Equal(new[] { 1 }, Ids(compras));
 			Assert.Equal("OFICINA", (string)compras[0]["Fornecedor"]);
@@ -124,6 +127,20 @@ namespace BackEnd.Tests
 			string texto = (string)Servidor.Tabela(Banco, "TransacaoRealizadaBO").First(t => (string)t["Area"] == "CONTAS A PAGAR")["Texto"];
 			Assert.Contains("Fornecedor: OFICINA", texto);
 			Assert.Contains("Justificativa: LANÇADA ERRADA", texto);
+		}
+	}
+
+	/// <summary>Calls to the purchasing service shared by the DF-e and fleet tests.</summary>
+	internal static class ComprasAPI
+	{
+		internal static JObject Get(string operacao, string sessao, params string[] nomeValor) => Servidor.Get("ComprasAPIService", operacao, new[] { "sessionId", sessao }.Concat(nomeValor).ToArray());
+
+		internal static JObject Post(string operacao, string sessao, object corpo) => Servidor.Post("ComprasAPIService", operacao, sessao, corpo);
+
+		internal static JToken Ok(JObject resposta)
+		{
+			Assert.True((bool)resposta["IsSucesso"], (string)resposta["Mensagem"]);
+			return (string)resposta["Dados"] == null ? null : Servidor.Dados(resposta);
 		}
 	}
 }

@@ -28,7 +28,7 @@ namespace BackEnd.Tests
 
 		private static KeyValuePair<string, object[]> Tabela(string nome, params object[] registros) => new KeyValuePair<string, object[]>(nome, registros);
 
-		private static object Ordem(string situacao = "Aprovada") => new { Id = 1, IdEmpresa = 1, Numero = 1, Data = DateTime.Today, IdFornecedor = 10, IdMoeda = 1, Situacao = situacao, Itens = new[] { new { Id = 1, Descricao = "PULVERIZAÇÃO", Quantidade = 100m, ValorUnitario = 10m, Origens = new object[0] } } };
+		private static object Ordem(string situacao = "Aprovada", int id = 1, bool frotas = false, bool agricola = false) => new { Id = id, IdEmpresa = 1, Numero = id, Data = DateTime.Today, IdFornecedor = 10, IdMoeda = 1, Situacao = situacao, IsFrotas = frotas, IsServicoAgricola = agricola, Itens = new[] { new { Id = id, Descricao = "PULVERIZAÇÃO", Quantidade = 100m, ValorUnitario = 10m, Origens = new object[0] } } };
 
 		private static JObject Post(string sessao, string operacao, object corpo) => Servidor.Post("ComprasAPIService", operacao, sessao, corpo);
 
@@ -70,6 +70,10 @@ namespace BackEnd.Tests
 			Assert.Empty(Get(sessao, "ListaRequisicoesDeComprasEmAberto", "idEmpresa", "1"));
 			Assert.Empty(Get(sessao, "ListaRequisicoesDeComprasSemMapa")["Requisicoes"]);
 			Assert.Equal(new[] { "INCLUSÃO", "ALTERAÇÃO" }, Servidor.Tabela(Banco, "TransacaoRealizadaBO").Select(t => (string)t["Operacao"]));
+
+			int aprovada = (int)Ok(Post(sessao, "SalvaRequisicaoDeCompra", new { IdEmpresa = 1, Data = DateTime.Today, Aprovar = true }))["Id"];
+			Assert.Equal("Aprovada", Situacao(sessao, aprovada));
+			Assert.Equal("APROVAÇÃO", (string)Servidor.Tabela(Banco, "TransacaoRealizadaBO").Last()["Operacao"]);
 		}
 
 		[Fact]
@@ -157,6 +161,16 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void OrdensDeFrotasAVincularEDeServicosAgricolasSaoAsAprovadas()
+		{
+			string sessao = Semeia(outras: Tabela("OrdemDeCompraBO", Ordem(id: 1, frotas: true), Ordem(id: 2, agricola: true), Ordem("Aguardando aprovação", 3, frotas: true), Ordem("Aguardando aprovação", 4, agricola: true)));
+			Assert.Equal(new[] { 2 }, Get(sessao, "ListaOrdensDeComprasDeServicosAgricolas")["Ordens"].Select(o => (int)o["IdOrdem"]));
+			Assert.Equal(new[] { 1 }, Get(sessao, "ListaOrdensDeComprasFrotasAVincular", "opcaoDeBusca", "FORNECEDOR", "argumentoBusca", "agro").Select(o => (int)o["IdOrdem"]));
+			Assert.Empty(Get(sessao, "ListaOrdensDeComprasFrotasAVincular", "opcaoDeBusca", "FORNECEDOR", "argumentoBusca", "casa"));
+			Assert.Equal(new[] { 1 }, Get(sessao, "ListaOrdensDeComprasFrotasAVincular", "opcaoDeBusca", "NUMERO", "argumentoBusca", "1").Select(o => (int)o["IdOrdem"]));
+		}
+
+		[Fact]
 		public void MapaComDoisFornecedoresViraOrdemDoEscolhido()
 		{
 			string sessao = Semeia();
@@ -173,7 +187,7 @@ namespace BackEnd.Tests
 			Assert.Equal(new[] { "AGRO INSUMOS", "CASA RURAL" }, mapa["Fornecedores"].Select(f => (string)f["NomeDoFornecedor"]));
 			Assert.Empty(Get(sessao, "ListaRequisicoesDeComprasSemMapa")["Requisicoes"]);
 
-			Falha(Post(sessao, "GeraOrdemDeCompra", new { IdMapa = id, IdFornecedor = 12 }), "Nenhuma cotação escolhida");
+			Assert.Empty(Ok(Post(sessao, "GeraOrdemDeCompra", new { IdMapa = id, IdFornecedor = 12 }))["Itens"]);
 			JToken ordem = Ok(Post(sessao, "GeraOrdemDeCompra", new { IdMapa = id, IdFornecedor = 10 }));
 			Assert.Equal(720m, (decimal)ordem["Itens"].Sum(i => (decimal)i["Quantidade"] * (decimal)i["ValorUnitario"]));
 			Assert.Empty(Servidor.Tabela(Banco, "OrdemDeCompraBO"));

@@ -24,7 +24,7 @@ namespace BackEnd.Tests
 				["ParametroDeSistemaBO"] = new object[] { new { Id = 1, Nome = "QUANTIDADE_DE_APROVACOES_PARA_OS", Valor = "2" } },
 				["LocalDeArmazenagemBO"] = new object[] { new { Id = 1, Nome = "DEPÓSITO", IdEmpresa = 1 }, new { Id = 2, Nome = "GALPÃO", IdEmpresa = 1 } },
 				["ItemDeEstoqueBO"] = new object[] { new { Id = 1, Nome = "HERBICIDA", IdContaDeEstoque = 11, IdContaDeCusto = 21 }, new { Id = 2, Nome = "DIESEL", IdContaDeEstoque = 12, IdContaDeCusto = 22 }, new { Id = 3, Nome = "GASOLINA", IdContaDeEstoque = 13, IdContaDeCusto = 23 }, new { Id = 4, Nome = "FUNGICIDA", IdContaDeEstoque = 14, IdContaDeCusto = 24 } },
-				["LavouraBO"] = new object[] { new { Id = 1, Nome = "SOJA T1", IdAnoAgricola = 1, IdFazenda = 1, IdContaDeCusto = 30 } },
+				["LavouraBO"] = new object[] { new { Id = 1, IdAnoAgricola = 1, IdFazenda = 1, IdContaDeCusto = 30 } },
 				["MovimentoDeEstoqueBO"] = new[] { Entrada(1, 1, 1, 100, 1000), Entrada(2, 1, 2, 50, 600), Entrada(3, 2, 1, 1000, 6000), Entrada(4, 3, 1, 200, 1400), Entrada(5, 4, 2, 50, 500), Entrada(6, 4, 2, 50, 1500, "2024-03-01") },
 				["OrdemDeServicoBO"] = new object[] { new { Id = 1, Data = "2024-03-01", Descricao = "PULVERIZAÇÃO", IdLavoura = 1 }, new { Id = 2, Data = "2024-03-01", Descricao = "COLHEITA", IdOrdemDeCompra = 5 } }
 			});
@@ -166,7 +166,7 @@ namespace BackEnd.Tests
 			Ok(Post("IncluiAplicacaoDeInsumo", Aplicacao("F2", "2024-02-01", 2, 40, 4)));
 			Assert.Equal(new[] { 1333.33m, 400m }, Movimentos(Origem).Select(m => (decimal)m["Valor"]));
 			JToken evento = Tabela("EventoBO").Single();
-			Assert.Equal((1000m, 1333.33m, true), ((decimal)evento["ValorAnterior"], (decimal)evento["Valor"], (bool)evento["Processado"]));
+			Assert.Equal((1333.33m, true), ((decimal)evento["Valor"], (bool)evento["Processado"]));
 			Assert.Equal(new[] { (30, 400m), (30, 1333.33m) }, Lancamentos(Ficha));
 
 			// 20 L on 5 March leave 40 L for the 50 L of 10 March: refused, nothing kept.

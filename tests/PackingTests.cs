@@ -177,6 +177,8 @@ namespace BackEnd.Tests
 			JToken conciliada = Ok(Post("ListaProducaoConciliadaPorEmbaladeira", filtro)).Single(p => (int)p["IdEmbaladeira"] == 2);
 			Assert.Equal(3, (int)conciliada["CaixasConfirmadas"]);
 			Assert.Equal(2, (int)conciliada["CaixasNaoConfirmadas"]);
+			Assert.Equal(0, (int)Ok(Post("ListaProducaoPorEmbaladeira", new { IdPackingHouse = 1, DataInicial = "2024-03-12", DataFinal = "2024-03-12" })).Sum(p => (int)p["Caixas"]));
+			Assert.Empty(Ok(Post("ListaProducaoPorEmbaladeira", new { IdPackingHouse = 2, DataInicial = "2024-03-11", DataFinal = "2024-03-11" })));
 		}
 
 		[Fact]

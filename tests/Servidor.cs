@@ -26,7 +26,7 @@ namespace BackEnd.Tests
 			lock (cliente)
 			{
 				if (enderecoBase != null) return;
-				Pasta = Path.Combine(Path.GetTempPath(), "backend-testes");
+				Pasta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dados-dos-testes");
 				if (Directory.Exists(Pasta)) Directory.Delete(Pasta, true);
 				AppDataContext.Parameters.PastaDeDados = Path.Combine(Pasta, "dados");
 				AppDataContext.Parameters.CaminhoArquivosNFe = Path.Combine(Pasta, "nfe");

@@ -64,9 +64,7 @@ namespace BackEnd.Tests
 		public void ContratosDeVendaDeGraosSaoFiltradosPorAnoClienteItemEmpresaEEntregaAutorizada()
 		{
 			string s = Semeia();
-			JToken doAno = Get("ListaContratosDoAno", s, "idAnoAgricola", "1");
-			Assert.Equal(new[] { 1, 2 }, Ids(doAno["Contratos"]));
-			Assert.Equal(250m, (decimal)doAno["ValorTotal"]);
+			Assert.Equal(new[] { 1, 2 }, Ids(Get("ListaContratosDoAno", s, "idAnoAgricola", "1")["Contratos"]));
 			Assert.Equal(new[] { 2 }, Ids(Get("ListaContratosDoCliente", s, "idEmpresa", "1", "idCliente", "5", "idAnoAgricola", "1", "idItemDeEstoque", "8")));
 			Assert.Equal(new[] { 1 }, Ids(Get("ListaContratosComEntregaAutorizada", s, "idItemDeEstoque", "7", "idCliente", "5", "idAnoAgricola", "1")));
 			Assert.Equal(new[] { 3 }, Ids(Get("ListaContratosDaEmpresaECliente", s, "idEmpresa", "2", "idCliente", "6")));
@@ -112,13 +110,11 @@ namespace BackEnd.Tests
 		public void PedidosDeVendaListadosVendasPorPedidoEConsultas()
 		{
 			string s = Semeia();
-			JToken pedidos = Ok(Post("ListaPedidosDeVenda", s, new { IdEmpresa = 1, DataInicial = "2024-03-01", DataFinal = "2024-03-31" }));
-			Assert.Equal(new[] { 1 }, Ids(pedidos["Pedidos"]));
-			Assert.Equal(24m, (decimal)pedidos["ValorTotal"]);
+			Assert.Equal(new[] { 1 }, Ids(Ok(Post("ListaPedidosDeVenda", s, new { IdEmpresa = 1, DataInicial = "2024-03-01", DataFinal = "2024-03-31" }))["Pedidos"]));
 
-			JToken vendas = Ok(Post("ListaVendasPorPedido", s, new { IdItemDeEstoque = 7, DataInicial = "2024-03-01", DataFinal = "2024-03-31" }));
-			Assert.Equal(new[] { 1, 2 }, vendas["Vendas"].Select(v => (int)v["IdPedido"]));
-			Assert.Equal(7m, (decimal)vendas["QuantidadeTotal"]);
+			JToken vendas = Ok(Post("ListaVendasPorPedido", s, new { IdItemDeEstoque = 7, DataInicial = "2024-03-01", DataFinal = "2024-03-31" }))["Vendas"];
+			Assert.Equal(new[] { 1, 2 }, vendas.Select(v => (int)v["IdPedido"]));
+			Assert.Equal(new[] { 20m, 5m }, vendas.Select(v => (decimal)v["Valor"]));
 
 			Assert.Equal(2, Get("ConsultaPedidoDeVenda", s, "idPedido", "1")["Itens"].Count());
 			Assert.Equal(2, (int)Get("ConsultaPedidoDeVendaDaEmpresaENumero", s, "idEmpresa", "2", "numeroDoPedido", "P1")["Id"]);

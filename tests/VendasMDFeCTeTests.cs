@@ -73,7 +73,7 @@ namespace BackEnd.Tests
 			int id = (int)primeiro["Id"];
 			Assert.Equal(new[] { 1, 2, id, id + 1 }, Ids(Post("ListaCTes", s, Periodo)["CTes"]));
 			JToken cte = Get("ConsultaCTe", s, "idCTe", id.ToString());
-			Assert.Equal("REMETENTE", (string)cte["Remetente"]["Nome"]);
+			Assert.Equal(new[] { "REMETENTE", "Digitado" }, new[] { (string)cte["Remetente"]["Nome"], (string)cte["Situacao"] });
 			int[] contas = cte["Cobranca"]["Duplicatas"].Select(d => (int)d["IdContaAReceber"]).ToArray();
 			Assert.Equal(2, contas.Distinct().Count(c => c > 0));
 			Assert.Equal(4, Servidor.Tabela(Banco, "ContaAReceberBO").Count);
@@ -115,6 +115,23 @@ namespace BackEnd.Tests
 			Assert.Equal(new[] { 2 }, Ids(Post("ListaCTesSemMDFe", s, Periodo)["CTes"]));
 			Assert.Equal(new[] { 1, id, outro }, Ids(Post("ListaMDFes", s, Periodo)["MDFes"]));
 			Assert.Equal(new[] { "INCLUSÃO", "TRANSMISSÃO", "AUTORIZAÇÃO DE USO", "ADIÇÃO DE CONDUTOR", "ENCERRAMENTO", "INCLUSÃO", "AUTORIZAÇÃO DE USO", "CANCELAMENTO" }, Auditoria("MDFes"));
+		}
+
+		[Fact]
+		public void RejeicoesCancelamentoEncerramentoEAvisosFicamRegistrados()
+		{
+			string s = Semeia("Produção", MDFe(1, "5", "Transmitido"));
+			Post("RegistraRejeicaoDeMDFe", s, new { IdMDFe = 1, Motivo = "Placa inválida" });
+			Post("RegistraRejeicaoDeEventoDeMDFe", s, new { IdMDFe = 1, Evento = "INCLUSÃO DE CONDUTOR", Motivo = "CPF inválido" });
+			Post("RegistraRejeicaoDeCTe", s, new { IdCTe = 3, ChaveDeAcesso = "3599", ArquivoXml = "<cte/>", Motivo = "Tomador inválido" });
+			Post("RegistraRejeicaoDeEventoDeCTe", s, new { IdMDFe = 3, Evento = "CARTA DE CORREÇÃO", Motivo = "Campo inválido" });
+			Post("RegistraCancelamentoDeCTe", s, 1);
+			Post("RegistraEncerramentoDeCTe", s, 2);
+			Post("RegistraEnvioDeCTePorEmail", s, new { IdCTe = 2, Email = "cliente@exemplo.com" });
+			Assert.Equal("Rejeitado", (string)Get("ConsultaMDFe", s, "idMDFe", "1")["Situacao"]);
+			Assert.Equal(new[] { "Cancelado", "Encerrado", "Rejeitado" }, new[] { 1, 2, 3 }.Select(id => (string)Get("ConsultaCTe", s, "idCTe", id.ToString())["Situacao"]));
+			Assert.Equal(new[] { "REJEIÇÃO", "INCLUSÃO DE CONDUTOR" }, Auditoria("MDFes"));
+			Assert.Equal(new[] { "REJEIÇÃO", "CARTA DE CORREÇÃO", "CANCELAMENTO", "ENCERRAMENTO", "ENVIO POR E-MAIL" }, Auditoria("CTes"));
 		}
 
 		[Fact]

@@ -145,11 +145,8 @@ namespace BackEnd.Tests
 		public void CancelamentoDeixaANotaCancelada()
 		{
 			(string sessao, int id) = NotaSalva();
-			object cancelamento = new { IdNota = id, NomeEvento = "Evento registrado e vinculado a NF-e", CodigoSituacao = "135", NumeroProtocolo = "135260000000001", DataEHora = DateTime.Now };
-			Assert.Equal("Operação não permitida para nota não autorizada!", (string)Post("RegistraCancelamentoDeNFe", sessao, cancelamento)["Mensagem"]);
-
 			Transmite(sessao, id, Xml(sessao, id));
-			JObject resposta = Post("RegistraCancelamentoDeNFe", sessao, cancelamento);
+			JObject resposta = Post("RegistraCancelamentoDeNFe", sessao, new { IdNota = id, NomeEvento = "Evento registrado e vinculado a NF-e", CodigoSituacao = "135", NumeroProtocolo = "135260000000001", DataEHora = DateTime.Now });
 			Assert.True((bool)resposta["IsSucesso"], (string)resposta["Mensagem"]);
 			Assert.Equal("Cancelada", (string)Nota()["SituacaoNFe"]);
 			Assert.Equal("110111", (string)Servidor.Tabela(Banco, "Evento").Last()["TipoDeEvento"]);

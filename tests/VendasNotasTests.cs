@@ -24,6 +24,7 @@ namespace BackEnd.Tests
 				["NaturezaDeOperacaoBO"] = new object[] { new { Id = 1, Descricao = "VENDA", IsContabilizavel = true } },
 				["ItemDeEstoqueBO"] = new object[] { new { Id = 1, Nome = "SOJA", IdContaDeEstoque = 21, IdContaDeCusto = 31, IdContaDeReceita = 41 }, new { Id = 2, Nome = "MILHO", IdContaDeEstoque = 22, IdContaDeCusto = 32, IdContaDeReceita = 42 } },
 				["LocalDeArmazenagemBO"] = new object[] { new { Id = 1, Nome = "SILO", IdEmpresa = 1 } },
+				["LavouraBO"] = new object[] { new { Id = 1, IdContaDeCusto = 51 } },
 				["MovimentoDeEstoqueBO"] = new[] { Entrada(1, 1, 100, 5000), Entrada(2, 2, 50, 1000) },
 				["ContaAReceberBO"] = new object[] { new { Id = 1, Tipo = "Previsao", IdCliente = 1, ValorPrincipal = 1000m }, new { Id = 2, Tipo = "Previsao", IdCliente = 1, ValorPrincipal = 300m }, new { Id = 3, Tipo = "Titulo", IdCliente = 1, ValorPrincipal = 500m } },
 				["UsuarioBO"] = new object[] { new { Id = 1, Nome = "ADMIN" } }
@@ -121,12 +122,14 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void PrevisoesSaoReduzidasOuExcluidasETituloNaoPodeSerBaixado()
+		public void PrevisoesSaoBaixadasUmaSoVezETituloNaoPodeSerBaixado()
 		{
 			string sessao = Semeia();
 			object Parcela(string numero, decimal valor, int previsao, string forma) => new { NumeroParcela = numero, DataVencimento = DateTime.Today.AddDays(30), ValorPrincipal = valor, IdPrevisao = previsao, FormaDeBaixaDaPrevisao = forma };
 
-			SalvaComSucesso(sessao, Nota(duplicatas: new[] { Parcela("1", 450, 1, "Atualizar o valor"), Parcela("2", 300, 2, "Excluir") }));
+			int id = (int)SalvaComSucesso(sessao, Nota(duplicatas: new[] { Parcela("1", 450, 1, "Atualizar o valor"), Parcela("2", 300, 2, "Excluir") }))["Id"];
+			JObject consulta = (JObject)Servidor.Dados(Servidor.Get(Servico, "ConsultaNotaFiscalDeSaida", "sessionId", sessao, "idNota", id.ToString()));
+			SalvaComSucesso(sessao, consulta);
 			JToken previsao = Servidor.Tabela(Banco, "ContaAReceberBO").Single(c => (int)c["Id"] == 1);
 			Assert.Equal(550m, (decimal)previsao["ValorPrincipal"]);
 			Assert.DoesNotContain(Servidor.Tabela(Banco, "ContaAReceberBO"), c => (int)c["Id"] == 2);
@@ -138,6 +141,18 @@ namespace BackEnd.Tests
 			Assert.False((bool)titulo["IsSucesso"]);
 			Assert.Contains("convertida em título", (string)titulo["Mensagem"]);
 			Assert.Equal(2, Servidor.Tabela(Banco, "NotaFiscalDeSaidaBO").Count);
+		}
+
+		[Fact]
+		public void EmbarqueDiretoPassaOCustoDaLavouraDeOrigemAoCustoDoItem()
+		{
+			string sessao = Semeia();
+			JObject nota = Nota();
+			nota["Itens"] = JArray.FromObject(new[] { new { IdItemDeEstoque = 1, Quantidade = 10m, ValorUnitario = 75m, ValorTotal = 750m, IdLavouraDeOrigem = 1 } });
+			SalvaComSucesso(sessao, nota);
+			JToken embarque = Servidor.Tabela(Banco, "LancamentoContabilBO").Single(l => (string)l["Origem"] == "Embarque Direto NF Saída");
+			Assert.Equal(new[] { "31 500 0", "51 0 500" }, embarque["Partidas"].Select(p => string.Format("{0} {1:0} {2:0}", (int)p["IdContaContabil"], (decimal)p["Debito"], (decimal)p["Credito"])));
+			Assert.Equal(100m, Saldo(1));
 		}
 
 		[Fact]

@@ -21,7 +21,6 @@ namespace BusinessObjects.service
 		public List<NotificacaoDeOrdemDeServicoJMKDTO> GeraNotificacoes(List<int> ids) => ids.Distinct().Select(id =>
 		{
 			OrdemDeServicoFrotasBO ordem = repositorio.OrdensDeServicosFrotas.Consulta(id) ?? throw new Exception("Ordem de serviço não encontrada!");
-			ordem.Repositorio = repositorio;
 			string email = ordem.Fornecedor?.EmailNFe;
 			if (string.IsNullOrWhiteSpace(email)) throw new Exception($"Ordem de serviço {ordem.Numero}: oficina sem e-mail para notificação!");
 			return new NotificacaoDeOrdemDeServicoJMKDTO

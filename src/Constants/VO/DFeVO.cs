@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -27,7 +26,6 @@ namespace Constants.VO
 	{
 		private static readonly List<TipoDeManifestacaoDoDestinatarioVO> tipos = new List<TipoDeManifestacaoDoDestinatarioVO>
 		{
-			new TipoDeManifestacaoDoDestinatarioVO { Codigo = 0, Nome = "Sem manifestação" },
 			new TipoDeManifestacaoDoDestinatarioVO { Codigo = 210200, Nome = "Confirmação da operação" },
 			new TipoDeManifestacaoDoDestinatarioVO { Codigo = 210210, Nome = "Ciência da emissão" },
 			new TipoDeManifestacaoDoDestinatarioVO { Codigo = 210220, Nome = "Desconhecimento da operação" },
@@ -38,8 +36,8 @@ namespace Constants.VO
 
 		public string Nome { get; private set; }
 
-		public static bool Existe(int codigo) => codigo != 0 && tipos.Exists(t => t.Codigo == codigo);
+		public static bool Existe(int codigo) => tipos.Exists(t => t.Codigo == codigo);
 
-		public static TipoDeManifestacaoDoDestinatarioVO Tipo(int codigo) => tipos.FirstOrDefault(t => t.Codigo == codigo) ?? throw new Exception($"Tipo de manifestação do destinatário inválido: {codigo}!");
+		public static TipoDeManifestacaoDoDestinatarioVO Tipo(int codigo) => tipos.First(t => t.Codigo == codigo);
 	}
 }

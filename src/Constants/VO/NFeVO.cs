@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -51,6 +50,6 @@ namespace Constants.VO
 
 		public int Codigo { get; private set; }
 
-		public static TipoDeGuiaDeTransitoVO Tipo(string sigla) => tipos.FirstOrDefault(t => t.Sigla == sigla?.Trim().ToUpper()) ?? throw new Exception($"Tipo de guia de trânsito inválido: {sigla}!");
+		public static TipoDeGuiaDeTransitoVO Tipo(string sigla) => tipos.First(t => t.Sigla == sigla);
 	}
 }

@@ -4,7 +4,6 @@ using Domain.ContabilidadeGerencial;
 
 namespace DataAccess.Cache
 {
-	/// <summary>Lists kept in memory per database; a writer clears the list it changes.</summary>
 	public static class CacheProvider
 	{
 		private static readonly ConcurrentDictionary<string, CacheDoBanco> caches = new ConcurrentDictionary<string, CacheDoBanco>();

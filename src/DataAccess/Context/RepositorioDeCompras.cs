@@ -34,6 +34,7 @@ namespace DataAccess.Context
 	public class OrdensDeComprasRepositorio : RepositorioDe<OrdemDeCompraBO>
 	{
 		public int UltimoNumero(int idEmpresa) => Tabela.Where(o => o.IdEmpresa == idEmpresa).Select(o => o.Numero).DefaultIfEmpty(0).Max();
+		public OrdemDeCompraBO.Item ConsultaItem(int idOrdem, int idItem) => Consulta(idOrdem)?.Itens.FirstOrDefault(i => i.Id == idItem);
 		public List<OrdemDeCompraBO> ListaOrdens(IEnumerable<int> ids) => Lista(ids);
 		public void ExcluiOrdem(int id) => Exclui(id);
 	}

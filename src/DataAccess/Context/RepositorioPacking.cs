@@ -63,18 +63,13 @@ namespace DataAccess.Context
 	{
 		private IEnumerable<CaixaDaProducaoPackingBO> Caixas => Db.Tabela<CaixaDaProducaoPackingBO>();
 
-		public PalletDaProducaoPackingBO ConsultaPalletDaProducao(int id)
-		{
-			PalletDaProducaoPackingBO pallet = Consulta(id);
-			if (pallet != null) pallet.CaixasDetalhadas = ListaCaixasDoPallet(id);
-			return pallet;
-		}
+		public PalletDaProducaoPackingBO ConsultaPalletDaProducao(int id) => Consulta(id);
 
 		public List<PalletDaProducaoPackingBO> ListaPalletsDaOrdem(int idOrdem) => Tabela.Where(p => p.IdOrdemDeProducao == idOrdem).ToList();
 
 		public List<CaixaDaProducaoPackingBO> ListaCaixas(IEnumerable<int> ids) => Caixas.Where(c => ids.Contains(c.Id)).ToList();
 
-		public List<CaixaDaProducaoPackingBO> ListaCaixasDoPallet(int idPallet) => Caixas.Where(c => c.IdPalletDaProducao == idPallet).ToList();
+		private List<CaixaDaProducaoPackingBO> ListaCaixasDoPallet(int idPallet) => Caixas.Where(c => c.IdPalletDaProducao == idPallet).ToList();
 
 		public List<CaixaDaProducaoPackingBO> ListaCaixasDeEmbaladeira(int idEmbaladeira) => Caixas.Where(c => c.IdEmbaladeira == idEmbaladeira).ToList();
 

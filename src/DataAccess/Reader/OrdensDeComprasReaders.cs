@@ -59,7 +59,7 @@ namespace DataAccess.Reader
 
 		public OrdemDeCompraDTO ConsultaOrdem(int id) => Converte(Ordens.FirstOrDefault(o => o.Id == id) ?? throw new Exception("Ordem não encontrada!"));
 
-		public OrdemDeCompraDTO ConsultaUltimaOrdem(int idEmpresa) => Ordens.Where(o => o.IdEmpresa == idEmpresa).OrderByDescending(o => o.Numero).Take(1).Select(Converte).FirstOrDefault();
+		public OrdemDeCompraDTO ConsultaUltimaOrdem(int idEmpresa) => Ordens.Where(o => o.IdEmpresa == idEmpresa).OrderByDescending(o => o.Numero).Select(Converte).FirstOrDefault();
 	}
 
 	public class OrdensDeComprasReader

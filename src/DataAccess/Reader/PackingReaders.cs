@@ -22,7 +22,7 @@ namespace DataAccess.Reader
 		public EmbaladeiraDTO ConsultaEmbaladeira(int id) => Registros<EmbaladeiraBO>().FirstOrDefault(e => e.Id == id).ComoDTO<EmbaladeiraDTO>();
 	}
 
-	/// <summary>Boxes packed by each machine of the packing house in the period (by the box's date and time), with the weight of their sheets.</summary>
+	/// <summary>Boxes packed by each machine of the packing house in the period (by the box's date), with the weight of their sheets.</summary>
 	public class ProducaoPorEmbaladeiraReader
 	{
 		public List<ProducaoPorEmbaladeiraDTO> ListaProducao(FiltroDaProducaoPorEmbaladeiraDTO filtro) => ListaProducaoConciliada(filtro).Select(r => r.ComoDTO<ProducaoPorEmbaladeiraDTO>()).ToList();
@@ -32,14 +32,15 @@ namespace DataAccess.Reader
 		{
 			Dictionary<int, PalletDaProducaoPackingBO> pallets = Registros<PalletDaProducaoPackingBO>().ToDictionary(p => p.Id);
 			Dictionary<int, decimal> pesos = Registros<FichaTecnicaPackingBO>().ToDictionary(f => f.Id, f => f.Peso);
-			ILookup<int, PalletDaProducaoPackingBO> caixas = Registros<CaixaDaProducaoPackingBO>()
-				.Where(c => c.DataEHora >= filtro.DataInicial && c.DataEHora < filtro.DataFinal.Date.AddDays(1) && pallets.ContainsKey(c.IdPalletDaProducao))
+			ILookup<int, PalletDaProducaoPackingBO> palletsDasCaixasPorEmbaladeira = Registros<CaixaDaProducaoPackingBO>()
+				.Where(c => c.DataEHora.NoPeriodo(filtro.DataInicial, filtro.DataFinal) && pallets.ContainsKey(c.IdPalletDaProducao))
 				.ToLookup(c => c.IdEmbaladeira, c => pallets[c.IdPalletDaProducao]);
-			decimal Peso(IEnumerable<PalletDaProducaoPackingBO> doPallet) => doPallet.Sum(p => pesos.TryGetValue(p.IdFichaTecnica, out decimal peso) ? peso : 0);
-			return Registros<EmbaladeiraBO>().Where(e => filtro.IdPackingHouse == 0 || e.IdPackingHouse == filtro.IdPackingHouse).OrderBy(e => e.Descricao).Select(e =>
+			decimal Peso(IEnumerable<PalletDaProducaoPackingBO> palletsDasCaixas) => palletsDasCaixas.Sum(p => pesos.TryGetValue(p.IdFichaTecnica, out decimal peso) ? peso : 0);
+			return Registros<EmbaladeiraBO>().Where(e => e.IdPackingHouse == filtro.IdPackingHouse).OrderBy(e => e.Descricao).Select(e =>
 			{
-				List<PalletDaProducaoPackingBO> confirmadas = caixas[e.Id].Where(p => p.DataDaConfirmacao != null).ToList();
-				return new ProducaoConciliadaPorEmbaladeiraDTO { IdEmbaladeira = e.Id, Descricao = e.Descricao, Caixas = caixas[e.Id].Count(), Peso = Peso(caixas[e.Id]), CaixasConfirmadas = confirmadas.Count, PesoConfirmado = Peso(confirmadas) };
+				List<PalletDaProducaoPackingBO> palletsDasCaixas = palletsDasCaixasPorEmbaladeira[e.Id].ToList();
+				List<PalletDaProducaoPackingBO> confirmados = palletsDasCaixas.Where(p => p.DataDaConfirmacao != null).ToList();
+				return new ProducaoConciliadaPorEmbaladeiraDTO { IdEmbaladeira = e.Id, Descricao = e.Descricao, Caixas = palletsDasCaixas.Count, Peso = Peso(palletsDasCaixas), CaixasConfirmadas = confirmados.Count, PesoConfirmado = Peso(confirmados) };
 			}).ToList();
 		}
 	}
@@ -93,7 +94,7 @@ namespace DataAccess.Reader
 
 		public FichaTecnicaPackingDTO ConsultaFichaTecnica(int id) => Lista(f => f.Id == id).FirstOrDefault();
 
-		public FichaTecnicaPackingDTO ConsultaFichaTecnicaPelaDescricao(string descricao) => Lista(f => string.Equals(f.Descricao?.Trim(), descricao?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+		public FichaTecnicaPackingDTO ConsultaFichaTecnicaPelaDescricao(string descricao) => Lista(f => string.Equals(f.Descricao, descricao, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 	}
 
 	public class PalletDaProducaoPackingReader

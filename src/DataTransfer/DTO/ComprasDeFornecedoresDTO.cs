@@ -107,7 +107,6 @@ namespace DataTransfer.DTO
 			public string NumeroDaNotaFiscal { get; set; }
 			public decimal Valor { get; set; }
 			public DateTime? DataDeLiquidacao { get; set; }
-			public bool IsLiquidado => DataDeLiquidacao.HasValue;
 		}
 	}
 

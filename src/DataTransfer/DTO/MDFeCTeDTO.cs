@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace DataTransfer.DTO
 {
@@ -140,7 +139,6 @@ namespace DataTransfer.DTO
 	public class CTesDTO
 	{
 		public List<ItemDTO> CTes { get; set; }
-		public decimal ValorTotal => CTes.Sum(c => c.ValorDaPrestacao);
 
 		public class ItemDTO
 		{

@@ -6,7 +6,6 @@ namespace DataTransfer.DTO
 	public class MapaDeCotacoesDTO
 	{
 		public int Id { get; set; }
-		public byte[] TimeStamp { get; set; }
 		public int IdEmpresa { get; set; }
 		public DateTime Data { get; set; }
 		public string Descricao { get; set; }
@@ -15,7 +14,6 @@ namespace DataTransfer.DTO
 
 		public class ItemDTO
 		{
-			public int Id { get; set; }
 			public int IdRequisicao { get; set; }
 			public int IdItemDeRequisicao { get; set; }
 			public int IdItemDeEstoque { get; set; }
@@ -25,7 +23,6 @@ namespace DataTransfer.DTO
 
 		public class FornecedorDTO
 		{
-			public int Id { get; set; }
 			public int IdMapa { get; set; }
 			public int IdFornecedor { get; set; }
 			public string NomeDoFornecedor { get; set; }
@@ -34,7 +31,6 @@ namespace DataTransfer.DTO
 
 		public class CotacaoDTO
 		{
-			public int Id { get; set; }
 			public int IdItemDeRequisicao { get; set; }
 			public decimal ValorUnitario { get; set; }
 			public bool IsEscolhida { get; set; }
@@ -87,7 +83,6 @@ namespace DataTransfer.DTO
 	public class ConhecimentoDeTransporteDTO
 	{
 		public int Id { get; set; }
-		public byte[] TimeStamp { get; set; }
 		public int IdEmpresa { get; set; }
 		public int IdTransportadora { get; set; }
 		public int Numero { get; set; }

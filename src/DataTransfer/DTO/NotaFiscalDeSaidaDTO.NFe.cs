@@ -59,7 +59,6 @@ namespace DataTransfer.DTO
 		public decimal ValorIcms { get; set; }
 		public decimal PercDiferimentoIcms { get; set; }
 		public decimal ValorIcmsDiferido { get; set; }
-		public decimal ValorIcmsDevido => ValorIcms - ValorIcmsDiferido;
 		public string MotivoDesoneracaoIcms { get; set; }
 		public decimal ValorIcmsDesonerado { get; set; }
 		public int? ModalidadeBcIcmsSt { get; set; }

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace DataTransfer.DTO
 {
 	public class RequisicaoDeCompraDTO
 	{
 		public int Id { get; set; }
-		public byte[] TimeStamp { get; set; }
 		public int IdEmpresa { get; set; }
 		public DateTime Data { get; set; }
 		public string Solicitante { get; set; }
@@ -62,7 +60,6 @@ namespace DataTransfer.DTO
 	public class OrdemDeCompraDTO
 	{
 		public int IdOrdem { get; set; }
-		public byte[] TimeStamp { get; set; }
 		public int IdEmpresa { get; set; }
 		public int Numero { get; set; }
 		public DateTime Data { get; set; }
@@ -100,7 +97,6 @@ namespace DataTransfer.DTO
 	public class OrdensDeComprasDTO
 	{
 		public List<OrdemDeCompraDTO> Ordens { get; set; }
-		public decimal ValorTotal => Ordens.Sum(o => o.ValorLiquido);
 	}
 
 	public class OrdemDeCompraFrotasDTO

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using DataTransfer.Proxy;
 
 namespace DataTransfer.DTO
@@ -8,8 +7,6 @@ namespace DataTransfer.DTO
 	public class ContratosDeVendaDeGraosDTO
 	{
 		public List<ContratoDeVendaDeGraosProxy> Contratos { get; set; }
-		public decimal QuantidadeTotal => Contratos.Sum(c => c.Quantidade);
-		public decimal ValorTotal => Contratos.Sum(c => c.Valor);
 	}
 
 	public class FiltroDeConfirmacoesDeEntregaDTO
@@ -23,7 +20,6 @@ namespace DataTransfer.DTO
 	public class ConfirmacoesDeEntregaDTO
 	{
 		public List<ConfirmacaoDTO> Confirmacoes { get; set; }
-		public decimal QuantidadeTotal => Confirmacoes.Sum(c => c.Quantidade);
 
 		public class ConfirmacaoDTO
 		{
@@ -48,7 +44,6 @@ namespace DataTransfer.DTO
 	public class FretesDeVendasDTO
 	{
 		public List<FreteDTO> Fretes { get; set; }
-		public decimal ValorTotal => Fretes.Sum(f => f.Valor);
 
 		public class FreteDTO
 		{
@@ -60,7 +55,6 @@ namespace DataTransfer.DTO
 			public string NumeroDaNotaFiscal { get; set; }
 			public decimal Valor { get; set; }
 			public DateTime? DataDeLiquidacao { get; set; }
-			public bool IsLiquidado => DataDeLiquidacao.HasValue;
 		}
 	}
 
@@ -75,7 +69,6 @@ namespace DataTransfer.DTO
 	public class PedidosDeVendaDTO
 	{
 		public List<PedidoDeVendaDTO> Pedidos { get; set; }
-		public decimal ValorTotal => Pedidos.Sum(p => p.ValorTotal);
 	}
 
 	public class PedidoDeVendaDTO
@@ -87,7 +80,6 @@ namespace DataTransfer.DTO
 		public int IdCliente { get; set; }
 		public string Observacao { get; set; }
 		public List<ItemDTO> Itens { get; set; }
-		public decimal ValorTotal => Itens.Sum(i => i.Valor);
 
 		public class ItemDTO
 		{
@@ -95,7 +87,6 @@ namespace DataTransfer.DTO
 			public int IdItemDeEstoque { get; set; }
 			public decimal Quantidade { get; set; }
 			public decimal PrecoUnitario { get; set; }
-			public decimal Valor => Quantidade * PrecoUnitario;
 		}
 	}
 
@@ -107,8 +98,6 @@ namespace DataTransfer.DTO
 	public class VendasPorPedidoDTO
 	{
 		public List<VendaDTO> Vendas { get; set; }
-		public decimal QuantidadeTotal => Vendas.Sum(v => v.Quantidade);
-		public decimal ValorTotal => Vendas.Sum(v => v.Valor);
 
 		public class VendaDTO
 		{
@@ -125,7 +114,6 @@ namespace DataTransfer.DTO
 	public class FaturasDTO
 	{
 		public List<FaturaDTO> Faturas { get; set; }
-		public decimal ValorTotal => Faturas.Sum(f => f.Valor);
 
 		public class FaturaDTO
 		{

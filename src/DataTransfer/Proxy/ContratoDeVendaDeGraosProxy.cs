@@ -15,7 +15,5 @@ namespace DataTransfer.Proxy
 		public decimal PrecoUnitario { get; set; }
 		public decimal QuantidadeEntregue { get; set; }
 		public bool IsEntregaAutorizada { get; set; }
-		public decimal Valor => Quantidade * PrecoUnitario;
-		public decimal SaldoAEntregar => Quantidade - QuantidadeEntregue;
 	}
 }

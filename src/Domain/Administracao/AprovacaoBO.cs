@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Constants.VO;
@@ -16,7 +15,6 @@ namespace Domain.Administracao
 		public int IdDocumento { get; set; }
 		public int IdEmpresa { get; set; }
 		public int IdUsuarioSolicitante { get; set; }
-		public DateTime DataDaSolicitacao { get; set; }
 		public string Situacao { get; set; }
 		public string Descricao { get; set; }
 		public string Dados { get; set; }
@@ -33,17 +31,12 @@ namespace Domain.Administracao
 			IdDocumento = idDocumento,
 			IdEmpresa = idEmpresa,
 			IdUsuarioSolicitante = idUsuario,
-			DataDaSolicitacao = DateTime.Now,
 			Situacao = AprovacaoBO.Pendente,
 			Descricao = descricao ?? operacao.Descricao,
 			Dados = JsonConvert.SerializeObject(dados)
 		};
 
-		public AprovacaoBO GeraAlteracaoDeDuplicatasDeNFDeVenda(int idEmpresa, int idUsuario, NotaFiscalDeSaidaDTO.AlteracaoDeDuplicatasDTO alteracao)
-		{
-			if (alteracao.Duplicatas == null || !alteracao.Duplicatas.Any()) throw new Exception("Nenhuma duplicata informada para alteração de vencimento!");
-			return Gera(OperacaoAAprovarVO.AlteracaoDeDuplicatasDeNFDeVenda, idEmpresa, idUsuario, alteracao.IdNotaFiscal, alteracao, alteracao.Justificativa);
-		}
+		public AprovacaoBO GeraAlteracaoDeDuplicatasDeNFDeVenda(int idEmpresa, int idUsuario, NotaFiscalDeSaidaDTO.AlteracaoDeDuplicatasDTO alteracao) => Gera(OperacaoAAprovarVO.AlteracaoDeDuplicatasDeNFDeVenda, idEmpresa, idUsuario, alteracao.IdNotaFiscal, alteracao, alteracao.Justificativa);
 
 		public AprovacaoBO GeraSolicitacaoDeVendaAInadimplente(int idUsuario, VendaAInadimplenteDTO dto) => Gera(OperacaoAAprovarVO.VendaAInadimplente, dto.IdEmpresa, idUsuario, dto.IdOrigem, dto, dto.Justificativa);
 	}
@@ -62,10 +55,6 @@ namespace DataAccess.Context
 	{
 		public List<AprovacaoBO> ListaAprovacoesPendentes(string codigoDaOperacao, int idDocumento) => Tabela.Where(a => a.CodigoDaOperacao == codigoDaOperacao && a.IdDocumento == idDocumento && a.IsPendente).ToList();
 
-		public void IncluiAprovacao(AprovacaoBO aprovacao)
-		{
-			if (aprovacao.Id != 0) throw new Exception("Aprovação já incluída!");
-			Salva(aprovacao);
-		}
+		public void IncluiAprovacao(AprovacaoBO aprovacao) => Salva(aprovacao);
 	}
 }

@@ -32,7 +32,7 @@ namespace Domain.Compras
 		}
 
 		public EntregaDeCompraBO GeraEntrega() => IdOrdemDeCompra.HasValue && IdItemDeOrdemDeCompra.HasValue && QuantidadeTransportada > 0
-			? new EntregaDeCompraBO { Repositorio = Repositorio, IdOrdemDeCompra = IdOrdemDeCompra.Value, IdItemDeOrdemDeCompra = IdItemDeOrdemDeCompra.Value, IdConhecimentoDeTransporte = Id, Data = DataDeEmissao, Quantidade = QuantidadeTransportada, Documento = Descricao }
+			? new EntregaDeCompraBO { IdOrdemDeCompra = IdOrdemDeCompra.Value, IdItemDeOrdemDeCompra = IdItemDeOrdemDeCompra.Value, IdConhecimentoDeTransporte = Id, Data = DataDeEmissao, Quantidade = QuantidadeTransportada, Documento = Descricao }
 			: null;
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataTransfer.DTO;
-using Newtonsoft.Json;
 
 namespace Domain.Compras
 {
@@ -30,13 +29,11 @@ namespace Domain.Compras
 				ValorUnitario = c.ValorUnitario,
 				Origens = new List<OrdemDeCompraDTO.OrigemDeItem> { new OrdemDeCompraDTO.OrigemDeItem { IdRequisicao = i.IdRequisicao, IdItemDeRequisicao = i.IdItemDeRequisicao, QuantidadeRequisitada = i.Quantidade } }
 			}).ToList();
-			if (!itens.Any()) throw new Exception("Nenhuma cotação escolhida do fornecedor!");
 			return new OrdemDeCompraDTO { IdEmpresa = IdEmpresa, Data = DateTime.Today, IdFornecedor = idFornecedor, NomeDoFornecedor = fornecedor.NomeDoFornecedor, Observacoes = Identificador.Dados, Itens = itens };
 		}
 
 		public class Fornecedor
 		{
-			public int Id { get; set; }
 			public int IdFornecedor { get; set; }
 			public string NomeDoFornecedor => new DataAccess.Context.Repositorio().ClientesFornecedores.Consulta(IdFornecedor)?.Nome;
 			public List<MapaDeCotacoesDTO.CotacaoDTO> Cotacoes { get; set; } = new List<MapaDeCotacoesDTO.CotacaoDTO>();
@@ -52,13 +49,12 @@ namespace Domain.Compras
 		public string Observacoes { get; set; }
 		public List<MedicaoDeServicoDTO.ItemDeNotaFiscalDTO> ItensDeNotasFiscais { get; set; } = new List<MedicaoDeServicoDTO.ItemDeNotaFiscalDTO>();
 
-		[JsonIgnore] public OrdemDeCompraBO.Item ItemDeOrdemDeCompra => RepositorioAtual.OrdensDeCompras.Consulta(IdOrdemDeCompra)?.Itens.FirstOrDefault(i => i.Id == IdItemDeOrdemDeCompra);
-		public decimal QuantidadeContratada => ItemDeOrdemDeCompra?.Quantidade ?? 0;
+		public decimal QuantidadeContratada => RepositorioAtual.OrdensDeCompras.ConsultaItem(IdOrdemDeCompra, IdItemDeOrdemDeCompra)?.Quantidade ?? 0;
 		public decimal QuantidadeMedida => RepositorioAtual.MedicoesDeServicos.QuantidadeMedida(IdItemDeOrdemDeCompra);
 		public bool IsPendente => QuantidadeMedida > QuantidadeContratada;
 		public IdentificadorDTO Identificador => new IdentificadorDTO { Id = Id, Dados = $"Medição {Id} de {Data:dd/MM/yyyy}" };
 
-		// The invoice items are linked by the invoices, never by the measurement's own dto.
+		// A save keeps the links to invoice items, which ExcluiMedicoes checks.
 		public void Atualiza(MedicaoDeServicoDTO dto)
 		{
 			List<MedicaoDeServicoDTO.ItemDeNotaFiscalDTO> itens = ItensDeNotasFiscais;

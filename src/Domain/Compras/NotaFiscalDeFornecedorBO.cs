@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Domain.ContabilidadeGerencial;
-using Newtonsoft.Json;
 
 namespace Domain.Compras
 {

@@ -100,7 +100,7 @@ namespace Domain.Compras
 		}
 	}
 
-	/// <summary>A delivery of an order item, from an incoming invoice or a transport document.</summary>
+	/// <summary>A delivery of an order item, made by a transport document.</summary>
 	public class EntregaDeCompraBO : Registro
 	{
 		public int IdOrdemDeCompra { get; set; }
@@ -110,7 +110,7 @@ namespace Domain.Compras
 		public decimal Quantidade { get; set; }
 		public string Documento { get; set; }
 
-		[JsonIgnore] public OrdemDeCompraBO.Item ItemDeOrdemDeCompra => RepositorioAtual.OrdensDeCompras.Consulta(IdOrdemDeCompra)?.Itens.FirstOrDefault(i => i.Id == IdItemDeOrdemDeCompra) ?? throw new Exception("Item da ordem de compra não encontrado!");
+		[JsonIgnore] public OrdemDeCompraBO.Item ItemDeOrdemDeCompra => RepositorioAtual.OrdensDeCompras.ConsultaItem(IdOrdemDeCompra, IdItemDeOrdemDeCompra) ?? throw new Exception("Item da ordem de compra não encontrado!");
 	}
 }
 

@@ -95,9 +95,7 @@ namespace Domain.Compras
 		public static List<ParametrosParaEMail> Gera(Repositorio repositorio, IEnumerable<int> idsUsuarios, string etapa, string documento, string detalhes, string[] cabecalho, IEnumerable<string[]> linhas)
 		{
 			string tabela = string.Concat(new[] { cabecalho }.Concat(linhas).Select(l => $"<tr>{string.Concat(l.Select(c => $"<td>{c}</td>"))}</tr>"));
-			List<ParametrosParaEMail> parametros = repositorio.Usuarios.Lista(idsUsuarios).Where(u => !string.IsNullOrWhiteSpace(u.Email)).Select(u => new ParametrosParaEMail { Destinatarios = new List<string> { u.Email }, Assunto = $"Solicitação de {etapa}: {documento}", Corpo = $"<p>Prezado(a) {u.Nome},</p><p>Solicitamos a {etapa}: {documento}, {detalhes}</p><table>{tabela}</table>" }).ToList();
-			if (!parametros.Any()) throw new Exception("Nenhum usuário de destino com e-mail cadastrado!");
-			return parametros;
+			return repositorio.Usuarios.Lista(idsUsuarios).Where(u => !string.IsNullOrWhiteSpace(u.Email)).Select(u => new ParametrosParaEMail { Destinatarios = new List<string> { u.Email }, Assunto = $"Solicitação de {etapa}: {documento}", Corpo = $"<p>Prezado(a) {u.Nome},</p><p>Solicitamos a {etapa}: {documento}, {detalhes}</p><table>{tabela}</table>" }).ToList();
 		}
 	}
 }

@@ -47,8 +47,6 @@ namespace Domain.Compras
 			else if (dto.TipoDeEvento == TipoDeEventoNFeVO.Cancelamento.Codigo) SituacaoNFe = SituacaoNFeVO.Cancelada.Codigo;
 			else if (int.TryParse(dto.TipoDeEvento, out int codigo) && TipoDeManifestacaoDoDestinatarioVO.Existe(codigo)) CodigoManifestacao = codigo;
 			Id = id;
-			ChaveDeAcesso = dto.ChaveDeAcesso;
-			CnpjCpfDestinatario = CnpjCpfDestinatario ?? dto.CnpjCpfDestinatario;
 			Nsu = nsu != null && nsu.ToLong() > dto.Nsu.ToLong() ? nsu : dto.Nsu;
 			if (Uid == Guid.Empty) Uid = Guid.NewGuid();
 		}
@@ -65,16 +63,11 @@ namespace Domain.Compras
 	{
 		public string Nsu { get; set; }
 		public string CnpjCpfDestinatario { get; set; }
-		public string ChaveDeAcesso { get; set; }
-		public string TipoDeSchema { get; set; }
-		public string TipoDeEvento { get; set; }
-		public DateTime? DataDoRecebimento { get; set; }
 
 		public void Atualiza(ResumoNFeDTO dto)
 		{
-			int id = Id;
-			Copia(dto);
-			Id = id;
+			Nsu = dto.Nsu;
+			CnpjCpfDestinatario = dto.CnpjCpfDestinatario;
 		}
 	}
 

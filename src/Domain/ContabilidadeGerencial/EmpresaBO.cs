@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using DataAccess.Context;
 using Infra.TypeExtension;
@@ -32,14 +31,12 @@ namespace Domain.ContabilidadeGerencial
 		public DateTime? DataEHoraContingencia { get; set; }
 		public bool IsAmbienteNFeProducao => AmbienteNFe == "Produção";
 		public bool IsAmbienteNFeHomologacao => !IsAmbienteNFeProducao;
-		[JsonIgnore] public EmpresaBO Empresa => RepositorioAtual.Empresas.Consulta(IdEmpresa);
 	}
 
 	public partial class EnderecoBO
 	{
 		public string Logradouro { get; set; }
 		public string Numero { get; set; }
-		public string Complemento { get; set; }
 		public string Bairro { get; set; }
 		public string Cep { get; set; }
 		public int IdMunicipio { get; set; }
@@ -58,7 +55,6 @@ namespace Domain.ContabilidadeGerencial
 	public partial class EstadoBO : Registro
 	{
 		public string Sigla { get; set; }
-		public string Nome { get; set; }
 		public string CsrtNFeProducao { get; set; }
 		public int? IdCsrtNFeProducao { get; set; }
 		public string CsrtNFeHomologacao { get; set; }
@@ -102,7 +98,6 @@ namespace Domain.ContabilidadeGerencial
 namespace DataAccess.Context
 {
 	using Domain.ContabilidadeGerencial;
-	using Infra.TypeExtension;
 
 	public partial class Repositorio
 	{

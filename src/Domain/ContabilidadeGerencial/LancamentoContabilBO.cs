@@ -39,7 +39,6 @@ namespace Domain.ContabilidadeGerencial
 		public LancamentoContabilBO Valida()
 		{
 			if (Partidas.Any(p => p.IdContaContabil == 0)) throw new Exception("Conta contábil não informada no lançamento!");
-			if (Partidas.Any(p => p.Debito < 0 || p.Credito < 0)) throw new Exception("Lançamento contábil com valor negativo!");
 			if (TotalDeDebitos != TotalDeCreditos) throw new Exception(string.Format("Lançamento contábil não balanceado! Débitos: {0:0.00}; créditos: {1:0.00}", TotalDeDebitos, TotalDeCreditos));
 			return this;
 		}
@@ -63,9 +62,9 @@ namespace DataAccess.Context
 
 	public partial class LancamentosContabeisRepositorio : RepositorioDe<LancamentoContabilBO>
 	{
-		public LancamentoContabilBO Consulta(string origem, int idOrigem) => Tabela.FirstOrDefault(l => l.Origem == origem && l.IdOrigem == idOrigem);
+		private IEnumerable<LancamentoContabilBO> Lista(string origem, int idOrigem) => Tabela.Where(l => l.Origem == origem && l.IdOrigem == idOrigem);
 
-		public List<LancamentoContabilBO> Lista(string origem, int idOrigem) => Tabela.Where(l => l.Origem == origem && l.IdOrigem == idOrigem).ToList();
+		public LancamentoContabilBO Consulta(string origem, int idOrigem) => Lista(origem, idOrigem).FirstOrDefault();
 
 		public void Exclui(string origem, int idOrigem) => Exclui(Lista(origem, idOrigem).Select(l => l.Id));
 

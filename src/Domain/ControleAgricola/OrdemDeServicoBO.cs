@@ -49,7 +49,6 @@ namespace Domain.ControleAgricola
 		/// <summary>The movement at the location's average cost, as the stock's other movements are valued.</summary>
 		private MovimentoDeEstoqueBO Movimenta(RetiradaDeInsumoIncluida dados, bool entrada, string operacao)
 		{
-			ValidaAberta();
 			MovimentoDeEstoqueBO movimento = new MovimentoDeEstoqueBO { IdItemDeEstoque = dados.IdItemDeEstoque, IdLocalDeArmazenagem = dados.IdLocalDeArmazenagem, Data = dados.Data.Date, IsEntrada = entrada, Quantidade = dados.Quantidade, Origem = OrigemDosMovimentos, IdOrigem = Id, Repositorio = RepositorioAtual };
 			movimento.Valor = Math.Round(dados.Quantidade * RepositorioAtual.SaldosDeEstoque.ConsultaCustoMedio(dados.IdItemDeEstoque, dados.IdLocalDeArmazenagem), 2);
 			movimento.Historico = string.Format("{0} de {1} na OS {2}", operacao, movimento.ItemDeEstoque?.Nome, Id);
@@ -92,7 +91,6 @@ namespace Domain.ControleAgricola
 			{
 				(Ordem ?? throw new Exception("Ordem de serviço não encontrada!")).ValidaAberta();
 				if (DataEHoraTermino < DataEHoraInicio) throw new Exception("O término do apontamento deve ser posterior ao início!");
-				if (QuantidadeDeCombustivel < 0) throw new Exception("Quantidade de combustível inválida!");
 				if (QuantidadeDeCombustivel > 0 && (IdCombustivel == null || IdLocalDeAbastecimento == null || DataEHoraTermino == null)) throw new Exception("Informe o combustível, o local de abastecimento e o término do apontamento!");
 			}
 

@@ -18,10 +18,10 @@ namespace Domain.Estoques
 		{
 			IdLocalDeArmazenagem = idLocalDeArmazenagem;
 			IdItemDeEstoque = idItemDeEstoque;
-			DataFinal = dataFinal;
+			this.dataFinal = dataFinal;
 			List<MovimentoDeEstoqueBO> gravados = Gravados.ToList();
-			QuantidadeAnterior = gravados.Sum(m => m.QuantidadeComSinal);
-			ValorAnterior = gravados.Sum(m => m.ValorComSinal);
+			quantidadeAnterior = gravados.Sum(m => m.QuantidadeComSinal);
+			valorAnterior = gravados.Sum(m => m.ValorComSinal);
 		}
 
 		public Repositorio Repositorio { get; set; }
@@ -30,42 +30,40 @@ namespace Domain.Estoques
 
 		public int IdItemDeEstoque { get; }
 
-		public DateTime? DataFinal { get; }
+		private readonly DateTime? dataFinal;
 
-		public DateTime DataInicial { get; private set; } = DateTime.MaxValue;
+		private DateTime dataInicial = DateTime.MaxValue;
 
-		public decimal QuantidadeAnterior { get; private set; }
+		private decimal quantidadeAnterior, valorAnterior;
 
-		public decimal ValorAnterior { get; private set; }
-
-		public List<MovimentoDeEstoqueBO> Movimentos { get; private set; } = new List<MovimentoDeEstoqueBO>();
+		private List<MovimentoDeEstoqueBO> movimentos = new List<MovimentoDeEstoqueBO>();
 
 		internal List<MovimentoDeEstoqueBO> Alterados { get; } = new List<MovimentoDeEstoqueBO>();
 
 		internal List<int> Excluidos { get; } = new List<int>();
 
-		private IEnumerable<MovimentoDeEstoqueBO> Gravados => (Repositorio ?? new Repositorio()).MovimentosDeEstoque.ListaMovimentos(IdItemDeEstoque, IdLocalDeArmazenagem).Where(m => !Excluidos.Contains(m.Id) && (DataFinal == null || m.Data.Date <= DataFinal.Value.Date));
+		private IEnumerable<MovimentoDeEstoqueBO> Gravados => (Repositorio ?? new Repositorio()).MovimentosDeEstoque.ListaMovimentos(IdItemDeEstoque, IdLocalDeArmazenagem).Where(m => !Excluidos.Contains(m.Id) && (dataFinal == null || m.Data.Date <= dataFinal.Value.Date));
 
 		/// <summary>Opens the card from an earlier date: the stored movements from it leave the previous balance and join the card.</summary>
 		public FichaDeEstoqueBO Amplia(DateTime data)
 		{
-			if (data.Date >= DataInicial) return this;
-			List<MovimentoDeEstoqueBO> anteriores = Gravados.Where(m => m.Data.Date >= data.Date && m.Data.Date < DataInicial).ToList();
-			QuantidadeAnterior -= anteriores.Sum(m => m.QuantidadeComSinal);
-			ValorAnterior -= anteriores.Sum(m => m.ValorComSinal);
-			Movimentos.AddRange(anteriores);
-			DataInicial = data.Date;
+			if (data.Date >= dataInicial) return this;
+			List<MovimentoDeEstoqueBO> anteriores = Gravados.Where(m => m.Data.Date >= data.Date && m.Data.Date < dataInicial).ToList();
+			quantidadeAnterior -= anteriores.Sum(m => m.QuantidadeComSinal);
+			valorAnterior -= anteriores.Sum(m => m.ValorComSinal);
+			movimentos.AddRange(anteriores);
+			dataInicial = data.Date;
 			return this;
 		}
 
-		public MovimentoDeEstoqueBO RecuperaItem(string origem, int idOrigem) => Movimentos.FirstOrDefault(m => m.Origem == origem && m.IdOrigem == idOrigem);
+		public MovimentoDeEstoqueBO RecuperaItem(string origem, int idOrigem) => movimentos.FirstOrDefault(m => m.Origem == origem && m.IdOrigem == idOrigem);
 
 		/// <summary>Writes off (or moves to another date and quantity) the outgoing movement of the document.</summary>
 		public List<EventoBO> Baixa(string origem, int idOrigem, DateTime data, decimal quantidade, string historico)
 		{
 			MovimentoDeEstoqueBO movimento = Recupera(origem, idOrigem) ?? new MovimentoDeEstoqueBO { IdItemDeEstoque = IdItemDeEstoque, IdLocalDeArmazenagem = IdLocalDeArmazenagem, Origem = origem, IdOrigem = idOrigem };
 			Amplia(data);
-			if (!Movimentos.Contains(movimento)) Movimentos.Add(movimento);
+			if (!movimentos.Contains(movimento)) movimentos.Add(movimento);
 			movimento.Data = data.Date;
 			movimento.Quantidade = quantidade;
 			movimento.Historico = historico;
@@ -76,7 +74,7 @@ namespace Domain.Estoques
 		{
 			MovimentoDeEstoqueBO movimento = Recupera(origem, idOrigem);
 			if (movimento == null) return new List<EventoBO>();
-			Movimentos.Remove(movimento);
+			movimentos.Remove(movimento);
 			Alterados.Remove(movimento);
 			if (movimento.Id > 0) Excluidos.Add(movimento.Id);
 			return Recalcula(movimento);
@@ -92,9 +90,9 @@ namespace Domain.Estoques
 		private List<EventoBO> Recalcula(MovimentoDeEstoqueBO alterado)
 		{
 			List<EventoBO> eventos = new List<EventoBO>();
-			decimal quantidade = QuantidadeAnterior, valor = ValorAnterior;
-			Movimentos = Movimentos.OrderBy(m => m.Data).ThenBy(m => m.Id == 0 ? int.MaxValue : m.Id).ToList();
-			foreach (MovimentoDeEstoqueBO movimento in Movimentos)
+			decimal quantidade = quantidadeAnterior, valor = valorAnterior;
+			movimentos = movimentos.OrderBy(m => m.Data).ThenBy(m => m.Id == 0 ? int.MaxValue : m.Id).ToList();
+			foreach (MovimentoDeEstoqueBO movimento in movimentos)
 			{
 				if (!movimento.IsEntrada)
 				{
@@ -102,7 +100,7 @@ namespace Domain.Estoques
 					decimal custo = movimento.Quantidade == quantidade ? valor : Math.Round(valor * movimento.Quantidade / quantidade, 2);
 					if (movimento == alterado || custo != movimento.Valor)
 					{
-						if (movimento != alterado && movimento.Id > 0) eventos.Add(new EventoBO { IdMovimento = movimento.Id, Origem = movimento.Origem, IdOrigem = movimento.IdOrigem, ValorAnterior = movimento.Valor, Valor = custo });
+						if (movimento != alterado && movimento.Id > 0) eventos.Add(new EventoBO { IdMovimento = movimento.Id, Origem = movimento.Origem, IdOrigem = movimento.IdOrigem, Valor = custo });
 						movimento.Valor = custo;
 						if (!Alterados.Contains(movimento)) Alterados.Add(movimento);
 					}

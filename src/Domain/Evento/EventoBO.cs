@@ -16,8 +16,6 @@ namespace Domain.Evento
 
 		public int IdOrigem { get; set; }
 
-		public decimal ValorAnterior { get; set; }
-
 		public decimal Valor { get; set; }
 
 		public bool Processado { get; set; }

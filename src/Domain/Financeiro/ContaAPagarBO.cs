@@ -9,7 +9,6 @@ namespace Domain.Financeiro
 	{
 		public const string Origem = "ContaAPagar";
 
-		public int IdEmpresa { get; set; }
 		public int IdFornecedor { get; set; }
 		public DateTime DataEmissao { get; set; }
 		public DateTime DataVencimento { get; set; }
@@ -25,17 +24,11 @@ namespace Domain.Financeiro
 		public class Pagamento
 		{
 			public int Id { get; set; }
-			public DateTime Data { get; set; }
-			public decimal Valor { get; set; }
 		}
 	}
 
 	public class AdiantamentoAFornecedorBO : Registro
 	{
-		public int IdEmpresa { get; set; }
-		public int IdFornecedor { get; set; }
-		public DateTime Data { get; set; }
-		public decimal Valor { get; set; }
 	}
 }
 

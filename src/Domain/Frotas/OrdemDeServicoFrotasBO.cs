@@ -24,12 +24,9 @@ namespace Domain.Frotas
 		public decimal ValorDoRebate { get; set; }
 		public string Situacao { get; set; } = SituacaoAberta;
 		public DateTime? DataDeFaturamento { get; set; }
-		public int? IdUsuarioDoFaturamento { get; set; }
 
 		[JsonIgnore] public ClienteFornecedorBO Cliente => RepositorioAtual.ClientesFornecedores.Consulta(IdCliente);
 		[JsonIgnore] public ClienteFornecedorBO Fornecedor => RepositorioAtual.ClientesFornecedores.Consulta(IdFornecedor);
-
-		public bool IsFaturada => Situacao == SituacaoFaturada;
 
 		public class ResultadoDeAtribuicaoDeSituacaoFaturada
 		{
@@ -40,10 +37,9 @@ namespace Domain.Frotas
 
 		public ResultadoDeAtribuicaoDeSituacaoFaturada AtribuiSituacaoFaturada(int idUsuario)
 		{
-			if (IsFaturada) throw new Exception($"Ordem de serviço {Numero} já faturada!");
+			if (Situacao == SituacaoFaturada) throw new Exception($"Ordem de serviço {Numero} já faturada!");
 			Situacao = SituacaoFaturada;
 			DataDeFaturamento = DateTime.Now;
-			IdUsuarioDoFaturamento = idUsuario;
 			return new ResultadoDeAtribuicaoDeSituacaoFaturada
 			{
 				Evento = new EventoDeIntegracaoFrotasBO { IdOrdemDeServico = Id, Tipo = "FATURAMENTO", DataEHora = DataDeFaturamento.Value, IdUsuario = idUsuario },

@@ -43,18 +43,15 @@ namespace Domain.Packing
 		/// <summary>The stock of the raw material debited against its cost (the production it comes from).</summary>
 		public LancamentoContabilBO ContabilizaEntradaEmEstoque(MovimentoDeEstoqueBO movimento)
 		{
-			OrdemDeProducaoPackingBO ordem = Ordem;
-			int custo = movimento.ItemDeEstoque?.IdContaDeCusto ?? throw new Exception(string.Format("Conta contábil de custo não informada para o item {0}!", movimento.ItemDeEstoque?.Nome ?? IdMateriaPrima.ToString()));
-			LancamentoContabilBO lancamento = new LancamentoContabilBO
+			return new LancamentoContabilBO
 			{
 				Id = RepositorioAtual.LancamentosContabeis.Consulta(OrigemDoLancamento, Id)?.Id ?? 0,
-				IdEmpresa = ordem.PackingHouse.IdEmpresa,
+				IdEmpresa = Ordem.PackingHouse.IdEmpresa,
 				DataReferencia = Data,
 				Origem = OrigemDoLancamento,
 				IdOrigem = Id,
 				Historico = movimento.Historico
-			};
-			return lancamento.Debita(OrdemDeProducaoPackingBO.ContaDeEstoque(movimento), movimento.Valor).Credita(custo, movimento.Valor).Valida();
+			}.Debita(OrdemDeProducaoPackingBO.ContaDeEstoque(movimento), movimento.Valor).Credita(OrdemDeProducaoPackingBO.ContaDeCusto(movimento), movimento.Valor);
 		}
 	}
 }

@@ -59,9 +59,13 @@ namespace Domain.Packing
 			LancamentoContabilBO lancamento = new LancamentoContabilBO { IdEmpresa = PackingHouse.IdEmpresa, DataReferencia = pallet.Data, Origem = OrigemDoPallet, IdOrigem = pallet.Id, Historico = produto.Historico };
 			lancamento.Debita(ContaDeEstoque(produto), produto.Valor);
 			foreach (MovimentoDeEstoqueBO baixa in embalagens.Prepend(materiaPrima)) lancamento.Credita(ContaDeEstoque(baixa), baixa.Valor);
-			return lancamento.Valida();
+			return lancamento;
 		}
 
-		internal static int ContaDeEstoque(MovimentoDeEstoqueBO movimento) => movimento.ItemDeEstoque?.IdContaDeEstoque ?? throw new Exception(string.Format("Conta contábil de estoque não informada para o item {0}!", movimento.ItemDeEstoque?.Nome ?? movimento.IdItemDeEstoque.ToString()));
+		internal static int ContaDeEstoque(MovimentoDeEstoqueBO movimento) => Conta(movimento, movimento.ItemDeEstoque?.IdContaDeEstoque, "estoque");
+
+		internal static int ContaDeCusto(MovimentoDeEstoqueBO movimento) => Conta(movimento, movimento.ItemDeEstoque?.IdContaDeCusto, "custo");
+
+		private static int Conta(MovimentoDeEstoqueBO movimento, int? conta, string descricao) => conta ?? throw new Exception(string.Format("Conta contábil de {0} não informada para o item {1}!", descricao, movimento.ItemDeEstoque?.Nome ?? movimento.IdItemDeEstoque.ToString()));
 	}
 }

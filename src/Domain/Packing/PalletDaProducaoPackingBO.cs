@@ -30,7 +30,7 @@ namespace Domain.Packing
 			Numero = dto.Numero;
 			Data = dto.Data;
 			IdFichaTecnica = dto.IdFichaTecnica;
-			CaixasDetalhadas = (dto.CaixasDetalhadas ?? new List<CaixaDaProducaoPackingDTO>()).Select(c => new CaixaDaProducaoPackingBO { Id = c.Id, IdPalletDaProducao = Id, IdEmbaladeira = c.IdEmbaladeira, DataEHora = c.DataEHora ?? Data }).ToList();
+			CaixasDetalhadas = (dto.CaixasDetalhadas ?? new List<CaixaDaProducaoPackingDTO>()).Select(c => new CaixaDaProducaoPackingBO { Id = c.Id, IdEmbaladeira = c.IdEmbaladeira, DataEHora = c.DataEHora ?? Data }).ToList();
 		}
 	}
 

@@ -3,8 +3,6 @@ namespace Domain.PlanejamentoAgricola
 	/// <summary>A field of a farm in an agricultural year; its crop's costs go to IdContaDeCusto.</summary>
 	public class LavouraBO : Registro
 	{
-		public string Nome { get; set; }
-
 		public int IdAnoAgricola { get; set; }
 
 		public int IdFazenda { get; set; }

@@ -141,7 +141,7 @@ namespace Domain.Vendas
 			lancamento.Historico = string.Format("Frete CTe {0} - {1}", Identificacao.NumeroDoCTe, tomador.Nome);
 			lancamento.Partidas = new List<LancamentoContabilBO.Partida>();
 			int contaDoTomador = tomador.IdContaContabil ?? throw new Exception(string.Format("Conta contábil do cliente {0} não informada!", tomador.Nome));
-			return lancamento.Debita(contaDoTomador, ValorDaPrestacao).Credita(IdContaDeReceita, ValorDaPrestacao).Valida();
+			return lancamento.Debita(contaDoTomador, ValorDaPrestacao).Credita(IdContaDeReceita, ValorDaPrestacao);
 		}
 	}
 }
@@ -166,9 +166,9 @@ namespace DataAccess.Context
 		/// <summary>Removes the CTe with its receivables and its accounting entry.</summary>
 		public void ExcluiCTe(int id)
 		{
-			CTeBO cTe = Consulta(id);
-			new Repositorio().ContasAReceber.Exclui(cTe.Cobranca.Duplicatas.Where(d => d.IdContaAReceber > 0).Select(d => d.IdContaAReceber));
-			new LancamentosContabeisRepositorio().Exclui(CTeBO.Origem, id);
+			Repositorio repositorio = new Repositorio();
+			repositorio.ContasAReceber.Exclui(Consulta(id).Cobranca.Duplicatas.Where(d => d.IdContaAReceber > 0).Select(d => d.IdContaAReceber));
+			repositorio.LancamentosContabeis.Exclui(CTeBO.Origem, id);
 			Exclui(id);
 		}
 

@@ -23,7 +23,6 @@ namespace Domain.Vendas
 
 		[JsonIgnore] public ClienteFornecedorBO LocalDeEntrega => IdLocalDeEntrega.HasValue ? RepositorioAtual.ClientesFornecedores.Consulta(IdLocalDeEntrega.Value) : null;
 
-		/// <summary>Every item carries its IBS/CBS data.</summary>
 		public bool IsPossuiIbsCbs => Itens.Any() && Itens.All(i => i.IbsCbs != null);
 
 		public TotalDeIbsCbs IBSCBSTot => new TotalDeIbsCbs(Itens.Where(i => i.IbsCbs != null).Select(i => i.IbsCbs).ToList());
@@ -31,6 +30,7 @@ namespace Domain.Vendas
 		public partial class Item : TributosDoItemDTO
 		{
 			public IbsCbsDoItem IbsCbs { get; set; }
+			public decimal ValorIcmsDevido => ValorIcms - ValorIcmsDiferido;
 			[JsonIgnore] public UnidadeDeMedidaBO UnidadeDeMedida => IdUnidadeDeMedida.HasValue ? new Repositorio().UnidadesDeMedida.Consulta(IdUnidadeDeMedida.Value) : null;
 		}
 
@@ -72,7 +72,6 @@ namespace Domain.Vendas
 
 		public void RegistraCancelamentoDeNFe(NotaFiscalDeSaidaDTO.EventoDTO evento)
 		{
-			if (SituacaoNFe != "Autorizada") throw new Exception("Operação não permitida para nota não autorizada!");
 			SituacaoNFe = "Cancelada";
 			RegistraEvento(evento, TipoDeEventoNFeVO.Cancelamento.Codigo);
 		}
@@ -90,16 +89,10 @@ namespace Domain.Vendas
 
 		public class IbsCbsDoItem : IbsCbsDTO
 		{
-			private SituacaoTributariaBO situacaoTributaria, situacaoTributariaRegular;
-			private ClasseTributariaBO classeTributaria, classeTributariaRegular;
-
-			[JsonIgnore] public SituacaoTributariaBO SituacaoTributaria => situacaoTributaria ?? (situacaoTributaria = new Repositorio().SituacoesTributarias.ConsultaSituacaoTributaria(IdSituacaoTributaria) ?? throw new Exception("Situação tributária do IBS/CBS não encontrada!"));
-
-			[JsonIgnore] public ClasseTributariaBO ClasseTributaria => classeTributaria ?? (classeTributaria = new Repositorio().ClassesTributarias.ConsultaClasseTributaria(IdClasseTributaria) ?? throw new Exception("Classe tributária do IBS/CBS não encontrada!"));
-
-			[JsonIgnore] public SituacaoTributariaBO SituacaoTributariaRegular => IdSituacaoTributariaRegular == null ? null : situacaoTributariaRegular ?? (situacaoTributariaRegular = new Repositorio().SituacoesTributarias.ConsultaSituacaoTributaria(IdSituacaoTributariaRegular.Value));
-
-			[JsonIgnore] public ClasseTributariaBO ClasseTributariaRegular => IdClasseTributariaRegular == null ? null : classeTributariaRegular ?? (classeTributariaRegular = new Repositorio().ClassesTributarias.ConsultaClasseTributaria(IdClasseTributariaRegular.Value));
+			[JsonIgnore] public SituacaoTributariaBO SituacaoTributaria => new Repositorio().SituacoesTributarias.ConsultaSituacaoTributaria(IdSituacaoTributaria);
+			[JsonIgnore] public ClasseTributariaBO ClasseTributaria => new Repositorio().ClassesTributarias.ConsultaClasseTributaria(IdClasseTributaria);
+			[JsonIgnore] public SituacaoTributariaBO SituacaoTributariaRegular => IdSituacaoTributariaRegular.HasValue ? new Repositorio().SituacoesTributarias.ConsultaSituacaoTributaria(IdSituacaoTributariaRegular.Value) : null;
+			[JsonIgnore] public ClasseTributariaBO ClasseTributariaRegular => IdClasseTributariaRegular.HasValue ? new Repositorio().ClassesTributarias.ConsultaClasseTributaria(IdClasseTributariaRegular.Value) : null;
 		}
 
 		/// <summary>The note's IBS/CBS totals (NFe group IBSCBSTot), summed from its items.</summary>

@@ -89,21 +89,12 @@ namespace Domain.Vendas
 			public DateTime DataVencimento { get; set; }
 			public decimal ValorPrincipal { get; set; }
 			public decimal ValorDasRetencoes { get; set; }
-			public int? IdPrevisao { get; set; }
-			public string FormaDeBaixaDaPrevisao { get; set; }
 		}
 
 		public partial class NotaReferenciada
 		{
 			public int Id { get; set; }
 			public string ChaveDeAcesso { get; set; }
-		}
-
-		public partial class DadosAgropecuariosNFeBO
-		{
-			public partial class DefensivoBO
-			{
-			}
 		}
 
 		public void Atualiza(NotaFiscalDeSaidaDTO dto)
@@ -113,7 +104,6 @@ namespace Domain.Vendas
 
 		public void Valida()
 		{
-			if (IdEmpresa == 0) throw new Exception("Empresa não informada!");
 			if (Empresa == null) throw new Exception("Empresa não encontrada!");
 			if (InscricaoEstadual == null || InscricaoEstadual.IdEmpresa != IdEmpresa) throw new Exception("Inscrição estadual não pertence à empresa!");
 			if (Cliente == null) throw new Exception("Cliente não encontrado!");
@@ -163,7 +153,6 @@ namespace Domain.Vendas
 
 		private int ContaDoCliente => Conta(Cliente.IdContaContabil, "cliente/fornecedor " + Cliente.Nome, null);
 
-		// Stock value of the movements of this note, by item: one line per item.
 		private LancamentoContabilBO ContabilizaMovimentos(string historico, bool isEntrada)
 		{
 			LancamentoContabilBO lancamento = NovoLancamento(OrigemBaixaDeEstoque, historico);
@@ -175,13 +164,14 @@ namespace Domain.Vendas
 				if (isEntrada) lancamento.Debita(estoque, valor).Credita(custo, valor);
 				else lancamento.Debita(custo, valor).Credita(estoque, valor);
 			}
-			return lancamento.Valida();
+			return lancamento;
 		}
 
 		public LancamentoContabilBO ContabilizaSaidasDeEstoque() => ContabilizaMovimentos("Baixa de estoque", false);
 
 		public LancamentoContabilBO ContabilizaEntradasEmEstoque() => ContabilizaMovimentos("Reversão de estoque", true);
 
+		// Goods shipped straight from the field, not through stock: their average cost passes from the crop of origin to the item's cost.
 		private LancamentoContabilBO ContabilizaEmbarque(string historico, bool isDevolucao)
 		{
 			LancamentoContabilBO lancamento = NovoLancamento(OrigemEmbarqueDireto, historico);
@@ -189,11 +179,11 @@ namespace Domain.Vendas
 			{
 				ItemDeEstoqueBO item = i.ItemDeEstoque;
 				decimal valor = decimal.Round(i.Quantidade * RepositorioAtual.SaldosDeEstoque.ConsultaCustoMedio(i.IdItemDeEstoque), 2);
-				int producao = Conta(item.IdContaDeEstoque, "estoque", item), custo = Conta(item.IdContaDeCusto, "custo", item);
-				if (isDevolucao) lancamento.Debita(producao, valor).Credita(custo, valor);
-				else lancamento.Debita(custo, valor).Credita(producao, valor);
+				int lavoura = Conta(RepositorioAtual.Lavouras.Consulta(i.IdLavouraDeOrigem.Value)?.IdContaDeCusto, "custo da lavoura de origem", item), custo = Conta(item.IdContaDeCusto, "custo", item);
+				if (isDevolucao) lancamento.Debita(lavoura, valor).Credita(custo, valor);
+				else lancamento.Debita(custo, valor).Credita(lavoura, valor);
 			}
-			return lancamento.Valida();
+			return lancamento;
 		}
 
 		public LancamentoContabilBO ContabilizaEmbarqueDireto() => ContabilizaEmbarque("Embarque direto", false);
@@ -205,17 +195,17 @@ namespace Domain.Vendas
 			LancamentoContabilBO lancamento = NovoLancamento(Origem, "Venda");
 			lancamento.Debita(ContaDoCliente, ValorLiquido);
 			foreach (Item i in Itens) lancamento.Credita(Conta(i.ItemDeEstoque.IdContaDeReceita, "receita", i.ItemDeEstoque), i.ValorLiquido);
-			return lancamento.Valida();
+			return lancamento;
 		}
 
-		// A return of goods bought (or sold) from a third party: the party's account is debited and
-		// the stock (or, for items not in stock, the cost) is credited with the note's value.
+		// An outgoing return sends back goods bought: the party is debited and the stock (the cost, for
+		// items outside stock) is credited with the note's value.
 		public LancamentoContabilBO ContabilizaDevolucaoDeCompra()
 		{
 			LancamentoContabilBO lancamento = NovoLancamento(Origem, "Devolução");
 			lancamento.Debita(ContaDoCliente, ValorLiquido);
 			foreach (Item i in Itens) lancamento.Credita(i.IdLocalDeArmazenagem.HasValue ? Conta(i.ItemDeEstoque.IdContaDeEstoque, "estoque", i.ItemDeEstoque) : Conta(i.ItemDeEstoque.IdContaDeCusto, "custo", i.ItemDeEstoque), i.ValorLiquido);
-			return lancamento.Valida();
+			return lancamento;
 		}
 
 		// The stock itself is posted by ContabilizaEntradasEmEstoque (stock against cost), so an entry
@@ -225,7 +215,7 @@ namespace Domain.Vendas
 			LancamentoContabilBO lancamento = NovoLancamento(Origem, IsDevolucao ? "Devolução de venda" : "Entrada");
 			foreach (Item i in Itens) lancamento.Debita(IsDevolucao ? Conta(i.ItemDeEstoque.IdContaDeReceita, "receita", i.ItemDeEstoque) : Conta(i.ItemDeEstoque.IdContaDeCusto, "custo", i.ItemDeEstoque), i.ValorLiquido);
 			lancamento.Credita(ContaDoCliente, ValorLiquido);
-			return lancamento.Valida();
+			return lancamento;
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -50,19 +49,14 @@ namespace Infra.NFe.Conector
 		public List<DeclaracaoDeImportacao> DesserializaDeclaracoes(string[] linhas)
 		{
 			List<DeclaracaoDeImportacao> declaracoes = new List<DeclaracaoDeImportacao>();
-			foreach (string linha in linhas.Where(l => !string.IsNullOrWhiteSpace(l)))
+			foreach (string[] campoEValor in linhas.Where(l => !string.IsNullOrWhiteSpace(l)).Select(l => l.Split(new[] { '=' }, 2)))
 			{
-				int igual = linha.IndexOf('=');
-				if (igual < 0) throw new Exception($"Linha inválida na declaração de importação: {linha}");
-				string campo = linha.Substring(0, igual).Trim();
-				string valor = linha.Substring(igual + 1).Trim();
-				if (campo == nameof(DeclaracaoDeImportacao.nDI) || !declaracoes.Any()) declaracoes.Add(new DeclaracaoDeImportacao());
+				string campo = campoEValor[0].Trim();
+				if (campo == nameof(DeclaracaoDeImportacao.nDI)) declaracoes.Add(new DeclaracaoDeImportacao());
 				DeclaracaoDeImportacao declaracao = declaracoes.Last();
-				bool isCampoDaAdicao = typeof(DeclaracaoDeImportacao.adi).GetProperty(campo) != null;
-				if (campo == nameof(DeclaracaoDeImportacao.adi.nAdicao) || (isCampoDaAdicao && !declaracao.Adicoes.Any())) declaracao.Adicoes.Add(new DeclaracaoDeImportacao.adi());
-				object destino = isCampoDaAdicao ? declaracao.Adicoes.Last() : typeof(DeclaracaoDeImportacao.II).GetProperty(campo) != null ? (object)declaracao.Imposto : declaracao;
-				if (campo == nameof(DeclaracaoDeImportacao.Adicoes) || campo == nameof(DeclaracaoDeImportacao.Imposto) || destino.GetType().GetProperty(campo) == null) throw new Exception($"Campo desconhecido na declaração de importação: {campo}");
-				destino.GetType().GetProperty(campo).SetValue(destino, valor);
+				if (campo == nameof(DeclaracaoDeImportacao.adi.nAdicao)) declaracao.Adicoes.Add(new DeclaracaoDeImportacao.adi());
+				object destino = typeof(DeclaracaoDeImportacao.adi).GetProperty(campo) != null ? declaracao.Adicoes.Last() : typeof(DeclaracaoDeImportacao.II).GetProperty(campo) != null ? (object)declaracao.Imposto : declaracao;
+				destino.GetType().GetProperty(campo).SetValue(destino, campoEValor[1].Trim());
 			}
 			return declaracoes;
 		}
