@@ -209,7 +209,7 @@ namespace BackEnd.Tests
 			Assert.Empty(Servidor.Tabela(Banco, "AprovacaoBO"));
 			int acima = (int)Ok(Post(sessao, "SalvaMedicaoDeServico", Medicao(30m)))["Id"];
 			JToken aprovacao = Servidor.Tabela(Banco, "AprovacaoBO").Single();
-			Assert.Equal(new object[] { "MEDICAO_ACIMA_DA_CONTRATADA", acima, "Pendente" }, new object[] { (string)aprovacao["CodigoDaOperacao"], (int)aprovacao["IdDocumento"], (string)aprovacao["Situacao"] });
+			Assert.Equal(new object[] { "MEDICAO_ACIMA_DA_CONTRATADA", acima, "Pendente", 1 }, new object[] { (string)aprovacao["CodigoDaOperacao"], (int)aprovacao["IdDocumento"], (string)aprovacao["Situacao"], (int)aprovacao["IdUsuarioSolicitante"] });
 			Assert.Equal("INCLUSÃO", (string)Servidor.Tabela(Banco, "TransacaoRealizadaBO").Last()["Operacao"]);
 
 			JToken medicao = Get(sessao, "ConsultaMedicaoDeServico", "idMedicao", acima.ToString());

@@ -32,7 +32,6 @@ namespace DataAccess.Context
 			{
 				Session sessao = new Session
 				{
-					Id = sessoes.Count + 1,
 					SessionId = Guid.NewGuid().ToString("N"),
 					NomeDoBancoDeDados = nomeDoBancoDeDados,
 					NomeDoComputadorCliente = credenciais?.NomeDoComputadorCliente,

@@ -113,17 +113,3 @@ namespace Domain.Compras
 		[JsonIgnore] public OrdemDeCompraBO.Item ItemDeOrdemDeCompra => RepositorioAtual.OrdensDeCompras.ConsultaItem(IdOrdemDeCompra, IdItemDeOrdemDeCompra) ?? throw new Exception("Item da ordem de compra não encontrado!");
 	}
 }
-
-namespace Domain.Financeiro
-{
-	/// <summary>The foreign currency of a document (an order, ...), by its origin and id.</summary>
-	public class DocumentoEmMoedaEstrangeiraBO : Registro
-	{
-		public string Origem { get; set; }
-		public int IdDocumento { get; set; }
-		public DateTime Data { get; set; }
-		public int IdMoeda { get; set; }
-		public decimal Cotacao { get; set; }
-		public decimal Valor { get; set; }
-	}
-}

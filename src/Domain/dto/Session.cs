@@ -4,8 +4,6 @@ namespace Domain.dto
 {
 	public class Session
 	{
-		public int Id { get; set; }
-
 		public string SessionId { get; set; }
 
 		public string NomeDoBancoDeDados { get; set; }
