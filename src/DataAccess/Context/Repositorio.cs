@@ -30,7 +30,6 @@ namespace DataAccess.Context
 
 		public T Consulta(int id) => Db.Consulta<T>(id);
 
-
 		public List<T> Lista(IEnumerable<int> ids)
 		{
 			HashSet<int> procurados = new HashSet<int>(ids);
