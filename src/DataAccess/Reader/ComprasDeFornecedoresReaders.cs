@@ -1,23 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DataAccess.Context;
 using DataTransfer.DTO;
-using Domain;
 using Domain.Compras;
 using Domain.ContabilidadeGerencial;
 using Domain.Frotas;
-using Newtonsoft.Json;
 
 namespace DataAccess.Reader
 {
 	internal static class LeituraDeCompras
 	{
-		internal static IEnumerable<T> Registros<T>() where T : Registro => WorkingUnit.GetDb().Tabela<T>();
-
-		internal static T Como<T>(this object registro) => JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(registro));
-
-		internal static Dictionary<int, string> NomesDosParceiros() => Registros<ClienteFornecedorBO>().ToDictionary(c => c.Id, c => c.Nome);
+		internal static Dictionary<int, string> NomesDosParceiros() => ConversaoDeRegistros.Registros<ClienteFornecedorBO>().ToDictionary(c => c.Id, c => c.Nome);
 
 		internal static string Nome(this Dictionary<int, string> nomes, int id) => nomes.TryGetValue(id, out string nome) ? nome : null;
 
@@ -31,12 +24,12 @@ namespace DataAccess.Reader
 			Dictionary<int, string> nomes = LeituraDeCompras.NomesDosParceiros();
 			return new OrdensDeServicosFrotasDTO
 			{
-				Ordens = LeituraDeCompras.Registros<OrdemDeServicoFrotasBO>()
+				Ordens = ConversaoDeRegistros.Registros<OrdemDeServicoFrotasBO>()
 					.Where(o => (filtro.DataInicial == null || o.Data.Date >= filtro.DataInicial.Value.Date) && (filtro.DataFinal == null || o.Data.Date <= filtro.DataFinal.Value.Date) && (string.IsNullOrWhiteSpace(filtro.Situacao) || o.Situacao == filtro.Situacao))
 					.OrderBy(o => o.Data).ThenBy(o => o.Id)
 					.Select(o =>
 					{
-						OrdensDeServicosFrotasDTO.OrdemDTO dto = o.Como<OrdensDeServicosFrotasDTO.OrdemDTO>();
+						OrdensDeServicosFrotasDTO.OrdemDTO dto = o.ComoDTO<OrdensDeServicosFrotasDTO.OrdemDTO>();
 						dto.Cliente = nomes.Nome(o.IdCliente);
 						dto.Fornecedor = nomes.Nome(o.IdFornecedor);
 						return dto;
@@ -50,10 +43,10 @@ namespace DataAccess.Reader
 		public List<CompraFrotasDTO> ListaCompras(DateTime dataInicial, DateTime dataFinal)
 		{
 			Dictionary<int, string> nomes = LeituraDeCompras.NomesDosParceiros();
-			return LeituraDeCompras.Registros<CompraFrotasBO>().Where(c => c.Data.Date >= dataInicial.Date && c.Data.Date <= dataFinal.Date).OrderBy(c => c.Data).ThenBy(c => c.Id)
+			return ConversaoDeRegistros.Registros<CompraFrotasBO>().Where(c => c.Data.Date >= dataInicial.Date && c.Data.Date <= dataFinal.Date).OrderBy(c => c.Data).ThenBy(c => c.Id)
 				.Select(c =>
 				{
-					CompraFrotasDTO dto = c.Como<CompraFrotasDTO>();
+					CompraFrotasDTO dto = c.ComoDTO<CompraFrotasDTO>();
 					dto.Fornecedor = nomes.Nome(c.IdFornecedor);
 					return dto;
 				}).ToList();
@@ -65,15 +58,15 @@ namespace DataAccess.Reader
 		private static NotasFiscaisDeEntradaDTO Lista(Func<NotaFiscalDeFornecedorBO, string, bool, bool> filtro)
 		{
 			Dictionary<int, string> nomes = LeituraDeCompras.NomesDosParceiros();
-			HashSet<int> lancadas = new HashSet<int>(LeituraDeCompras.Registros<IntegracaoDeNotaFiscalDeFornecedorBO>().Select(i => i.IdNotaFiscal));
+			HashSet<int> lancadas = new HashSet<int>(ConversaoDeRegistros.Registros<IntegracaoDeNotaFiscalDeFornecedorBO>().Select(i => i.IdNotaFiscal));
 			return new NotasFiscaisDeEntradaDTO
 			{
-				Notas = LeituraDeCompras.Registros<NotaFiscalDeFornecedorBO>()
+				Notas = ConversaoDeRegistros.Registros<NotaFiscalDeFornecedorBO>()
 					.Where(n => filtro(n, nomes.Nome(n.IdFornecedor), lancadas.Contains(n.Id)))
 					.OrderBy(n => n.DataDeEntrada).ThenBy(n => n.Id)
 					.Select(n =>
 					{
-						NotasFiscaisDeEntradaDTO.NotaFiscalDTO dto = n.Como<NotasFiscaisDeEntradaDTO.NotaFiscalDTO>();
+						NotasFiscaisDeEntradaDTO.NotaFiscalDTO dto = n.ComoDTO<NotasFiscaisDeEntradaDTO.NotaFiscalDTO>();
 						dto.Fornecedor = nomes.Nome(n.IdFornecedor);
 						dto.IsLancadaEmContasAPagar = lancadas.Contains(n.Id);
 						return dto;
@@ -99,9 +92,9 @@ namespace DataAccess.Reader
 			Dictionary<int, string> nomes = LeituraDeCompras.NomesDosParceiros();
 			return new FretesDeComprasDTO
 			{
-				Fretes = LeituraDeCompras.Registros<FreteDeCompraBO>().Where(filtro).OrderBy(f => f.Data).ThenBy(f => f.Id).Select(f =>
+				Fretes = ConversaoDeRegistros.Registros<FreteDeCompraBO>().Where(filtro).OrderBy(f => f.Data).ThenBy(f => f.Id).Select(f =>
 				{
-					FretesDeComprasDTO.FreteDTO dto = f.Como<FretesDeComprasDTO.FreteDTO>();
+					FretesDeComprasDTO.FreteDTO dto = f.ComoDTO<FretesDeComprasDTO.FreteDTO>();
 					dto.Transportadora = nomes.Nome(f.IdTransportadora);
 					return dto;
 				}).ToList()
@@ -115,7 +108,7 @@ namespace DataAccess.Reader
 
 	public class EquivalenciaFornecedorReader
 	{
-		public List<EquivalenciaFornecedorDTO> ListaEquivalencias(int idFornecedor, string classe, List<string> valores) => LeituraDeCompras.Registros<EquivalenciaFornecedorBO>()
-			.Where(e => e.IdFornecedor == idFornecedor && e.Classe == classe && valores.Contains(e.Valor)).OrderBy(e => e.Valor).Select(e => e.Como<EquivalenciaFornecedorDTO>()).ToList();
+		public List<EquivalenciaFornecedorDTO> ListaEquivalencias(int idFornecedor, string classe, List<string> valores) => ConversaoDeRegistros.Registros<EquivalenciaFornecedorBO>()
+			.Where(e => e.IdFornecedor == idFornecedor && e.Classe == classe && valores.Contains(e.Valor)).OrderBy(e => e.Valor).Select(e => e.ComoDTO<EquivalenciaFornecedorDTO>()).ToList();
 	}
 }

@@ -11,7 +11,7 @@ namespace DataAccess.Reader
 	{
 		public static MapaDeCotacoesDTO Converte(MapaDeCotacoesBO mapa)
 		{
-			MapaDeCotacoesDTO dto = mapa.Como<MapaDeCotacoesDTO>();
+			MapaDeCotacoesDTO dto = mapa.ComoDTO<MapaDeCotacoesDTO>();
 			dto.Fornecedores.ForEach(f => f.IdMapa = mapa.Id);
 			return dto;
 		}
@@ -21,7 +21,7 @@ namespace DataAccess.Reader
 
 	public class MapasDeCotacoesReader
 	{
-		private static IEnumerable<MapaDeCotacoesBO> Mapas => LeituraDeCompras.Registros<MapaDeCotacoesBO>().OrderBy(m => m.Data).ThenBy(m => m.Id);
+		private static IEnumerable<MapaDeCotacoesBO> Mapas => ConversaoDeRegistros.Registros<MapaDeCotacoesBO>().OrderBy(m => m.Data).ThenBy(m => m.Id);
 
 		public ArvoreDeMapasDeCotacoesDTO ListaArvore() => new ArvoreDeMapasDeCotacoesDTO
 		{
@@ -35,8 +35,8 @@ namespace DataAccess.Reader
 
 	public class MedicaoDeServicoReader
 	{
-		public MedicaoDeServicoDTO ConsultaMedicao(int id) => (WorkingUnit.GetDb().Consulta<MedicaoDeServicoBO>(id) ?? throw new Exception("Medição não encontrada!")).Como<MedicaoDeServicoDTO>();
+		public MedicaoDeServicoDTO ConsultaMedicao(int id) => (WorkingUnit.GetDb().Consulta<MedicaoDeServicoBO>(id) ?? throw new Exception("Medição não encontrada!")).ComoDTO<MedicaoDeServicoDTO>();
 
-		public List<MedicaoDeServicoDTO> ListaMedicoes(IEnumerable<int> ids) => LeituraDeCompras.Registros<MedicaoDeServicoBO>().Where(m => ids.Contains(m.Id)).Select(m => m.Como<MedicaoDeServicoDTO>()).ToList();
+		public List<MedicaoDeServicoDTO> ListaMedicoes(IEnumerable<int> ids) => ConversaoDeRegistros.Registros<MedicaoDeServicoBO>().Where(m => ids.Contains(m.Id)).Select(m => m.ComoDTO<MedicaoDeServicoDTO>()).ToList();
 	}
 }

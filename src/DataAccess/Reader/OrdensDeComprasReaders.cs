@@ -11,12 +11,12 @@ namespace DataAccess.Reader
 	{
 		public static RequisicaoDeCompraDTO Converte(RequisicaoDeCompraBO requisicao)
 		{
-			RequisicaoDeCompraDTO dto = requisicao.Como<RequisicaoDeCompraDTO>();
+			RequisicaoDeCompraDTO dto = requisicao.ComoDTO<RequisicaoDeCompraDTO>();
 			dto.NumeroDaVersao = new Repositorio().VersoesDeRequisicoesDeCompras.UltimoNumero(requisicao.Id);
 			return dto;
 		}
 
-		public static IEnumerable<RequisicaoDeCompraBO> Requisicoes => LeituraDeCompras.Registros<RequisicaoDeCompraBO>();
+		public static IEnumerable<RequisicaoDeCompraBO> Requisicoes => ConversaoDeRegistros.Registros<RequisicaoDeCompraBO>();
 
 		public RequisicaoDeCompraDTO ConsultaRequisicao(int id) => Converte(Requisicoes.FirstOrDefault(r => r.Id == id) ?? throw new Exception("Requisição não encontrada!"));
 
@@ -35,23 +35,23 @@ namespace DataAccess.Reader
 	{
 		public RequisicoesDeComprasProxyDTO ListaRequisicoesSemMapa()
 		{
-			HashSet<int> comMapa = new HashSet<int>(LeituraDeCompras.Registros<MapaDeCotacoesBO>().SelectMany(m => m.Itens).Select(i => i.IdRequisicao));
+			HashSet<int> comMapa = new HashSet<int>(ConversaoDeRegistros.Registros<MapaDeCotacoesBO>().SelectMany(m => m.Itens).Select(i => i.IdRequisicao));
 			return new RequisicoesDeComprasProxyDTO { Requisicoes = RequisicaoDeCompraReader.Requisicoes.Where(r => r.IsAprovada && !comMapa.Contains(r.Id)).Select(RequisicaoDeCompraReader.Converte).ToList() };
 		}
 	}
 
 	public class VersaoDeRequisicaoDeCompraReader
 	{
-		public RequisicaoDeCompraDTO ConsultaVersaoDeRequisicao(int idRequisicao, int numeroDaVersao) => LeituraDeCompras.Registros<VersaoDeRequisicaoDeCompraBO>().FirstOrDefault(v => v.IdRequisicao == idRequisicao && v.NumeroDaVersao == numeroDaVersao)?.Requisicao ?? throw new Exception("Versão da requisição não encontrada!");
+		public RequisicaoDeCompraDTO ConsultaVersaoDeRequisicao(int idRequisicao, int numeroDaVersao) => ConversaoDeRegistros.Registros<VersaoDeRequisicaoDeCompraBO>().FirstOrDefault(v => v.IdRequisicao == idRequisicao && v.NumeroDaVersao == numeroDaVersao)?.Requisicao ?? throw new Exception("Versão da requisição não encontrada!");
 	}
 
 	public class OrdemDeCompraReader
 	{
-		public static IEnumerable<OrdemDeCompraBO> Ordens => LeituraDeCompras.Registros<OrdemDeCompraBO>();
+		public static IEnumerable<OrdemDeCompraBO> Ordens => ConversaoDeRegistros.Registros<OrdemDeCompraBO>();
 
 		public static OrdemDeCompraDTO Converte(OrdemDeCompraBO ordem)
 		{
-			OrdemDeCompraDTO dto = ordem.Como<OrdemDeCompraDTO>();
+			OrdemDeCompraDTO dto = ordem.ComoDTO<OrdemDeCompraDTO>();
 			dto.IdOrdem = ordem.Id;
 			dto.NomeDoFornecedor = ordem.Fornecedor?.Nome;
 			return dto;
@@ -87,7 +87,7 @@ namespace DataAccess.Reader
 	{
 		public static IEnumerable<ItensDeOrdensDeCompraAVincularDTO.Item> ItensComSaldo(int idFornecedor, int? idEmpresa)
 		{
-			Dictionary<int, decimal> entregues = LeituraDeCompras.Registros<EntregaDeCompraBO>().GroupBy(e => e.IdItemDeOrdemDeCompra).ToDictionary(g => g.Key, g => g.Sum(e => e.Quantidade));
+			Dictionary<int, decimal> entregues = ConversaoDeRegistros.Registros<EntregaDeCompraBO>().GroupBy(e => e.IdItemDeOrdemDeCompra).ToDictionary(g => g.Key, g => g.Sum(e => e.Quantidade));
 			return OrdemDeCompraReader.Ordens.Where(o => o.IdFornecedor == idFornecedor && (idEmpresa == null || o.IdEmpresa == idEmpresa) && o.IsAprovada)
 				.SelectMany(o => o.Itens.Select(i => DetalhamentoDeEntregasReader.Converte<ItensDeOrdensDeCompraAVincularDTO.Item>(o, i, entregues.TryGetValue(i.Id, out decimal entregue) ? entregue : 0)))
 				.Where(i => i.SaldoAReceber > 0);
@@ -112,7 +112,7 @@ namespace DataAccess.Reader
 		public DetalhamentoDeEntregasDTO ListaEntregasDeItem(int idItemDeOrdemDeCompra)
 		{
 			OrdemDeCompraBO ordem = OrdemDeCompraReader.Ordens.FirstOrDefault(o => o.Itens.Any(i => i.Id == idItemDeOrdemDeCompra)) ?? throw new Exception("Item da ordem de compra não encontrado!");
-			List<EntregaDeCompraBO> entregas = LeituraDeCompras.Registros<EntregaDeCompraBO>().Where(e => e.IdItemDeOrdemDeCompra == idItemDeOrdemDeCompra).OrderBy(e => e.Data).ToList();
+			List<EntregaDeCompraBO> entregas = ConversaoDeRegistros.Registros<EntregaDeCompraBO>().Where(e => e.IdItemDeOrdemDeCompra == idItemDeOrdemDeCompra).OrderBy(e => e.Data).ToList();
 			DetalhamentoDeEntregasDTO dto = Converte<DetalhamentoDeEntregasDTO>(ordem, ordem.Itens.First(i => i.Id == idItemDeOrdemDeCompra), entregas.Sum(e => e.Quantidade));
 			dto.Entregas = entregas.Select(e => new DetalhamentoDeEntregasDTO.EntregaDTO { Id = e.Id, Data = e.Data, Quantidade = e.Quantidade, Documento = e.Documento }).ToList();
 			return dto;

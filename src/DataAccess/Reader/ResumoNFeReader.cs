@@ -11,16 +11,16 @@ namespace DataAccess.Reader
 {
 	public class ResumoNFeReader
 	{
-		public List<ResumoNFeDTO> ListaResumos(FiltroResumosNFesDTO filtro) => LeituraDeCompras.Registros<ResumoNFeBO>()
+		public List<ResumoNFeDTO> ListaResumos(FiltroResumosNFesDTO filtro) => ConversaoDeRegistros.Registros<ResumoNFeBO>()
 			.Where(r => (string.IsNullOrWhiteSpace(filtro.CnpjCpfDestinatario) || r.CnpjCpfDestinatario.RemoveNonNumericChars() == filtro.CnpjCpfDestinatario.RemoveNonNumericChars())
 				&& (filtro.DataInicial == null || r.DataDeEmissao >= filtro.DataInicial.Value.Date)
 				&& (filtro.DataFinal == null || r.DataDeEmissao < filtro.DataFinal.Value.Date.AddDays(1)))
-			.OrderBy(r => r.DataDeEmissao).ThenBy(r => r.Nsu).Select(r => r.Como<ResumoNFeDTO>()).ToList();
+			.OrderBy(r => r.DataDeEmissao).ThenBy(r => r.Nsu).Select(r => r.ComoDTO<ResumoNFeDTO>()).ToList();
 
 		public ResumoNFeDTO ConsultaResumo(int id)
 		{
 			ResumoNFeBO resumo = WorkingUnit.GetDb().Consulta<ResumoNFeBO>(id);
-			return resumo == null ? throw new Exception("Resumo da NFe não encontrado!") : resumo.Como<ResumoNFeDTO>();
+			return resumo == null ? throw new Exception("Resumo da NFe não encontrado!") : resumo.ComoDTO<ResumoNFeDTO>();
 		}
 	}
 
@@ -30,7 +30,7 @@ namespace DataAccess.Reader
 		public List<string> ListaNsusAusentes(int idEmpresa)
 		{
 			string cnpjCpf = (WorkingUnit.GetDb().Consulta<EmpresaBO>(idEmpresa) ?? throw new Exception("Empresa não encontrada!")).CnpjCpf.RemoveNonNumericChars();
-			List<long> nsus = LeituraDeCompras.Registros<EventoDFeBO>().Where(e => e.CnpjCpfDestinatario.RemoveNonNumericChars() == cnpjCpf).Select(e => e.Nsu.ToLong()).Distinct().OrderBy(n => n).ToList();
+			List<long> nsus = ConversaoDeRegistros.Registros<EventoDFeBO>().Where(e => e.CnpjCpfDestinatario.RemoveNonNumericChars() == cnpjCpf).Select(e => e.Nsu.ToLong()).Distinct().OrderBy(n => n).ToList();
 			HashSet<long> recebidos = new HashSet<long>(nsus);
 			List<string> ausentes = new List<string>();
 			for (long nsu = nsus.FirstOrDefault() + 1; nsu < nsus.LastOrDefault(); nsu++) if (!recebidos.Contains(nsu)) ausentes.Add(nsu.ToString("000000000000000"));
