@@ -230,12 +230,12 @@ namespace NFeDataSetX
 				grupo.SetAttributeValue("nItem", valor);
 			else
 			{
-				XElement elemento = new XElement(ns + nome, valor);
 				Dictionary<string, string> mapa = grupo == infNFe ? gruposDaNota : grupo.Name.LocalName == "det" ? gruposDoItem : null;
 				string letras = new string(chaveDoCampo.Substring(sublinhado + 1).TakeWhile(char.IsLetter).ToArray());
 				if (mapa != null && mapa.TryGetValue(letras, out string nomeDoGrupo)) grupo = Subgrupo(grupo, nomeDoGrupo);
-				grupo.Add(elemento);
-				campos[chaveDoCampo] = elemento;
+				// A field set again in the same group takes the new value.
+				if (campos.TryGetValue(chaveDoCampo, out XElement elemento) && elemento.Parent == grupo) elemento.Value = valor;
+				else grupo.Add(campos[chaveDoCampo] = new XElement(ns + nome, valor));
 			}
 		}
 

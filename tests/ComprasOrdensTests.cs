@@ -189,7 +189,7 @@ namespace BackEnd.Tests
 
 			Assert.Empty(Ok(Post(sessao, "GeraOrdemDeCompra", new { IdMapa = id, IdFornecedor = 12 }))["Itens"]);
 			JToken ordem = Ok(Post(sessao, "GeraOrdemDeCompra", new { IdMapa = id, IdFornecedor = 10 }));
-			Assert.Equal(720m, (decimal)ordem["Itens"].Sum(i => (decimal)i["Quantidade"] * (decimal)i["ValorUnitario"]));
+			Assert.Equal(720m, (decimal)ordem["ValorLiquido"]);
 			Assert.Empty(Servidor.Tabela(Banco, "OrdemDeCompraBO"));
 			Ok(Post(sessao, "SalvaOrdemDeCompra", ordem));
 			Assert.Equal(10, (int)Servidor.Tabela(Banco, "OrdemDeCompraBO").Single()["IdFornecedor"]);

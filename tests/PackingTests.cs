@@ -154,9 +154,11 @@ namespace BackEnd.Tests
 
 			Ok(Post("SalvaPalletsDaProducao", new[] { new { Id = pallet, IdOrdemDeProducao = ordem, Numero = 3, Data = "2024-03-11", IdFichaTecnica = ficha } }));
 			Assert.Equal(3, (int)Get("ConsultaMaiorNumeroDoPallet", "idPackingHouse", "1"));
-			Assert.Equal(5, (int)Get("ConsultaPalletDaProducao", "idPallet", pallet.ToString())["Caixas"]);
+			consultado = Get("ConsultaPalletDaProducao", "idPallet", pallet.ToString());
+			Assert.Equal(5, (int)consultado["Caixas"]);
 
-			Ok(Post("LimpaPalletsDaProducao", new[] { new { Id = pallet, IdOrdemDeProducao = ordem, Numero = 3, Data = "2024-03-11", IdFichaTecnica = ficha } }));
+			// Posted as consulted, boxes included: the pallet still keeps none.
+			Ok(Post("LimpaPalletsDaProducao", new[] { consultado }));
 			Assert.Empty(Postagens("MovimentoDeEstoqueBO", "Pallet de produção packing"));
 			Assert.Empty(Postagens("LancamentoContabilBO", "Pallet de produção packing"));
 			Assert.Empty(Tabela("CaixaDaProducaoPackingBO"));

@@ -81,13 +81,20 @@ namespace BackEnd.Tests
 			Assert.Equal(new[] { 10, 20 }, partidas.Select(p => (int)p["IdContaContabil"]));
 			Assert.Equal(partidas.Sum(p => (decimal)p["Debito"]), partidas.Sum(p => (decimal)p["Credito"]));
 
+			// An edit that drops an installment deletes its receivable and updates the kept one.
+			cte["Cobranca"]["Duplicatas"][1].Remove();
+			cte["Cobranca"]["Duplicatas"][0]["Valor"] = 300m;
+			Post("SalvaCTe", s, cte);
+			JToken receber = Servidor.Tabela(Banco, "ContaAReceberBO").Single(c => ((string)c["Descricao"]).StartsWith("CTe 42 "));
+			Assert.Equal(new[] { contas[0], 300 }, new[] { (int)receber["Id"], (int)(decimal)receber["ValorPrincipal"] });
+
 			Post("RegistraTransmissaoDeCTe", s, new { IdCTe = id, ChaveDeAcesso = "3524" });
 			Post("RegistraAutorizacaoDeUsoDeCTe", s, new { IdCTe = id, ChaveDeAcesso = "3524", NumeroProtocoloAutorizacao = "135", ArquivoXml = "<cteProc/>" });
 			cte = Get("ConsultaCTe", s, "idCTe", id.ToString());
 			Assert.Equal(new[] { "Autorizado", "135" }, new[] { (string)cte["Situacao"], (string)cte["NumeroDoProtocolo"] });
 			Assert.Single(Post("ListaCTesIdentificados", s, new[] { id }));
-			Assert.Equal(new[] { "INCLUSÃO", "INCLUSÃO", "TRANSMISSÃO", "AUTORIZAÇÃO DE USO" }, Auditoria("CTes"));
-			Assert.Equal(4, Auditoria("CONTAS A RECEBER").Length);
+			Assert.Equal(new[] { "INCLUSÃO", "INCLUSÃO", "ALTERAÇÃO", "TRANSMISSÃO", "AUTORIZAÇÃO DE USO" }, Auditoria("CTes"));
+			Assert.Equal(5, Auditoria("CONTAS A RECEBER").Length);
 		}
 
 		[Fact]

@@ -14,18 +14,19 @@ namespace BackEnd.Tests
 		private static readonly XNamespace ns = "http://www.portalfiscal.inf.br/nfe";
 		private static readonly byte[] LogoPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
 
-		/// <summary>Seeds the registrations and saves a two-item note through SalvaNotaFiscalDeSaida.</summary>
-		private static (string sessao, int id) NotaSalva(int diasAtras = 0, int? finalidade = 1, bool ibsCbsLigado = false, bool comIbsCbs = false)
+		/// <summary>Seeds the registrations and saves a two-item note (changed by ajusta) through SalvaNotaFiscalDeSaida.</summary>
+		private static (string sessao, int id) NotaSalva(int diasAtras = 0, int? finalidade = 1, bool ibsCbsLigado = false, bool comIbsCbs = false, Action<JObject> ajusta = null)
 		{
 			Servidor.Semeia(Banco, new Dictionary<string, object[]>
 			{
 				["UsuarioBO"] = new object[] { new { Id = 1, Nome = "ADMIN", Senha = "x", Ativo = true } },
-				["EstadoBO"] = new object[] { new { Id = 35, Sigla = "SP", Nome = "SAO PAULO" } },
-				["MunicipioBO"] = new object[] { new { Id = 1, Nome = "CAMPINAS", CodigoIBGE = "3509502", IdEstado = 35 } },
+				["EstadoBO"] = new object[] { new { Id = 35, Sigla = "SP", Nome = "SAO PAULO" }, new { Id = 33, Sigla = "RJ", Nome = "RIO DE JANEIRO" } },
+				["MunicipioBO"] = new object[] { new { Id = 1, Nome = "CAMPINAS", CodigoIBGE = "3509502", IdEstado = 35 }, new { Id = 2, Nome = "NITEROI", CodigoIBGE = "3303302", IdEstado = 33 } },
 				["PaisBO"] = new object[] { new { Id = 1, Nome = "BRASIL", CodigoRFB = "1058" } },
 				["EmpresaBO"] = new object[] { new { Id = 1, Nome = "FAZENDA BOA VISTA", RazaoSocial = "FAZENDA BOA VISTA LTDA", CnpjCpf = "12.345.678/0001-95", CodigoRegimeTributario = 3, Logotipo = LogoPng } },
 				["InscricaoEstadualBO"] = new object[] { new { Id = 1, IdEmpresa = 1, Numero = "244.123.456.119", IsEmissaoDeNFeHabilitada = true, AmbienteNFe = "Homologação", ModoNFe = "Normal", Endereco = new { Logradouro = "ESTRADA MUNICIPAL", Numero = "500", Bairro = "ZONA RURAL", Cep = "13000-000", IdMunicipio = 1 } } },
-				["ClienteFornecedorBO"] = new object[] { new { Id = 1, Nome = "CEREAIS SA", Juridica = true, Cnpj = "98765432000110", InscricaoEstadual = "ISENTO", Logradouro = "RUA A", Numero = "10", Bairro = "CENTRO", Cep = "13000-001", IdMunicipio = 1, IdPais = 1 } },
+				["ClienteFornecedorBO"] = new object[] { new { Id = 1, Nome = "CEREAIS SA", Juridica = true, Cnpj = "98765432000110", InscricaoEstadual = "ISENTO", Logradouro = "RUA A", Numero = "10", Bairro = "CENTRO", Cep = "13000-001", IdMunicipio = 1, IdPais = 1 },
+					new { Id = 2, Nome = "JOSE DA SILVA", Juridica = false, Cpf = "12345678909", Logradouro = "RUA B", Numero = "20", Bairro = "CENTRO", Cep = "24000-000", IdMunicipio = 2, IdPais = 1 } },
 				["NaturezaDeOperacaoBO"] = new object[] { new { Id = 1, Descricao = "VENDA DE PRODUCAO" } },
 				["UnidadeDeMedidaBO"] = new object[] { new { Id = 1, Abreviatura = "KG" } },
 				["ItemDeEstoqueBO"] = new object[] { new { Id = 1, Nome = "SOJA", CodigoNcm = "12019000", OrigemMercadoria = "0", IdUnidadeDeMedidaTributavel = 1 } },
@@ -41,11 +42,13 @@ namespace BackEnd.Tests
 				IbsCbs = comIbsCbs ? new { IdSituacaoTributaria = 1, IdClasseTributaria = 1, ValorBcIbsCbs = quantidade * 2.5m, AliquotaIbsUf = 0.1m, ValorIbsUf = quantidade * 0.0025m, ValorIbs = quantidade * 0.0025m, AliquotaCbs = 0.9m, ValorCbs = quantidade * 0.0225m } : null
 			};
 			DateTime emissao = DateTime.Now.AddDays(-diasAtras);
-			JObject salva = Servidor.Post("VendasAPIService", "SalvaNotaFiscalDeSaida", sessao, new
+			JObject nota = JObject.FromObject(new
 			{
 				Id = 0, IdEmpresa = 1, IdInscricaoEstadual = 1, IdCliente = 1, IdNaturezaDeOperacao = 1, NumeroNotaFiscal = "1234", SerieNotaFiscal = "1", TipoDeNotaFiscal = 1,
 				Finalidade = finalidade, IsConsumidorFinal = 0, DataDeEmissao = emissao, DataDeSaida = emissao, ModalidadeFrete = 9, Itens = new[] { Item(1000m), Item(400m) }
 			});
+			ajusta?.Invoke(nota);
+			JObject salva = Servidor.Post("VendasAPIService", "SalvaNotaFiscalDeSaida", sessao, nota);
 			Assert.True((bool)salva["IsSucesso"], (string)salva["Mensagem"]);
 			return (sessao, (int)Servidor.Tabela(Banco, "NotaFiscalDeSaidaBO").Single()["Id"]);
 		}
@@ -82,6 +85,23 @@ namespace BackEnd.Tests
 
 			(sessao, id) = NotaSalva(finalidade: null);
 			Assert.Equal("Finalidade não informada!", (string)Post("GeraXmlDeNFeDeSaidaEnvio", sessao, id)["Mensagem"]);
+
+			// Freight, insurance and other expenses of an item are part of the note's value and of what is paid.
+			(sessao, id) = NotaSalva(ajusta: n => { n["Itens"][0]["ValorFrete"] = 80m; n["Itens"][0]["ValorSeguro"] = 15m; n["Itens"][0]["ValorOutrasDespesas"] = 5m; });
+			infNFe = XElement.Parse(Xml(sessao, id)).Element(ns + "infNFe");
+			Assert.Equal("3600.00", (string)infNFe.Element(ns + "total").Element(ns + "vNF"));
+			Assert.Equal("3600.00", (string)infNFe.Element(ns + "pag").Element(ns + "detPag").Element(ns + "vPag"));
+
+			// Interstate sale to a final consumer with a CST 70 item: a field set twice keeps one element, the later value.
+			(sessao, id) = NotaSalva(ajusta: n =>
+			{
+				n["IdCliente"] = 2; n["IsConsumidorFinal"] = 1;
+				n["Itens"][0]["CstIcms"] = "70"; n["Itens"][0]["ModalidadeBcIcmsSt"] = 0; n["Itens"][0]["ValorIcmsUfDestino"] = 7.5m;
+			});
+			infNFe = XElement.Parse(Xml(sessao, id)).Element(ns + "infNFe");
+			Assert.Equal("7.50", (string)infNFe.Element(ns + "total").Elements(ns + "vICMSUFDest").Single());
+			Assert.Single(infNFe.Element(ns + "total").Elements(ns + "vFCPUFDest"));
+			Assert.Single(infNFe.Element(ns + "det").Descendants(ns + "modBC"));
 		}
 
 		[Fact]

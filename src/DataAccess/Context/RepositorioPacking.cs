@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Domain.IRPF;
 using Domain.Packing;
 
@@ -73,15 +74,23 @@ namespace DataAccess.Context
 
 		public List<CaixaDaProducaoPackingBO> ListaCaixasDeEmbaladeira(int idEmbaladeira) => Caixas.Where(c => c.IdEmbaladeira == idEmbaladeira).ToList();
 
-		public void ExcluiCaixasDoPallet(int idPallet) => ListaCaixasDoPallet(idPallet).ForEach(c => Db.Exclui<CaixaDaProducaoPackingBO>(c.Id));
+		/// <summary>Pallets whose boxes the request removed: their detailed save stores no boxes.</summary>
+		private static readonly ConditionalWeakTable<DataContext, HashSet<int>> palletsSemCaixas = new ConditionalWeakTable<DataContext, HashSet<int>>();
+
+		public void ExcluiCaixasDoPallet(int idPallet)
+		{
+			ListaCaixasDoPallet(idPallet).ForEach(c => Db.Exclui<CaixaDaProducaoPackingBO>(c.Id));
+			palletsSemCaixas.GetOrCreateValue(Db).Add(idPallet);
+		}
 
 		public void SalvaPalletDaProducaoCabecalho(PalletDaProducaoPackingBO pallet) => Salva(pallet);
 
 		public void SalvaPalletsDaProducaoCabecalho(IEnumerable<PalletDaProducaoPackingBO> pallets) => Salva(pallets);
 
-		/// <summary>The header and the boxes of the pallet: boxes left out of the list are removed, boxes without an id get new ones.</summary>
+		/// <summary>The header and the boxes of the pallet: boxes left out of the list are removed, boxes without an id get new ones; a pallet whose boxes were removed keeps none.</summary>
 		public void SalvaPalletDaProducaoDetalhado(PalletDaProducaoPackingBO pallet)
 		{
+			if (palletsSemCaixas.TryGetValue(Db, out HashSet<int> esvaziados) && esvaziados.Contains(pallet.Id)) pallet.CaixasDetalhadas.Clear();
 			Salva(pallet);
 			if (pallet.Id == 0) Db.SubmitChanges();
 			List<CaixaDaProducaoPackingBO> novas = pallet.CaixasDetalhadas.Where(c => c.Id == 0).ToList();

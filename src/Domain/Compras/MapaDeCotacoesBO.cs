@@ -29,7 +29,7 @@ namespace Domain.Compras
 				ValorUnitario = c.ValorUnitario,
 				Origens = new List<OrdemDeCompraDTO.OrigemDeItem> { new OrdemDeCompraDTO.OrigemDeItem { IdRequisicao = i.IdRequisicao, IdItemDeRequisicao = i.IdItemDeRequisicao, QuantidadeRequisitada = i.Quantidade } }
 			}).ToList();
-			return new OrdemDeCompraDTO { IdEmpresa = IdEmpresa, Data = DateTime.Today, IdFornecedor = idFornecedor, NomeDoFornecedor = fornecedor.NomeDoFornecedor, Observacoes = Identificador.Dados, Itens = itens };
+			return new OrdemDeCompraDTO { IdEmpresa = IdEmpresa, Data = DateTime.Today, IdFornecedor = idFornecedor, NomeDoFornecedor = fornecedor.NomeDoFornecedor, Observacoes = Identificador.Dados, Itens = itens, ValorLiquido = itens.Sum(i => i.Quantidade * i.ValorUnitario) };
 		}
 
 		public class Fornecedor

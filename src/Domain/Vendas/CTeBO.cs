@@ -91,7 +91,13 @@ namespace Domain.Vendas
 			public int IdContaAReceber { get; set; }
 		}
 
-		public void Atualiza(CTeDTO dto) => Copia(dto);
+		/// <summary>Takes the DTO; the receivables of installments the edit drops are deleted with them.</summary>
+		public void Atualiza(CTeDTO dto)
+		{
+			List<int> contasAnteriores = Cobranca.Duplicatas.Where(d => d.IdContaAReceber > 0).Select(d => d.IdContaAReceber).ToList();
+			Copia(dto);
+			RepositorioAtual.ContasAReceber.Exclui(contasAnteriores.Except(Cobranca.Duplicatas.Select(d => d.IdContaAReceber)));
+		}
 
 		public void RegistraTransmissao(string chaveDeAcesso)
 		{

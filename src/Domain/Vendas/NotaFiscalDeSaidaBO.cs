@@ -69,7 +69,7 @@ namespace Domain.Vendas
 			public decimal ValorDesconto { get; set; }
 			public int? IdLocalDeArmazenagem { get; set; }
 			public int? IdLavouraDeOrigem { get; set; }
-			public decimal ValorLiquido => ValorTotal - ValorDesconto;
+			public decimal ValorLiquido => ValorTotal - ValorDesconto + ValorFrete + ValorSeguro + ValorOutrasDespesas + ValorIpi;
 			[JsonIgnore] public ItemDeEstoqueBO ItemDeEstoque => new Repositorio().ItensDeEstoque.Consulta(IdItemDeEstoque);
 		}
 
