@@ -94,6 +94,9 @@ namespace BackEnd.Tests
 			Assert.Equal(1, (int)evento["IdNota"]);
 			Assert.Equal("790700", (string)evento["TipoDeEvento"]);
 			Assert.Empty(Servidor.Tabela(Banco, "ResumoNFeBO"));
+			// The same batch again stores no second DF-e event.
+			Ok(Post("SalvaResumosDeDFes", sessao, new { MaxNSU = 2, Resumos = new[] { Resumo(1, 90, evento: "790700"), Resumo(2, 91, evento: "790700") } }));
+			Assert.Equal(2, Servidor.Tabela(Banco, "EventoDFeBO").Count);
 		}
 
 		[Fact]

@@ -124,6 +124,8 @@ namespace BackEnd.Tests
 		[Fact]
 		public void OrdemAprovadaPorUsuarioEEncerrada()
 		{
+			// A withdrawal the user recorded on the order is no approval.
+			Ok(Post("SalvaRetiradaDeInsumo", new { IdOrdem = 1, Data = "2024-03-05", IdLocalDeArmazenagem = 1, IdItemDeEstoque = 1, Quantidade = 20m }));
 			Ok(Post("AprovaOrdemDeServico", new { IdOrdem = 1 }));
 			Falha(Post("AprovaOrdemDeServico", new { IdOrdem = 1 }), "Um usuário só pode aprovar cada OS uma única vez!");
 			Ok(Post("AprovaOrdemDeServico", new { IdOrdem = 1 }, Servidor.NovaSessao(Banco, 2, "JOAO")));

@@ -93,15 +93,19 @@ namespace BackEnd.Tests
 			Assert.Equal("3600.00", (string)infNFe.Element(ns + "pag").Element(ns + "detPag").Element(ns + "vPag"));
 
 			// Interstate sale to a final consumer with a CST 70 item: a field set twice keeps one element, the later value.
+			// The base reductions of the CST 70 and CST 60 items are shares of the item totals (2500 -> 1750, 1000 -> 800).
 			(sessao, id) = NotaSalva(ajusta: n =>
 			{
 				n["IdCliente"] = 2; n["IsConsumidorFinal"] = 1;
-				n["Itens"][0]["CstIcms"] = "70"; n["Itens"][0]["ModalidadeBcIcmsSt"] = 0; n["Itens"][0]["ValorIcmsUfDestino"] = 7.5m;
+				n["Itens"][0]["CstIcms"] = "70"; n["Itens"][0]["ModalidadeBcIcmsSt"] = 0; n["Itens"][0]["ValorIcmsUfDestino"] = 7.5m; n["Itens"][0]["ValorBcIcms"] = 1750m;
+				n["Itens"][1]["CstIcms"] = "60"; n["Itens"][1]["ValorBcIcms"] = 800m;
 			});
 			infNFe = XElement.Parse(Xml(sessao, id)).Element(ns + "infNFe");
 			Assert.Equal("7.50", (string)infNFe.Element(ns + "total").Elements(ns + "vICMSUFDest").Single());
 			Assert.Single(infNFe.Element(ns + "total").Elements(ns + "vFCPUFDest"));
 			Assert.Single(infNFe.Element(ns + "det").Descendants(ns + "modBC"));
+			Assert.Equal("30.00", (string)infNFe.Element(ns + "det").Descendants(ns + "pRedBC").Single());
+			Assert.Equal("20.00", (string)infNFe.Elements(ns + "det").Last().Descendants(ns + "pRedBCEfet").Single());
 		}
 
 		[Fact]

@@ -112,7 +112,7 @@ namespace GerenteRuralDataServices.localServices
             NFe.ImprimirVolume = true;
             NFe.ImprimirDuplicata = false;
 
-            NFeDataSet.DicionarioXML = NFe.DiretorioTemplates + @"Conversor\NFeDataSets.xml";
+            NFeDataSet.DicionarioXML = NFe.DiretorioTemplates + @"\Conversor\NFeDataSets.xml";
 
             // The CSRT is set only when the state has one for the current environment; otherwise
             // it stays unset.
@@ -732,8 +732,8 @@ namespace GerenteRuralDataServices.localServices
         private string salvaLogotipo(byte[] logotipo)
         {
             if (logotipo == null) return null;
-            MemoryStream memoryStream = new MemoryStream(logotipo);
-            Image drawingImage = Image.FromStream(memoryStream);
+            using MemoryStream memoryStream = new MemoryStream(logotipo);
+            using Image drawingImage = Image.FromStream(memoryStream);
             string pathToSave = Path.GetTempPath();
             // The four-character extension of the random name is dropped and ".png" is added.
             string newFileName = $"{Path.GetRandomFileName().RemoveRight(4)}.png";
@@ -994,7 +994,7 @@ namespace GerenteRuralDataServices.localServices
                     NFeDataSet.SetCampo("vICMS_N17=" + item.ValorIcmsDevido.ToString("0.00").Replace(",", "."));
                     break;
                 case "02":
-                    decimal aliquotaAdRem = item.ItemDeEstoque?.InfoCombustivel.AliquotaIcmsAdRem ?? decimal.Zero;
+                    decimal aliquotaAdRem = item.ItemDeEstoque?.InfoCombustivel?.AliquotaIcmsAdRem ?? decimal.Zero;
                     decimal valorIcmsMonofasico = decimal.Round(item.QuantidadeTributavel * aliquotaAdRem, 2);
                     NFeDataSet.SetCampo("qBCMono_N37a=" + item.QuantidadeTributavel.ToString("0.00").Replace(",", "."));
                     NFeDataSet.SetCampo("adRemICMS_N38=" + aliquotaAdRem.ToString("0.0000").Replace(",", "."));
@@ -1066,9 +1066,9 @@ namespace GerenteRuralDataServices.localServices
                 case "60":
                     diferencaDaBase = item.ValorTotal - item.ValorBcIcms;
                     // The effective reduction is the share of the total above the base, rounded to
-                    // 2 places. Example: total 1000.00 and base 800.00 give 200/800*100 = 25.00. A
-                    // zero base gives 0.
-                    percentualDeReducao = item.ValorBcIcms == decimal.Zero ? decimal.Zero : decimal.Round(diferencaDaBase / item.ValorBcIcms * new decimal(100), 2);
+                    // 2 places. Example: total 1000.00 and base 800.00 give 200/1000*100 = 20.00. A
+                    // zero total gives 0.
+                    percentualDeReducao = item.ValorTotal == decimal.Zero ? decimal.Zero : decimal.Round(diferencaDaBase / item.ValorTotal * new decimal(100), 2);
                     NFeDataSet.SetCampo("vBCSTRet_N26=" + item.ValorBcIcmsSt.ToString("0.00").Replace(",", "."));
                     NFeDataSet.SetCampo("pST_N26a=" + item.AliquotaIcmsSt.ToString("0.00").Replace(",", "."));
                     NFeDataSet.SetCampo("vICMSSubstituto_N26b=0.00");
@@ -1087,9 +1087,9 @@ namespace GerenteRuralDataServices.localServices
                     break;
                 case "70":
                     diferencaDaBase = item.ValorTotal - item.ValorBcIcms;
-                    // This rounds to a whole number. Example: total 1000.00 and base 700.00 give
-                    // 42.857..., which becomes 43, written as "43.00".
-                    percentualDeReducao = item.ValorBcIcms == decimal.Zero ? decimal.Zero : decimal.Round(diferencaDaBase / item.ValorBcIcms * new decimal(100));
+                    // The reduction is the share of the total above the base, rounded to 2 places.
+                    // Example: total 1000.00 and base 700.00 give 30.00.
+                    percentualDeReducao = item.ValorTotal == decimal.Zero ? decimal.Zero : decimal.Round(diferencaDaBase / item.ValorTotal * new decimal(100), 2);
                     if (item.ModalidadeBcIcms != null) NFeDataSet.SetCampo("modBC_N13=" + item.ModalidadeBcIcms);
                     NFeDataSet.SetCampo("modBC_N13=" + item.ModalidadeBcIcms);
                     NFeDataSet.SetCampo("pRedBC_N14=" + percentualDeReducao.ToString("0.00").Replace(",", "."));
@@ -1221,12 +1221,12 @@ namespace GerenteRuralDataServices.localServices
                     NFeDataSet.SetCampo("vPIS_Q09=" + item.ValorPis.ToString("0.00").Replace(",", "."));
                     break;
                 case "03":
-                    // The per-unit PIS rate is rounded to 4 places but printed with 2. Example:
-                    // 10.00 over 3 units is 3.3333, printed "3.33". Zero quantity gives 0.
+                    // The per-unit PIS rate is rounded to 4 places and printed with up to 4. Example:
+                    // 10.00 over 3 units is printed "3.3333". Zero quantity gives 0.
                     decimal vAliqProdPis = item.Quantidade == decimal.Zero ? decimal.Zero : decimal.Round(item.ValorPis / item.Quantidade, 4);
                     NFeDataSet.SetCampo("CST_Q06=" + item.CstPis);
                     NFeDataSet.SetCampo("qBCProd_Q10=" + item.Quantidade.ToString("0.####").Replace(",", "."));
-                    NFeDataSet.SetCampo("vAliqProd_Q11=" + vAliqProdPis.ToString("0.00").Replace(",", "."));
+                    NFeDataSet.SetCampo("vAliqProd_Q11=" + vAliqProdPis.ToString("0.####").Replace(",", "."));
                     NFeDataSet.SetCampo("vPIS_Q09=" + item.ValorPis.ToString("0.00").Replace(",", "."));
                     break;
                 case "04":
@@ -1269,8 +1269,8 @@ namespace GerenteRuralDataServices.localServices
                     NFeDataSet.SetCampo("vCOFINS_S11=" + item.ValorCofins.ToString("0.00").Replace(",", "."));
                     break;
                 case "03":
-                    // Same per-unit rate as PIS, but printed with up to 4 decimals, so 10.00 over
-                    // 3 units is printed "3.3333".
+                    // Same per-unit rate as PIS, printed with up to 4 decimals, so 10.00 over 3
+                    // units is printed "3.3333".
                     decimal vAliqProdCofins = item.Quantidade == decimal.Zero ? decimal.Zero : decimal.Round(item.ValorCofins / item.Quantidade, 4);
                     NFeDataSet.SetCampo("CST_S06=" + item.CstCofins);
                     NFeDataSet.SetCampo("qBCProd_S09=" + item.Quantidade.ToString("0.####").Replace(",", "."));

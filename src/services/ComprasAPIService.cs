@@ -541,6 +541,8 @@ namespace GerenteRuralDataServices.services
             }
             catch (Exception ex)
             {
+                WorkingUnit.RollbackTransaction();
+
                 return new ApiResponseDTO
                 {
                     IsSucesso = false,
@@ -1761,9 +1763,8 @@ namespace GerenteRuralDataServices.services
                 {
                     List<EventoDFeBO> novosEventos = new List<EventoDFeBO>();
 
-                    // The existing-event lookup uses only NSUs from the non-export entries, while
-                    // the loop below walks every entry in the request.
-                    List<string> nsus = resumosANovo.Select(r => r.Nsu).Distinct().ToList();
+                    // The existing-event lookup uses the NSUs of every entry the loop below walks.
+                    List<string> nsus = dto.Resumos.Select(r => r.Nsu).Distinct().ToList();
 
                     // All entries are taken to belong to the same recipient, so the first one's
                     // CNPJ/CPF scopes the event lookup.
@@ -1923,7 +1924,7 @@ namespace GerenteRuralDataServices.services
                 // The envelope bytes are read as a zip archive with one NFe XML per entry.
                 MemoryStream ms = new MemoryStream(envelopeDTO.DadosAsByteArray);
 
-                ZipArchive zipArchive = new ZipArchive(ms, ZipArchiveMode.Read, false);
+                using (ZipArchive zipArchive = new ZipArchive(ms, ZipArchiveMode.Read, false))
                 {
                     Dictionary<string, TNFeInfNFe> xmlsPorChave = new Dictionary<string, TNFeInfNFe>();
                     Dictionary<string, string> arquivosPorChave = new Dictionary<string, string>();
@@ -1931,7 +1932,7 @@ namespace GerenteRuralDataServices.services
                     foreach (ZipArchiveEntry zipEntry in zipArchive.Entries)
                     {
                         Stream s = zipEntry.Open();
-                        StreamReader arquivoXmlReader = new StreamReader(s, Encoding.UTF8, true);
+                        using StreamReader arquivoXmlReader = new StreamReader(s, Encoding.UTF8, true);
                         // The UTF-8 XML declaration is removed before deserializing. Only this
                         // exact declaration text is stripped.
                         string xml = arquivoXmlReader.ReadToEnd().Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "");
@@ -2801,6 +2802,7 @@ namespace GerenteRuralDataServices.services
             try
             {
                 WorkingUnit.Init(sessionId);
+                WorkingUnit.StartTransaction();
 
                 Repositorio repositorio = new Repositorio();
 
@@ -2857,6 +2859,7 @@ namespace GerenteRuralDataServices.services
             try
             {
                 WorkingUnit.Init(sessionId);
+                WorkingUnit.StartTransaction();
 
                 Repositorio repositorio = new Repositorio();
 

@@ -757,7 +757,7 @@ namespace GerenteRuralDataServices.services
 
                 var transacoes = r.TransacoesRealizadas.ListaTransacoes("ORDENS DE SERVIÇO", ordemAprovada.IdOrdem);
 
-                if (transacoes.Any(t => String.Equals(t.NomeDoUsuario, usuario.Nome)))
+                if (transacoes.Any(t => t.Operacao == "APROVAÇÃO" && String.Equals(t.NomeDoUsuario, usuario.Nome)))
                     throw new Exception("Um usuário só pode aprovar cada OS uma única vez!");
 
                 ordem.NumeroDeAprovacoes += 1;

@@ -918,6 +918,7 @@ namespace GerenteRuralDataServices.services
             }
             catch (Exception ex)
             {
+                WorkingUnit.RollbackTransaction();
                 return new ApiResponseDTO { IsSucesso = false, Mensagem = ex.Message };
             }
             finally

@@ -585,6 +585,7 @@ namespace GerenteRuralDataServices.services
 			try
 			{
 				WorkingUnit.Init(sessionId);
+				WorkingUnit.StartTransaction();
 
 				Repositorio repositorio = new Repositorio();
 				RetornoSefazDTO retornoSefaz = new RetornoSefazDTO();
@@ -683,6 +684,7 @@ namespace GerenteRuralDataServices.services
 			}
 			catch (Exception ex)
 			{
+				WorkingUnit.RollbackTransaction();
 				return new ApiResponseDTO { IsSucesso = false, Mensagem = ex.Message };
 			}
 			finally { WorkingUnit.FinalizeWork(); }
