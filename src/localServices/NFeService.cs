@@ -80,8 +80,7 @@ namespace GerenteRuralDataServices.localServices
         public void InicializaComponente(EmpresaBO empresa, InscricaoEstadualBO inscricaoEstadual)
         {
             NFe.ConfigurarSoftwareHouse("<CNPJ_SOFTWARE_HOUSE>", "<TOKEN_SOFTWARE_HOUSE>");
-            // Production maps to 1 and everything else to 2.
-            NFe.Ambiente = (NFeX.Ambiente)(inscricaoEstadual.IsAmbienteNFeProducao ? 1 : 2);
+            NFe.Ambiente = inscricaoEstadual.IsAmbienteNFeProducao ? NFeX.Ambiente.akProducao : NFeX.Ambiente.akHomologacao;
             NFe.ModoOperacao = selecionaModoOperacao(inscricaoEstadual.ModoNFe, inscricaoEstadual.Endereco.Municipio.Estado.Sigla);
             NFe.AnexarDanfePDF = true;
             NFe.ArquivoServidoresHom = $"{CaminhoBaseArquivosNFe}\\nfeServidoresHom.ini";
@@ -180,7 +179,7 @@ namespace GerenteRuralDataServices.localServices
 
             // Every mode other than normal is contingency, which requires the moment the issuer
             // entered contingency.
-            if ((int)NFe.ModoOperacao != 0)
+            if (NFe.ModoOperacao != NFeX.ModoOperacaoNFe.moNormal)
             {
                 if (nota.InscricaoEstadual.DataEHoraContingencia == null) throw new Exception("Data e hora da entrada em contingência não informada!");
                 NFeDataSet.SetCampo($"dhCont_B28={nota.InscricaoEstadual.DataEHoraContingencia.Value:yyyy-MM-dd'T'HH:mm:ss}{UtcOffset}");
@@ -322,12 +321,12 @@ namespace GerenteRuralDataServices.localServices
             // The items picked here are those whose ICMS CST equals TributacaoMonofasica02's code.
             // Quantities are summed raw, and each item's value is rounded to 2 places before being
             // summed.
-            List<NotaFiscalDeSaidaBO.Item> itensMonofasicosDiferenciadosCst61 = nota.Itens.Where(i => i.CstIcms == CstIcmsVO.TributacaoMonofasica02.Codigo).ToList();
-            if (itensMonofasicosDiferenciadosCst61.Any())
+            List<NotaFiscalDeSaidaBO.Item> itensMonofasicosCst02 = nota.Itens.Where(i => i.CstIcms == CstIcmsVO.TributacaoMonofasica02.Codigo).ToList();
+            if (itensMonofasicosCst02.Any())
             {
                 decimal somaTotalQBcMonofasicoDif = decimal.Zero;
                 decimal somaTotalValorIcmsPorUnidadeDif = decimal.Zero;
-                foreach (NotaFiscalDeSaidaBO.Item item in itensMonofasicosDiferenciadosCst61)
+                foreach (NotaFiscalDeSaidaBO.Item item in itensMonofasicosCst02)
                 {
                     decimal qBcMonofasicoDif = item.QuantidadeTributavel;
                     decimal aliqAdRemICMS = item.ItemDeEstoque?.InfoCombustivel?.AliquotaIcmsAdRem ?? decimal.Zero;
@@ -345,12 +344,12 @@ namespace GerenteRuralDataServices.localServices
 
             // The items picked here are those whose CST equals TributacaoMonofasica61's code, and
             // they are added up the same way as the block above.
-            List<NotaFiscalDeSaidaBO.Item> itensMonofasicosRetidosCst65 = nota.Itens.Where(i => i.CstIcms == CstIcmsVO.TributacaoMonofasica61.Codigo).ToList();
-            if (itensMonofasicosRetidosCst65.Any())
+            List<NotaFiscalDeSaidaBO.Item> itensMonofasicosRetidosCst61 = nota.Itens.Where(i => i.CstIcms == CstIcmsVO.TributacaoMonofasica61.Codigo).ToList();
+            if (itensMonofasicosRetidosCst61.Any())
             {
                 decimal qBCMonofasicoRetido = decimal.Zero;
                 decimal valorICMSMonofasicoRetido = decimal.Zero;
-                foreach (NotaFiscalDeSaidaBO.Item item in itensMonofasicosRetidosCst65)
+                foreach (NotaFiscalDeSaidaBO.Item item in itensMonofasicosRetidosCst61)
                 {
                     decimal qBCMonofasicoRetidoItem = item.QuantidadeTributavel;
                     decimal aliq_adIcmsRet = item.ItemDeEstoque?.InfoCombustivel?.AliquotaIcmsAdRem ?? decimal.Zero;
@@ -383,7 +382,7 @@ namespace GerenteRuralDataServices.localServices
             // operation total, so 1000.00 gives 85.00.
             if (nota.Cliente.Municipio.Estado.Sigla != nota.InscricaoEstadual.Endereco.Municipio.Estado.Sigla && nota.Cliente.IsNaoContribuinteInscricaoEstadual && nota.IsConsumidorFinal.HasValue && nota.IsConsumidorFinal.Value == 1)
             {
-                decimal fcpUFDest = 8.5m / new decimal(100);
+                decimal fcpUFDest = 8.5m / 100;
                 decimal calculoIcmsUfDestino = totalOperacao * fcpUFDest;
 
                 NFeDataSet.SetCampo("vFCPUFDest_W04c=0.00");
@@ -559,9 +558,7 @@ namespace GerenteRuralDataServices.localServices
 
             #region Transportador / Volumes transportados
 
-            int? modalidadeFrete = nota.ModalidadeFrete;
-
-            if (!modalidadeFrete.HasValue) throw new Exception("Modalidade de transporte não informada!");
+            if (!nota.ModalidadeFrete.HasValue) throw new Exception("Modalidade de transporte não informada!");
             NFeDataSet.SetCampo($"modFrete_X02={nota.ModalidadeFrete.Value}");
 
             // Carrier and vehicle data are only written when transport occurs.
@@ -712,9 +709,9 @@ namespace GerenteRuralDataServices.localServices
         private NFeX.ModoOperacaoNFe selecionaModoOperacao(string modoNFe, string siglaDoEstadoEmissor)
         {
             if (modoNFe == "Normal") return NFeX.ModoOperacaoNFe.moNormal;
-            // Any mode other than "Normal" is contingency: 1 for states in estadosSvcNacional and
-            // 2 for the rest.
-            return (NFeX.ModoOperacaoNFe)(estadosSvcNacional.Contains(siglaDoEstadoEmissor) ? 1 : 2);
+            // Any mode other than "Normal" is contingency: SVC-AN for states in estadosSvcNacional
+            // and SVC-RS for the rest.
+            return estadosSvcNacional.Contains(siglaDoEstadoEmissor) ? NFeX.ModoOperacaoNFe.moSVCAN : NFeX.ModoOperacaoNFe.moSVCRS;
         }
 
         private int selecionaTipoDeEmissao(NFeX.ModoOperacaoNFe modoDeOperacao)
@@ -1068,7 +1065,7 @@ namespace GerenteRuralDataServices.localServices
                     // The effective reduction is the share of the total above the base, rounded to
                     // 2 places. Example: total 1000.00 and base 800.00 give 200/1000*100 = 20.00. A
                     // zero total gives 0.
-                    percentualDeReducao = item.ValorTotal == decimal.Zero ? decimal.Zero : decimal.Round(diferencaDaBase / item.ValorTotal * new decimal(100), 2);
+                    percentualDeReducao = item.ValorTotal == decimal.Zero ? decimal.Zero : decimal.Round(diferencaDaBase / item.ValorTotal * 100, 2);
                     NFeDataSet.SetCampo("vBCSTRet_N26=" + item.ValorBcIcmsSt.ToString("0.00").Replace(",", "."));
                     NFeDataSet.SetCampo("pST_N26a=" + item.AliquotaIcmsSt.ToString("0.00").Replace(",", "."));
                     NFeDataSet.SetCampo("vICMSSubstituto_N26b=0.00");
@@ -1089,7 +1086,7 @@ namespace GerenteRuralDataServices.localServices
                     diferencaDaBase = item.ValorTotal - item.ValorBcIcms;
                     // The reduction is the share of the total above the base, rounded to 2 places.
                     // Example: total 1000.00 and base 700.00 give 30.00.
-                    percentualDeReducao = item.ValorTotal == decimal.Zero ? decimal.Zero : decimal.Round(diferencaDaBase / item.ValorTotal * new decimal(100), 2);
+                    percentualDeReducao = item.ValorTotal == decimal.Zero ? decimal.Zero : decimal.Round(diferencaDaBase / item.ValorTotal * 100, 2);
                     if (item.ModalidadeBcIcms != null) NFeDataSet.SetCampo("modBC_N13=" + item.ModalidadeBcIcms);
                     NFeDataSet.SetCampo("modBC_N13=" + item.ModalidadeBcIcms);
                     NFeDataSet.SetCampo("pRedBC_N14=" + percentualDeReducao.ToString("0.00").Replace(",", "."));
@@ -1391,9 +1388,9 @@ namespace GerenteRuralDataServices.localServices
                     if (item.IbsCbs.ClasseTributariaRegular != null) {
                         // The regular CST and class are looked up again in the repository by id,
                         // and a null reference writes an empty value.
-                        SituacaoTributariaBO LSTReg = item.IbsCbs.SituacaoTributariaRegular == null ? null : repositorio.SituacoesTributarias.ConsultaSituacaoTributaria(item.IbsCbs.SituacaoTributariaRegular.Id);
+                        SituacaoTributariaBO cstReg = item.IbsCbs.SituacaoTributariaRegular == null ? null : repositorio.SituacoesTributarias.ConsultaSituacaoTributaria(item.IbsCbs.SituacaoTributariaRegular.Id);
                         ClasseTributariaBO cClassTribReg = item.IbsCbs.ClasseTributariaRegular == null ? null : repositorio.ClassesTributarias.ConsultaClasseTributaria(item.IbsCbs.ClasseTributariaRegular.Id);
-                        NFeDataSet.SetCampo("CSTReg_UB69=" + LSTReg?.Cst);
+                        NFeDataSet.SetCampo("CSTReg_UB69=" + cstReg?.Cst);
                         NFeDataSet.SetCampo("cClassTribReg_UB70=" + cClassTribReg?.Codigo);
                         NFeDataSet.SetCampo("pAliqEfetRegIBSUF_UB71=" + item.IbsCbs.AliquotaRegularIbsUf.Value.ToString("0.00").Replace(",", "."));
                         NFeDataSet.SetCampo("vTribRegIBSUF_UB72=" + item.IbsCbs.ValorRegularIbsUf.Value.ToString("0.00").Replace(",", "."));
