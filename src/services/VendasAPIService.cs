@@ -349,15 +349,15 @@ namespace GerenteRuralDataServices.services
 						// removed by an earlier installment of this request also fails here, so
 						// two installments that both remove the same forecast abort the save.
 						if (!dicionarioDeContas.ContainsKey(duplicata.IdPrevisao.Value)) throw new Exception(string.Format("Previsão {0} não encontrada!", duplicata.IdPrevisao.Value));
-						ContaAReceberBO previsaoBefore = dicionarioDeContas[duplicata.IdPrevisao.Value];
+						ContaAReceberBO previsao = dicionarioDeContas[duplicata.IdPrevisao.Value];
 						// A forecast that has already become a receivable document ("Titulo") can
 						// no longer be settled from an invoice.
-						if (previsaoBefore.Tipo == "Titulo") throw new Exception(string.Format("A previsão {0} não poderá ser baixada por já foi convertida em título!", duplicata.IdPrevisao.Value));
+						if (previsao.Tipo == "Titulo") throw new Exception(string.Format("A previsão {0} não poderá ser baixada por já foi convertida em título!", duplicata.IdPrevisao.Value));
 
 						// "Excluir" removes the forecast outright, whatever its remaining value.
 						if (duplicata.FormaDeBaixaDaPrevisao == "Excluir")
 						{
-							idsDasPrevisoesIndicadasParaBaixa.Add(previsaoBefore.Id);
+							idsDasPrevisoesIndicadasParaBaixa.Add(previsao.Id);
 							dicionarioDeContas.Remove(duplicata.IdPrevisao.Value);
 						}
 						else if (duplicata.FormaDeBaixaDaPrevisao == "Atualizar o valor")
@@ -366,11 +366,11 @@ namespace GerenteRuralDataServices.services
 							// example, a forecast of 10000 with an installment of 4000 is kept at
 							// 6000. An installment of 12000 brings it to -2000, so the forecast is
 							// removed instead of saved with a negative value.
-							previsaoBefore.ValorPrincipal -= duplicata.Valor;
+							previsao.ValorPrincipal -= duplicata.Valor;
 
-							if (previsaoBefore.ValorPrincipal <= 0)
+							if (previsao.ValorPrincipal <= 0)
 							{
-								idsDasPrevisoesIndicadasParaBaixa.Add(previsaoBefore.Id);
+								idsDasPrevisoesIndicadasParaBaixa.Add(previsao.Id);
 								dicionarioDeContas.Remove(duplicata.IdPrevisao.Value);
 							}
 						}
@@ -663,8 +663,8 @@ namespace GerenteRuralDataServices.services
 					default:
 						// Every other protocol status is recorded as a rejection, with no XML or
 						// access key, so the note can be corrected and sent again.
-						NotaFiscalDeSaidaDTO.EventoDTO eventoNFe2 = new NotaFiscalDeSaidaDTO.EventoDTO { CodigoSituacao = protocolo.infProt.cStat, DataEHora = DateTime.Now, IdNota = notaFiscal.Id, NomeEvento = protocolo.infProt.xMotivo, NumeroProtocolo = protocolo.infProt.nProt };
-						notaFiscal.RegistraRejeicaoDeNFe(eventoNFe2);
+						NotaFiscalDeSaidaDTO.EventoDTO eventoDeRejeicao = new NotaFiscalDeSaidaDTO.EventoDTO { CodigoSituacao = protocolo.infProt.cStat, DataEHora = DateTime.Now, IdNota = notaFiscal.Id, NomeEvento = protocolo.infProt.xMotivo, NumeroProtocolo = protocolo.infProt.nProt };
+						notaFiscal.RegistraRejeicaoDeNFe(eventoDeRejeicao);
 						repositorio.NotasFiscaisDeSaida.Salva(notaFiscal);
 						repositorio.SubmitChanges();
 
@@ -751,14 +751,14 @@ namespace GerenteRuralDataServices.services
 				if (notaFiscal.SituacaoNFe == null) throw new Exception("Operação não permitida para nota não transmitida!");
 				if (!new List<string> { "Autorizada", "Cancelada" }.Contains(notaFiscal.SituacaoNFe)) throw new Exception("Operação não permitida para esta nota!");
 
-				string danfe = new NotaFiscalDeSaidaReader().ConsultaArquivoXml(notaFiscal.Id);
-				if (danfe == null) throw new Exception("Arquivo xml da nota fiscal não encontrado!");
+				string arquivoXmlDaNota = new NotaFiscalDeSaidaReader().ConsultaArquivoXml(notaFiscal.Id);
+				if (arquivoXmlDaNota == null) throw new Exception("Arquivo xml da nota fiscal não encontrado!");
 
 				NFeService service = new NFeService(repositorio);
 				service.InicializaComponente(notaFiscal.Empresa, notaFiscal.InscricaoEstadual);
 				service.CarregaNota(notaFiscal, null);
 
-				byte[] bytes = service.GeraDanfe(danfe, notaFiscal.Empresa.Logotipo);
+				byte[] bytes = service.GeraDanfe(arquivoXmlDaNota, notaFiscal.Empresa.Logotipo);
 
 				return new ApiResponseDTO { IsSucesso = true, DadosAsByteArray = bytes };
 			}
@@ -1101,14 +1101,14 @@ namespace GerenteRuralDataServices.services
 				repositorio.SubmitChanges();
 
 				// Identificador do MDFe
-				IdentificadorDTO cTeIdentificadorDTO = mDFe.Identificador;
+				IdentificadorDTO mDFeIdentificadorDTO = mDFe.Identificador;
 				// The client receives the manifest number in Dados together with the identifier.
-				cTeIdentificadorDTO.Dados = mDFe.NumeroDoManifesto;
+				mDFeIdentificadorDTO.Dados = mDFe.NumeroDoManifesto;
 
 				new TransacaoRealizadaService().Salva(sessionId, "MDFes", dto.Id == 0 ? "INCLUSÃO" : "ALTERAÇÃO", mDFe.Id);
 				WorkingUnit.CommitTransaction();
 
-				return new ApiResponseDTO { IsSucesso = true, Dados = JsonConvert.SerializeObject(cTeIdentificadorDTO) };
+				return new ApiResponseDTO { IsSucesso = true, Dados = JsonConvert.SerializeObject(mDFeIdentificadorDTO) };
 			}
 			catch (Exception ex)
 			{
