@@ -1032,13 +1032,7 @@ namespace GerenteRuralDataServices.services
             {
                 WorkingUnit.Init(sessionId);
 
-                int flIdFornecedor = idFornecedor.ToInt();
-
-                int? flIdItemDeEstoque = idItemDeEstoque.ToNulableInt();
-
-                int? flIdEmpresa = idEmpresa.ToNulableInt();
-
-                ItensDeOrdensDeCompraAVincularDTO dto = new ItensDeOrdensDeCompraAVincularReader().Lista(flIdFornecedor, flIdItemDeEstoque, flIdEmpresa);
+                ItensDeOrdensDeCompraAVincularDTO dto = new ItensDeOrdensDeCompraAVincularReader().Lista(idFornecedor.ToInt(), idItemDeEstoque.ToNulableInt(), idEmpresa.ToNulableInt());
 
                 return new ApiResponseDTO
                 {
@@ -1408,13 +1402,13 @@ namespace GerenteRuralDataServices.services
                 TransacaoRealizadaBO transacao = repositorio.TransacoesRealizadas.ConsultaUltimaTransacao("RESUMOS DE NFes", "INCLUSÃO");
 
                 // The minimum gap between downloads is hours 0, minutes 0, seconds 16.
-                TimeSpan invervaloMinimoEntreDownloads = new TimeSpan(0, 0, 16);
+                TimeSpan intervaloMinimoEntreDownloads = new TimeSpan(0, 0, 16);
 
                 // Downloads are allowed when no "RESUMOS DE NFes" / "INCLUSÃO" transaction exists
                 // yet, or when the last one is more than 16 seconds old. For example, a last
                 // inclusion at 10:00:00 allows a new download from 10:00:17, but not at 10:00:10.
                 bool isAutorizado = transacao == null ||
-                                    (DateTime.Now - transacao.DataEHora) > invervaloMinimoEntreDownloads;
+                                    (DateTime.Now - transacao.DataEHora) > intervaloMinimoEntreDownloads;
 
                 // Nothing is written here. The transaction only wraps the read of the last audit
                 // entry.
@@ -1582,13 +1576,13 @@ namespace GerenteRuralDataServices.services
 
                 string content = reader.ReadToEnd();
 
-                List<string> paramsM1 = JsonConvert.DeserializeObject<List<string>>(content);
+                List<string> parametros = JsonConvert.DeserializeObject<List<string>>(content);
 
                 // The body must be a JSON array with at least two strings: the CNPJ/CPF first and
                 // the NSU second. A shorter array throws and yields the error response.
-                string cnpjCpfDoDestinatario = paramsM1[0];
+                string cnpjCpfDoDestinatario = parametros[0];
 
-                string ultimoNsu = paramsM1[1];
+                string ultimoNsu = parametros[1];
 
                 ControleNsuBO controle = repositorio.ControlesNsu.ConsultaControleNsu(cnpjCpfDoDestinatario);
 
@@ -1961,26 +1955,26 @@ namespace GerenteRuralDataServices.services
 
                     List<ResumoNFeBO> resumosAAlterar = new List<ResumoNFeBO>();
 
-                    foreach (KeyValuePair<string, TNFeInfNFe> kpv in xmlsPorChave)
+                    foreach (KeyValuePair<string, TNFeInfNFe> kvp in xmlsPorChave)
                     {
-                        if (!arquivosPorChave.ContainsKey(kpv.Key)) continue;
+                        if (!arquivosPorChave.ContainsKey(kvp.Key)) continue;
 
-                        string xml = arquivosPorChave[kpv.Key];
+                        string xml = arquivosPorChave[kvp.Key];
 
-                        if (resumosPorChave.ContainsKey(kpv.Key))
+                        if (resumosPorChave.ContainsKey(kvp.Key))
                         {
-                            ResumoNFeBO resumo = resumosPorChave[kpv.Key];
+                            ResumoNFeBO resumo = resumosPorChave[kvp.Key];
 
                             // A summary that already has XML is never overwritten.
                             if (!string.IsNullOrWhiteSpace(resumo.ArquivoXml)) continue;
 
                             resumo.ArquivoXml = xml;
                             // The emission date's date part is used as the receipt date.
-                            resumo.DataDoRecebimento = Convert.ToDateTime(kpv.Value.ide.dhEmi).Date;
-                            resumo.NumeroNotaFiscal = kpv.Value.ide.nNF;
-                            resumo.SerieNotaFiscal = kpv.Value.ide.serie;
-                            resumo.InscricaoEstadualDestinatario = kpv.Value.dest.IE;
-                            resumo.NaturezaDaOperacao = kpv.Value.ide.natOp;
+                            resumo.DataDoRecebimento = Convert.ToDateTime(kvp.Value.ide.dhEmi).Date;
+                            resumo.NumeroNotaFiscal = kvp.Value.ide.nNF;
+                            resumo.SerieNotaFiscal = kvp.Value.ide.serie;
+                            resumo.InscricaoEstadualDestinatario = kvp.Value.dest.IE;
+                            resumo.NaturezaDaOperacao = kvp.Value.ide.natOp;
 
                             resumosAAlterar.Add(resumo);
                         }
@@ -1993,24 +1987,24 @@ namespace GerenteRuralDataServices.services
                             {
                                 Uid = Guid.NewGuid(),
                                 Nsu = "000000000000000",
-                                ChaveDeAcesso = kpv.Key,
-                                Cnpj = kpv.Value.emit.ItemElementName == ItemChoiceType2.CNPJ ? kpv.Value.emit.Item : null,
-                                Cpf = kpv.Value.emit.ItemElementName == ItemChoiceType2.CPF ? kpv.Value.emit.Item : null,
-                                RazaoSocial = kpv.Value.emit.xNome,
-                                InscricaoEstadual = kpv.Value.emit.IE,
-                                DataDeEmissao = Convert.ToDateTime(kpv.Value.ide.dhEmi).Date,
+                                ChaveDeAcesso = kvp.Key,
+                                Cnpj = kvp.Value.emit.ItemElementName == ItemChoiceType2.CNPJ ? kvp.Value.emit.Item : null,
+                                Cpf = kvp.Value.emit.ItemElementName == ItemChoiceType2.CPF ? kvp.Value.emit.Item : null,
+                                RazaoSocial = kvp.Value.emit.xNome,
+                                InscricaoEstadual = kvp.Value.emit.IE,
+                                DataDeEmissao = Convert.ToDateTime(kvp.Value.ide.dhEmi).Date,
                                 TipoDeOperacao = 0,
-                                Valor = Convert.ToDecimal(kpv.Value.total.ICMSTot.vNF.Replace(".", ",")),
+                                Valor = Convert.ToDecimal(kvp.Value.total.ICMSTot.vNF.Replace(".", ",")),
                                 DigestValue = null,
-                                DataDoRecebimento = Convert.ToDateTime(kpv.Value.ide.dhEmi).Date,
+                                DataDoRecebimento = Convert.ToDateTime(kvp.Value.ide.dhEmi).Date,
                                 SituacaoNFe = SituacaoNFeVO.Autorizada.Codigo,
                                 CodigoManifestacao = 0,
-                                CnpjCpfDestinatario = kpv.Value.dest.Item,
+                                CnpjCpfDestinatario = kvp.Value.dest.Item,
                                 ArquivoXml = xml,
-                                NumeroNotaFiscal = kpv.Value.ide.nNF,
-                                SerieNotaFiscal = kpv.Value.ide.serie,
-                                InscricaoEstadualDestinatario = kpv.Value.dest.IE,
-                                NaturezaDaOperacao = kpv.Value.ide.natOp
+                                NumeroNotaFiscal = kvp.Value.ide.nNF,
+                                SerieNotaFiscal = kvp.Value.ide.serie,
+                                InscricaoEstadualDestinatario = kvp.Value.dest.IE,
+                                NaturezaDaOperacao = kvp.Value.ide.natOp
                             };
 
                             resumosPorChave.Add(novoResumo.ChaveDeAcesso, novoResumo);
@@ -2099,15 +2093,7 @@ namespace GerenteRuralDataServices.services
             {
                 WorkingUnit.Init(sessionId);
 
-                DateTime? flDataDeEntradaInicial = dataDeEntradaInicial.ToDateTime();
-
-                DateTime? flDataDeEntradaFinal = dataDeEntradaFinal.ToDateTime();
-
-                bool isFlLancadasEmContasAPagar = lancadasEmContasAPagar.ToBool();
-
-                bool isFlNaoLancadasEmContasAPagar = naoLancadasEmContasAPagar.ToBool();
-
-                NotasFiscaisDeEntradaDTO notasFiscaisDeEntrada = new NotasFiscaisDeEntradaReader().ListaNotas(flDataDeEntradaInicial, flDataDeEntradaFinal, isFlLancadasEmContasAPagar, isFlNaoLancadasEmContasAPagar);
+                NotasFiscaisDeEntradaDTO notasFiscaisDeEntrada = new NotasFiscaisDeEntradaReader().ListaNotas(dataDeEntradaInicial.ToDateTime(), dataDeEntradaFinal.ToDateTime(), lancadasEmContasAPagar.ToBool(), naoLancadasEmContasAPagar.ToBool());
 
                 return new ApiResponseDTO
                 {
@@ -2238,8 +2224,6 @@ namespace GerenteRuralDataServices.services
                 {
                     StringBuilder descricaoDoRegistro = new StringBuilder();
 
-                    descricaoDoRegistro.Clear();
-
                     descricaoDoRegistro.AppendLine($"Emissão: {conta.DataEmissao:dd/MM/yyyy}");
                     descricaoDoRegistro.AppendLine($"Vencimento: {conta.DataVencimento:dd/MM/yyyy}");
                     descricaoDoRegistro.AppendLine("Fornecedor: " + conta.Fornecedor.Nome);
@@ -2288,16 +2272,8 @@ namespace GerenteRuralDataServices.services
             {
                 WorkingUnit.Init(sessionId);
 
-                int flIdEmpresa = idEmpresa.ToInt();
-
-                int flIdFornecedor = idFornecedor.ToInt();
-
                 // An unparsable date makes .Value throw, which returns the error response.
-                DateTime flDataLimite = dataLimite.ToDateTime().Value;
-
-                int flIdNota = idNota.ToInt();
-
-                NotasFiscaisDeEntradaDTO cuponsFiscais = new NotasFiscaisDeEntradaReader().ListaCuponsFiscaisNaoAcobertados(flIdEmpresa, flIdFornecedor, flDataLimite, flIdNota);
+                NotasFiscaisDeEntradaDTO cuponsFiscais = new NotasFiscaisDeEntradaReader().ListaCuponsFiscaisNaoAcobertados(idEmpresa.ToInt(), idFornecedor.ToInt(), dataLimite.ToDateTime().Value, idNota.ToInt());
 
                 return new ApiResponseDTO
                 {
@@ -2433,7 +2409,7 @@ namespace GerenteRuralDataServices.services
 
                 Repositorio repositorio = new Repositorio();
 
-                UsuarioDTO sessao = SessionController.GetSession(sessionId).Usuario;
+                UsuarioDTO usuario = SessionController.GetSession(sessionId).Usuario;
 
                 StreamReader reader = new StreamReader(inputStream);
 
@@ -2472,7 +2448,7 @@ namespace GerenteRuralDataServices.services
 
                     dto.TimeStamp = medicao.TimeStamp;
 
-                    AprovacaoBO aprovacao = new AprovacaoBuilder().GeraMedicaoAcimaDaContratada(ordemDeCompra.IdEmpresa, sessao.Id, medicao.Id, dto);
+                    AprovacaoBO aprovacao = new AprovacaoBuilder().GeraMedicaoAcimaDaContratada(ordemDeCompra.IdEmpresa, usuario.Id, medicao.Id, dto);
 
                     repositorio.Aprovacoes.IncluiAprovacao(aprovacao);
 
