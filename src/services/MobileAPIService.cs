@@ -29,8 +29,7 @@ namespace GerenteRuralDataServices.services
     {
         public string ConsultaVersaoDoServico()
         {
-            string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString().Trim();
-            return version;
+            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString().Trim();
         }
 
         public ApiResponseMDTO Login(Stream inputStream)
